@@ -1,0 +1,13 @@
+namespace DentalNesting
+{
+    /// <summary>
+    /// None is value 0, so unset fields hold None.
+    /// </summary>
+    public enum ForbiddenStrategyType
+    {
+        None,
+        IgnoreThisStrategy,
+        ForbidToContinueIfThisStrategyMatchesWithAnyPriority,
+        ForbidToContinueIfThisStrategyMatchesWithHighestPriority
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Windows;
+
+using DentalBaseDotNet;
+using DentalData;
+using DentalConfig.Metadata;
+
+using DentalConfig.Utils;
+
+using ExoNetBinarySerialization.NestingMessages;
+
+namespace DentalNesting.InterOp
+{
+  /// <summary>
+  /// Interface to external CAM systems
+  /// </summary>
+  public class NestingInterop2DLLInvoke : NestingInterop2
+  {
+    /// <summary>
+    /// interop - constructor
+    /// </summary>
+    /// <param name="ownerWindowHandle"></param>
+    /// <param name="interopSettings"></param>
+    public NestingInterop2DLLInvoke(IntPtr ownerWindowHandle, RunCNCSettings interopSettings)
+      : base(ownerWindowHandle, interopSettings)
+    {
+    }
+
+
+  }
+}
