@@ -10,7 +10,7 @@ using ConstructionInfoFileXML;
 using DentalNesting.DentalCAMReaders.Importer;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalNesting.DentalCAMReaders.CAMReader3OX;
 namespace DentalNesting

@@ -1,5 +1,5 @@
 using DentalBaseDotNet;
-using DentalBaseDotNet.GreenBody;
+using static DentalBaseDotNet.GreenBody;
 using DentalConfig;
 using DentalData;
 using DentalGUIHelper;

@@ -12,7 +12,7 @@ using DentalBaseDotNet;
 using DentalBaseDotNet.Transactions;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.Data.Nesting;
 using DentalGUIHelper;
 using DentalHelperLib;

@@ -14,7 +14,7 @@ using ExoNet.Stub;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalNesting.MarginConstraints;
 using System.Security.Policy;
 

@@ -14,7 +14,7 @@ using DentalBaseDotNet;
 using DentalHelperLib;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Runtime.CompilerServices;
 using System.Reflection.Metadata.Ecma335;
 

@@ -1,6 +1,6 @@
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalGUIHelper;
 using DentalHelperLib;
 using GalaSoft.MvvmLight.Messaging;

@@ -12,7 +12,7 @@ using ExoNetBinarySerialization;
 using DentalHelperLib;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using MessageBox = System.Windows.MessageBox;
 using Point3d = DentalData.Point3d;
 using Matrix3d = DentalData.Matrix3d;

@@ -13,7 +13,7 @@ using static DentalConfig.ErrorReporting;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Media.Media3D;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalData;
 

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.ComponentModel;
 using DentalConfig;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalBaseDotNet;
 using DentalHelperLib;
 using System.Runtime;

@@ -10,7 +10,7 @@ using DentalConfig;
 using DentalBaseDotNetCSharp;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalNesting
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DentalData;
 using DentalBaseDotNet;
 using DentalBaseDotNet.Rendering;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Threading;
 using DentalHelperLib;
 using System.Xml.Serialization;

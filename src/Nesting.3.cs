@@ -3,7 +3,7 @@ using DentalBaseDotNet.Ballmill;
 using DentalBaseDotNet.Nogrind;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.Useful;
 using DentalHelperLib;
 using Microsoft.Win32;

@@ -5,7 +5,7 @@ using System.Linq;
 using DentalConfig;
 using System.Windows.Forms;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ConfigTypes;
 using DentalGUIHelper;
 using System.Windows;

@@ -9,7 +9,7 @@ using System.Threading;
 
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalData.Config;
+using static DentalData.Config;
 
 using Microsoft.Win32;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using DentalBaseDotNet;
-using DentalBaseDotNet.GreenBody;
+using static DentalBaseDotNet.GreenBody;
 using DentalConfig;
 using static DentalData.Config;
 using DentalGUIHelper;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using GalaSoft.MvvmLight.Messaging;
 

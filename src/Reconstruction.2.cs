@@ -10,7 +10,7 @@ using System.Windows.Media.Media3D;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.CNCTypes;
 using DentalData.Module_Milling;
 using DentalData.Module_TreatmentPlanning;

@@ -4,7 +4,7 @@ using System.Linq;
 using DentalBaseDotNet;
 using System.Collections.Concurrent;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using static DentalBaseDotNet.Viewer;
 using System.Runtime.Serialization;
 using System.Xml.Linq;

@@ -9,7 +9,7 @@ using DentalBaseDotNet;
 using System.Windows.Threading;
 using DentalData.Persistency;
 using System.Windows.Shapes;
-using DentalData.Config;
+using static DentalData.Config;
 using Path = System.IO.Path;
 using System.IO;
 using DentalNesting.Alignment;

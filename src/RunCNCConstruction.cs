@@ -9,7 +9,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System.IO;
 using DentalConfig;
 using System.Text.Json.Serialization;

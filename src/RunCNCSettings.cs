@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalNesting.InterOp;
 using welnodor;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Drawing;
 using DentalBaseDotNet;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Runtime.Serialization;
 
 namespace DentalNesting

@@ -6,7 +6,7 @@ using System.Windows;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConfig.Metadata;
 
 using DentalConfig.Utils;

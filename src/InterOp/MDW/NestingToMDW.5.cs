@@ -13,7 +13,7 @@ using Microsoft.Win32;
 using WpfMatrix4x4 = System.Windows.Media.Matrix3D;
 using GreenBody = DentalBaseDotNet.GreenBody;
 using DentalNesting.CNCFileInformation;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Linq;
 
 namespace DentalNesting.InterOp.MDW

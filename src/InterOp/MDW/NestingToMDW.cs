@@ -9,7 +9,7 @@ using DentalBaseDotNet;
 using DentalBaseDotNet.Utility;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalHelperLib;
 using DentalNesting.CNCFileInformation;
 

@@ -19,7 +19,7 @@ namespace DentalNesting.InterOp.MDW
 	using DentalConfig.Utils;
 	using welnodor.Maintenance;
 	using GreenBody = DentalBaseDotNet.GreenBody;
-	using DentalData.Config;
+	using static DentalData.Config;
 
 	/// <summary>
 	/// </summary>

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConfig;
 using DentalNesting.CNCFileInformation;
 

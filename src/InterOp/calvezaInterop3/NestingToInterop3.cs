@@ -9,11 +9,11 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using DentalData.Config;
+using static DentalData.Config;
 using DentalConfig.Utils;
 
 using DentalBaseDotNet;
-using DentalBaseDotNet.GreenBody;
+using static DentalBaseDotNet.GreenBody;
 
 namespace DentalNesting.InterOp.calvezaInterop3
 {
