@@ -32,7 +32,7 @@ namespace DentalNesting
             // The random part fills exactly the bytes the prefix leaves, so the result is always
             // 16 bytes; a 16-byte prefix leaves no random bytes at all.
             var randomBytes = new byte[GUID_LENGTH_IN_BYTES - prefixLength];
-            RandomNumberGenerator.Fill(randomBytes);
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(randomBytes);
 
             var completeGuid = new byte[GUID_LENGTH_IN_BYTES];
 

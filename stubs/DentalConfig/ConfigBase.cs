@@ -12,13 +12,14 @@ namespace DentalConfig
 
         static readonly Dictionary<string, XmlSerializer> serializers = new Dictionary<string, XmlSerializer>();
 
-        public static XmlSerializer GetXmlSerializer(Type type, Type[] extraTypes = null, XmlRootAttribute root = null)
+        public static XmlSerializer GetXmlSerializer(Type type, Type[] extraTypes = null, string rootElementName = null)
         {
-            string key = type.AssemblyQualifiedName + "|" + root?.ElementName;
+            string key = type.AssemblyQualifiedName + "|" + rootElementName;
             lock (serializers)
             {
                 if (!serializers.TryGetValue(key, out var ser))
-                    serializers[key] = ser = new XmlSerializer(type, null, extraTypes ?? Type.EmptyTypes, root, null);
+                    serializers[key] = ser = new XmlSerializer(type, null, extraTypes ?? Type.EmptyTypes,
+                        rootElementName == null ? null : new XmlRootAttribute(rootElementName), null);
                 return ser;
             }
         }

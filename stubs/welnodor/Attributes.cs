@@ -8,6 +8,9 @@ namespace welnodor
     {
         public GenerateXmlSerializerIncludeAttribute() { }
         public GenerateXmlSerializerIncludeAttribute(params Type[] types) { }
+
+        /// <summary>Other root element names the generated serializer also accepts.</summary>
+        public string[] KnownAliases { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
