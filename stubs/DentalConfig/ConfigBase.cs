@@ -1,6 +1,7 @@
-// Replacement for the CAD's DentalConfig.ConfigBase: translations give the key back, XML serializers are plain ones.
+// Replacement for the CAD's DentalConfig.ConfigBase: translations give the key back, icons are blank, XML serializers are plain ones.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -9,6 +10,15 @@ namespace DentalConfig
     public static partial class ConfigBase
     {
         public static TranslationTable Translation { get; } = new TranslationTable();
+
+        /// <summary>The same settings object as DentalData.Config.ApplicationSettings.</summary>
+        public static DentalData.ApplicationSettingsValues ApplicationSettings => DentalData.Config.ApplicationSettings;
+
+        public static IconTable Icon { get; } = new IconTable();
+
+        public static bool Is64Bit => Environment.Is64BitProcess;
+
+        public static bool Is64BitOperatingSystem => Environment.Is64BitOperatingSystem;
 
         static readonly Dictionary<string, XmlSerializer> serializers = new Dictionary<string, XmlSerializer>();
 
@@ -37,5 +47,23 @@ namespace DentalConfig
     public class TranslationTable
     {
         public string this[string key] => key;
+
+        /// <summary>The text of key followed by the arguments (a key carries no placeholders to format into).</summary>
+        public string StringFormat(string key, params object[] args)
+        {
+            return args == null || args.Length == 0 ? this[key] : this[key] + " " + string.Join(" ", args);
+        }
+
+        /// <summary>False: no translation exists, text stays as it is.</summary>
+        public bool TryTranslate(string key, ref string text) => false;
+    }
+
+    /// <summary>The icon table: no icon files here, so menu bitmaps are blank and WPF images are missing.</summary>
+    public class IconTable
+    {
+        public System.Windows.Media.ImageSource this[string name] => null;
+
+        /// <summary>A blank 16x16 bitmap for every name; the other arguments choose among icon variants the CAD has.</summary>
+        public Bitmap GetBitmap(string name, bool variant = false, object options = null) => new Bitmap(16, 16);
     }
 }
