@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using DentalConfig;
-using DentalConfig.ConfigAttributes;
 using DentalNesting.DentalCAMReaders.CAMReaderWIZ.Model;
 using DentalNesting.DentalCAMReaders.Importer;
 using DentalBaseDotNet;

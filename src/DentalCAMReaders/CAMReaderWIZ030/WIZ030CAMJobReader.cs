@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using DentalConfig;
 using DentalConfig.Utils;
 using DentalNesting.DentalCAMReaders.Importer;
-using DentalNesting.CAMReader.WIZ030.Service;
 
 
 namespace DentalNesting.DentalCAMReaders.CAMReaderWIZ030

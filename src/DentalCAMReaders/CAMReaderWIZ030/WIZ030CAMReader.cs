@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalNesting.DentalCAMReaders.Importer;
 using DentalConfig;
-using DentalNesting.DentalData;
-using DentalNesting.DentalData.Enums;
 
 namespace DentalNesting.DentalCAMReaders.CAMReaderWIZ030 {
   public class WIZ030CAMReader
