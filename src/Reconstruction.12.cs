@@ -702,5 +702,19 @@ namespace DentalNesting
         {
             VisualizeParts = !VisualizeParts;
         }
+
+        private void OnCurrentMachineDefinitionChanged(object sender, EventArgs args)
+        {
+            // The surface visualization is re-evaluated on a machine change, because it may depend
+            // on the current machine.
+            UpdateSurfaceVisualizationModeIfNeeded(true);
+        }
+
+        private void OnResetPartsVisible(object sender, EventArgs args)
+        {
+            // Each reset event flips the visibility, so two events in a row restore the previous
+            // state.
+            VisualizeParts = !VisualizeParts;
+        }
     }
 }

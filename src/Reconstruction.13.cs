@@ -943,6 +943,47 @@ namespace DentalNesting
                 return attachments;
             }
         }
+
+        public string MergedAttachmentsGlobalAdditionalText
+        {
+            get
+            {
+                string ret = "";
+                if (Config.ApplicationSettings.NestingContentDocumentationIncludeAttachmentText)
+                {
+                    var attl = MergedAttachmentsInGlobalCS;
+                    if (attl != null)
+                    {
+                        string attTextList = "";
+                        foreach (MergedAttachment ma in attl)
+                        {
+                            if (ma.IsTextAttachment == true && !string.IsNullOrWhiteSpace(ma.Text))
+                            {
+                                // Deduplication uses a substring test, so a text contained in one
+                                // already listed is dropped. For example, "A1" is skipped after
+                                // "A12".
+                                if (!attTextList.Contains(ma.Text))
+                                {
+                                    if (!string.IsNullOrEmpty(attTextList))
+                                        attTextList += "; ";
+                                    attTextList += ma.Text;
+                                }
+                            }
+                        }
+                        if (!string.IsNullOrWhiteSpace(attTextList))
+                        {
+                            attTextList = DentalConfig.ConfigBase.Translation.StringFormat("Nesting.PreviewTextAttachmentText", attTextList);
+
+                            ret += attTextList;
+                        }
+
+                    }
+                }
+                return ret;
+            }
+
+        }
+
         public List<MergedAttachment> MergedAttachmentsInLocalCS
         {
             get
