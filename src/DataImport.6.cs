@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Diagnostics;
 using System.Xml.Serialization;
+using static DentalData.Config;
 
 namespace DentalNesting
 {
@@ -237,6 +238,14 @@ namespace DentalNesting
             get
             {
                 return DentalData.Config.ApplicationSettings.NestingConstructionInfoImportAllowed;
+            }
+        }
+
+        public static bool DataImportAllowed_3OX
+        {
+            get
+            {
+                return ApplicationSettings.Nesting3OXImportAllowed;
             }
         }
 

@@ -359,6 +359,11 @@ namespace DentalNesting.InterOp
             }
         }
 
+        protected virtual string InteropDisplayStringDefault
+        {
+            get { throw new NotImplementedException(); }
+        }
+
         public virtual string InteropDisplayString
         {
             get

@@ -11,6 +11,81 @@ using DentalNesting.DentalCAMReaders.Importer;
 
 namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
 {
+    public class D3SAttributeString
+    {
+        [XmlAttribute]
+        public string value;
+
+        public override string ToString()
+        {
+            return value;
+        }
+    }
+
+    public class D3SKit
+    {
+        public D3SAttributeString System;
+        public D3SAttributeString Name;
+        public D3SAttributeString ID;
+
+        public string GetCombined()
+        {
+            // Missing elements produce empty fields, e.g. "D3SKit[System=,Name=,ID=]".
+            return "D3SKit[System=" + System?.ToString() + ",Name=" + Name?.ToString() + ",ID=" + ID?.ToString() + "]";
+        }
+
+        public override string ToString()
+        {
+            return GetCombined();
+        }
+    }
+
+
+    public class D3SVector
+    {
+        [XmlAttribute] public double x;
+        [XmlAttribute] public double y;
+        [XmlAttribute] public double z;
+
+        /// <summary>
+        /// Converting a null D3SVector calls GetVec3 on null and throws.
+        /// </summary>
+        public static implicit operator Vec3(D3SVector v)
+        {
+            return v.GetVec3();
+        }
+        public Vec3 GetVec3()
+        {
+            return new Vec3(x, y, z);
+        }
+
+        public override string ToString()
+        {
+            return GetVec3().ToString();
+        }
+    }
+
+    public class D3SImplantDirectionPositionToothIndex
+    {
+        [XmlAttribute]
+        public string unn;
+
+        public D3SVector Xaxis;
+        public D3SVector Yaxis;
+        public D3SVector Zaxis;
+        public D3SVector Position;
+
+        public D3SKit Kit;
+    }
+
+    [welnodor.GenerateXmlSerializerIncludeAttribute]
+    public class D3SImplantDirectionPositionContainer
+    {
+        [XmlArray("root"), XmlArrayItem("ToothIndex")]
+        public List<D3SImplantDirectionPositionToothIndex> Teeth = new List<D3SImplantDirectionPositionToothIndex>();
+
+    }
+
     /// <summary>
     /// Finds the implant axis XML that belongs to a reconstruction file and converts its entries to
     /// ImplantAxes.

@@ -20,6 +20,13 @@ namespace DentalNesting.InterOp.MDW
 {
     public partial class NestingToMDW : IDisposable
     {
+        #region events
+        public delegate void OnProgressEventHandler(NestingToMDW NestingToMDW, int NumberOfMainStepsToDo, int NumberOfMainStepsDone, string MainStepMessage, int CurrentPercentage , string progressMessage);
+
+        public delegate void OnTextMessageEventHandler(NestingToMDW NestingToMDW, string line);
+
+        #endregion events
+
         /// <summary>
         /// Writes the abrasive-protection cover mesh and appends the tooth shell outline to
         /// mwdBuilder for a Saebelzahn part. Returns false for any other construction type and true
@@ -947,6 +954,20 @@ namespace DentalNesting.InterOp.MDW
                 // Diameter is not part of the hash. A bool hashes as 1 or 0 and an int as its own
                 // value, so true, 50, 1000 give 1051, the same as false, 51, 1000.
                 return trimToSurface.GetHashCode() + DisconectAfterMillingPercentage.GetHashCode() + DiameterMicrons.GetHashCode();
+            }
+            public override bool Equals(object obj) {
+                // A null argument or an unrelated type gives null here, making the comparison
+                // return false.
+                var o = obj as SupportWriteSameParameterInfo;
+                if (o == null) {
+                    return false;
+                }
+
+                // Equal only when trimming, disconnect percentage and diameter all match, so
+                // identical support settings are detected regardless of instance.
+                return (o.trimToSurface == trimToSurface &&
+                        o.DisconectAfterMillingPercentage == DisconectAfterMillingPercentage &&
+                        o.DiameterMicrons == DiameterMicrons);
             }
         }
         protected static string _stl = "coping";
