@@ -7,6 +7,7 @@ using DentalConfig.Utils;
 using DentalConfig;
 using DentalNesting.DentalCAMReaders.Importer;
 using DentalNesting.DentalCAMReaders.CAMReaderWIZ.Model;
+using Curve = DentalNesting.DentalCAMReaders.CAMReaderWIZ.Model.Curve;
 
 namespace DentalNesting.DentalCAMReaders.CAMReaderWIZ
 {
