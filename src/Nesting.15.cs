@@ -24,7 +24,6 @@ using System.Windows.Input;
 
 namespace DentalNesting
 {
-	[Serializable]
 	public partial class Nesting : IDisposable, INesting
 	{
 		/// <summary>
