@@ -13,6 +13,12 @@ namespace DentalConfig
             Console.Error.WriteLine("ErrorReporting: " + exception);
         }
 
+        /// <summary>Reports the exception with extra text that says where it happened.</summary>
+        public static void HandleException(Exception exception, bool showToUser, string additionalInformation)
+        {
+            Console.Error.WriteLine("ErrorReporting: " + additionalInformation + ": " + exception);
+        }
+
         public static void AddSessionEvent(string sessionEvent)
         {
             Console.Error.WriteLine("SessionEvent: " + sessionEvent);

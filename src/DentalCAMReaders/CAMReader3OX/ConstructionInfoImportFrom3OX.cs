@@ -114,7 +114,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                     // Only the file name is kept and joined to the .3ox's
                                     // directory. This needs XmlLoaderFullFilePath to be set by
                                     // Load3OXFile.
-                                    filename = Path.Join(Path.GetDirectoryName(order3OX.XmlLoaderFullFilePath), fileNameOnly); //ignore original path, and guess by fileName that belongs to the order. It is possible that the loaded order has different path.
+                                    filename = Path.Combine(Path.GetDirectoryName(order3OX.XmlLoaderFullFilePath), fileNameOnly); //ignore original path, and guess by fileName that belongs to the order. It is possible that the loaded order has different path.
                                     var camFileExt = Path.GetExtension(fileNameOnly);
                                     if (IsSupportedImportMeshFileType(fileNameOnly))
                                     {
@@ -145,7 +145,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                 {
 
                                     string fileNameOnly = Path.GetFileName(filename);
-                                    filename = Path.Join(Path.GetDirectoryName(order3OX.XmlLoaderFullFilePath), fileNameOnly); //ignore original path, and guess by fileName that belongs to the order. It is possible that the loaded order has different path.
+                                    filename = Path.Combine(Path.GetDirectoryName(order3OX.XmlLoaderFullFilePath), fileNameOnly); //ignore original path, and guess by fileName that belongs to the order. It is possible that the loaded order has different path.
                                     var camFileExt = Path.GetExtension(fileNameOnly);
                                     if (IsSupportedImportMeshFileType(fileNameOnly))
                                     {
@@ -507,7 +507,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                     string camFileNameWOE = Path.GetFileNameWithoutExtension(camFileName);
                                     // Resolved against the construction file's directory, not the
                                     // .3ox's.
-                                    string camFileFilePath = Path.Join(Path.GetDirectoryName(fileNameOfTheConstruction), camFileName); //ignore original path, and guess by fileName that belongs to the construction. It is possible that the loaded order has different path.
+                                    string camFileFilePath = Path.Combine(Path.GetDirectoryName(fileNameOfTheConstruction), camFileName); //ignore original path, and guess by fileName that belongs to the construction. It is possible that the loaded order has different path.
                                     var camFileExt = Path.GetExtension(camFile.Path.ToLowerInvariant());
 
                                     if (iRoundFileNameMatch == 1 && !camFileNameWOE.StartsWith(fileNameOfTheConstructionWOE, StringComparison.OrdinalIgnoreCase))
@@ -664,7 +664,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                         {
                                             // A failing .pts file only adds a warning; the
                                             // remaining CAM files are still read.
-                                            retval.XmlLoaderImportWarnings += System.Environment.NewLine + $"NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.PTSImportError(FileName: \"{fileNameOfTheConstructionWithoutPath}\", PTSFileName: \"{camFileName}\", Error={Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)})";
+                                            retval.XmlLoaderImportWarnings += System.Environment.NewLine + $"NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.PTSImportError(FileName: \"{fileNameOfTheConstructionWithoutPath}\", PTSFileName: \"{camFileName}\", Error={DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)})";
                                             ErrorReporting.HandleException(new Exception("NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.PTSImportError", ex), true, $"FileName: \"{fileNameOfTheConstructionWithoutPath}\", PTSFileName: \"{camFileName}\"");
                                         }
                                     }
@@ -837,7 +837,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                                     {
                                                         // Invariant culture, so "12.5" parses the same on
                                                         // every machine. An unparseable angle is ignored.
-                                                        if (double.TryParse(toothImplantData.BaseRotationAngle.value, CultureInfo.InvariantCulture, out var val))
+                                                        if (double.TryParse(toothImplantData.BaseRotationAngle.value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val))
                                                         {
                                                             toothResult.ImplantLibraryCAMImportInformation.BaseRotationAngle = val;
                                                         }
@@ -871,7 +871,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                         }
                                         catch (Exception ex)
                                         {
-                                            retval.XmlLoaderImportWarnings += System.Environment.NewLine + $"NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.ImplantXmlImportError(FileName: \"{fileNameOfTheConstructionWithoutPath}\", XmlFileName: \"{camFileName}\", Error={Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)})";
+                                            retval.XmlLoaderImportWarnings += System.Environment.NewLine + $"NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.ImplantXmlImportError(FileName: \"{fileNameOfTheConstructionWithoutPath}\", XmlFileName: \"{camFileName}\", Error={DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)})";
                                             ErrorReporting.HandleException(new Exception("NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.ImplantXmlImportError", ex), true, $"FileName: \"{fileNameOfTheConstructionWithoutPath}\", XmlFileName: \"{camFileName}\"");
                                         }
                                     }
@@ -885,7 +885,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                 {
                                     // Catches per-file failures, such as a missing .pts file, so
                                     // one broken CAM file does not stop the others.
-                                    retval.XmlLoaderImportWarnings += System.Environment.NewLine + $"NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.CAMFileImportError(FileName: \"{camFile}\", Error={Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)})";
+                                    retval.XmlLoaderImportWarnings += System.Environment.NewLine + $"NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.CAMFileImportError(FileName: \"{camFile}\", Error={DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex)})";
                                     ErrorReporting.HandleException(new Exception("NestingDataImport.3OXReaderExceptionForFileNameOfConstruction.CAMFileImportError", ex), true, $"FileName: \"{camFile}\"");
                                 }
                             }

@@ -74,8 +74,27 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
         public D3SVector Yaxis;
         public D3SVector Zaxis;
         public D3SVector Position;
+        public D3SVector Direction;
+        public D3SVector ScrewHoleDirection;
+        public D3SVector ScrewHolePosition;
+        public D3SAttributeString BaseRotationAngle;
+        public D3SMatrix TransformMatrix;
 
         public D3SKit Kit;
+    }
+
+    /// <summary>
+    /// A transformation written as its sixteen numbers, row by row, in the value attribute.
+    /// </summary>
+    public class D3SMatrix
+    {
+        [XmlAttribute]
+        public string value;
+
+        public Matrix4 GetMatrix4()
+        {
+            return Matrix4.FromString(value);
+        }
     }
 
     [welnodor.GenerateXmlSerializerIncludeAttribute]
