@@ -17,6 +17,26 @@ namespace DentalNesting.Tests
             return path;
         }
 
+        /// <summary>A job folder inside Dir.</summary>
+        public string Folder(string name)
+        {
+            string path = Path.Combine(Dir, name);
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>
+        /// Writes content at folder + '\' + name, the path the readers build (they are Windows code). Under
+        /// Mono on Linux that path names a file beside folder, so for a folder from <see cref="Folder"/> it
+        /// stays in Dir and goes with it.
+        /// </summary>
+        public static string WriteJoined(string folder, string name, string content)
+        {
+            string path = folder + "\\" + name;
+            File.WriteAllText(path, content);
+            return path;
+        }
+
         public void Dispose()
         {
             try { Directory.Delete(Dir, true); } catch (IOException) { }

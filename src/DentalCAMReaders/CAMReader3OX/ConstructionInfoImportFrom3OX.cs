@@ -96,7 +96,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                         {
                             // Elements without TypeIDs are skipped, because the import reads its
                             // teeth from TypeIDList.
-                            if (EnumerableExtensions.EnumerableExtensions.IsNullOrEmpty(modelElement.TypeIDs.TypeIDList))
+                            if (EnumerableExtensions.EnumerableExtensions.IsNullOrEmpty(modelElement.TypeIDs?.TypeIDList))
                                 continue;
 
                             bool anyAdded = false;

@@ -211,7 +211,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
                     // This descriptor is later compared, ignoring case, with the tooth id taken
                     // from a margin file's begin marker.
                     implantAxes.ToothDescriptor = item.unn;
-                    implantAxes.ImplantDescriptor = item.Kit.GetCombined();
+                    implantAxes.ImplantDescriptor = item.Kit?.GetCombined();
                     implantAxes.ImplantKITName = item.Kit?.Name?.value;
                     implantAxes.ImplantKITID = item.Kit?.ID?.value;
                     implantAxes.ImplantAxesImportFileName = fnameImpl;
@@ -275,7 +275,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
             }
             welnodor.Maintenance.ExoAppInfo.StatisticsLogUsage("Nesting.CAMReader.LoadWIZJobInfo");
 
-            foreach (string toothId in defSect.GetValues("JobID"))
+            foreach (string toothId in defSect.GetValues("JobID") ?? new List<string>())
             {
                 // InsertionDir, TelescopeAngle and DivergenzAngle are read at this JobID's index,
                 // so the n-th value of each key belongs to the n-th job.
