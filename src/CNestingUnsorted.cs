@@ -4,7 +4,6 @@ using System;
 
 using System.Linq;
 using System.Windows;
-using CSharpConsole.Helpers;
 
 namespace DentalNesting
 {

@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Xps;
-using System.Windows.Xps.Packaging;
 
 #if !DOTNET10_0_OR_GREATER
 using System.Windows.Forms;
@@ -19,8 +17,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using DentalHelperLib;
-using DentalHelperLib.Geometry;
-using ExoNet.BinarySerialization;
 using DateTime = System.DateTime;
 using Label = System.Windows.Forms.Label;
 using Point = System.Windows.Point;

@@ -6,8 +6,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Windows.Forms;
 using System.ComponentModel;
-using DentalData.Framework;
-using DentalHelper;
 using DentalConfig;
 using Forms = System.Windows.Forms;
 using Point = System.Windows.Point;
@@ -15,7 +13,7 @@ using Size = System.Windows.Size;
 
 namespace DentalNesting
 {
-	[Serializable, exocad.GenerateXmlSerializerIncludeAttribute]
+	[Serializable, welnodor.GenerateXmlSerializerIncludeAttribute]
 	public class MachineToolSlot
 	{		
 		private string _Id;
@@ -107,7 +105,7 @@ namespace DentalNesting
 			return (MachineToolSlot)this.MemberwiseClone();
 		}
 	}
-	[Serializable, exocad.GenerateXmlSerializerIncludeAttribute, XmlRoot("tool")]
+	[Serializable, welnodor.GenerateXmlSerializerIncludeAttribute, XmlRoot("tool")]
 	public class MachineTool : INotifyPropertyChanged
 	{
 		/// <summary>

@@ -1978,14 +1978,14 @@ namespace DentalNesting
             }
         }
 
-        private NestingParametersXML.MaterialBlockGeometryType? _GeometryType = null;
-        public NestingParametersXML.MaterialBlockGeometryType GeometryType
+        private MaterialBlockGeometryType? _GeometryType = null;
+        public MaterialBlockGeometryType GeometryType
         {
             get
             {
                 // An unset geometry counts as cylindrical, which also feeds PreformPlacementUsed
                 // and IsSameGenericMaterialBlock.
-                return _GeometryType.GetValueOrDefault(NestingParametersXML.MaterialBlockGeometryType.Cylindrical);
+                return _GeometryType.GetValueOrDefault(MaterialBlockGeometryType.Cylindrical);
             }
             set
             {

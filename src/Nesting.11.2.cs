@@ -4,18 +4,15 @@ using System.Drawing;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
-using System.Windows.Controls.Ribbon;
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using System.ComponentModel.Design;
 
-using ExoNet.Stub;
 
 using DentalBaseDotNet;
 using DentalData;
 using static DentalData.Config;
-using DentalNesting.MarginConstraints;
 using System.Security.Policy;
 
 namespace DentalNesting

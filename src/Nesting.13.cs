@@ -20,13 +20,9 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using DentalBaseDotNet;
 using EnumerableExtensions;
-using DentalData.Messages;
-using CncInformationReaderWriter;
 using DentalNesting.CNCFileInformation;
 using System.Xml.Serialization;
 using System.Windows.Forms;
-using CLI_Progress;
-using DentalGUIHelper.MessageBox;
 
 
 #pragma warning disable CS0618 // Type or member is obsolete

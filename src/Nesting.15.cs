@@ -18,7 +18,6 @@ using System.Drawing;
 using System.Windows.Interop;
 using System.Windows.Media.Effects;
 
-using static DentalHelperLib.ExoLogger;
 using System.Windows.Threading;
 using System.Windows.Input;
 

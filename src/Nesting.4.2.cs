@@ -8,12 +8,8 @@ namespace DentalNesting
    using System.Windows;
    using System.Xml.Serialization;
    using DentalBaseDotNet;
-   using DentalBaseDotNet.DentalDot;
-   using DentalBaseDotNet.DentalDot.Mapping;
    using DentalConfig;
    using DentalData;
-   using DentalData.ClipboardHelpers;
-   using SolverenNetBinarySerialization;
    using GalaSoft.MvvmLight.Messaging;
    using Microsoft.Win32;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
-using DentalBaseDotNet.FileIO;
 using System.Windows.Forms;
 using DentalData;
 using DentalConfig;

@@ -6,7 +6,6 @@ using DentalConfig;
 
 using DentalData;
 
-using DentalConfigEx;
 
 using DentalConfig.Utils;
 

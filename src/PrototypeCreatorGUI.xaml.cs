@@ -10,7 +10,6 @@ using DentalGUIHelper;
 using DentalConfig;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Geometries;
 using DentalHelperLib;
 
 namespace DentalNesting

@@ -1,8 +1,6 @@
 using DentalBaseDotNet;
-using DentalBaseDotNet.Attributes;
 using DentalConfig;
 using DentalData;
-using DentalDataCommonDotNet.Data;
 using DentalHelperLib;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using System;using System.Collections;using System.Collections.Generic;using System.ComponentModel;using System.Data;using System.Diagnostics;using System.Drawing;using System.IO;using System.Linq;using System.Reflection;using System.Runtime.InteropServices;using System.Runtime.Serialization;using System.Runtime.Serialization.Formatters.Binary;using System.Text;using DentalBaseDotNet;using DentalData;using DentalData.DB;using DentalConfig;using DentalData.Collections;using DentalData.Utilities;using System.Runtime;using System.Threading;using DentalBaseDotNet.GreenBody;
+using System;using System.Collections;using System.Collections.Generic;using System.ComponentModel;using System.Data;using System.Diagnostics;using System.Drawing;using System.IO;using System.Linq;using System.Reflection;using System.Runtime.InteropServices;using System.Runtime.Serialization;using System.Runtime.Serialization.Formatters.Binary;using System.Text;using DentalBaseDotNet;using DentalData;using DentalConfig;using System.Runtime;using System.Threading;using static DentalBaseDotNet.GreenBody;
 
 namespace DentalNesting
 {

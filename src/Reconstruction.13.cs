@@ -9,9 +9,7 @@ using DentalData;
 using DentalBaseDotNet;
 using System.IO;
 using DentalHelperLib;
-using DentalHelperLib.Math;
 using System.Xml.Serialization;
-using ExoNet.BinarySerialization;
 
 namespace DentalNesting
 {

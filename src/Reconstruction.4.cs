@@ -7,22 +7,17 @@ using System.Windows.Media.Media3D;
 using DentalData;
 using DentalBaseDotNet;
 using System.Windows.Threading;
-using DentalData.Persistency;
 using System.Windows.Shapes;
 using static DentalData.Config;
 using Path = System.IO.Path;
 using System.IO;
-using DentalNesting.Alignment;
-using DentalNesting.SatelliteExtension;
 using ExoNetBinarySerialization;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Xml.Serialization;
 using MessageBox = System.Windows.MessageBox;
-using DentalNesting.Database;
 using DentalHelperLib;
 using System.Windows.Controls;
-using DentalNesting.PostSmoothing;
 
 namespace DentalNesting
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
 using System.Security.Cryptography;
-using Welnodor.Core.Utilities.BinarySerialization;
 using System.Windows.Media.Media3D;
 using System.Text.RegularExpressions;
 using DentalData;

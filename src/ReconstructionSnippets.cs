@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using DentalBaseDotNet;
 using DentalData;
 using DentalConfig;
-using BinarySerialization;
 
 
 namespace DentalNesting {

@@ -12,8 +12,6 @@ using DentalData;
 using static DentalData.Config;
 using System.IO;
 using DentalConfig;
-using System.Text.Json.Serialization;
-using System.Runtime.Intrinsics.Arm;
 namespace DentalNesting
 {
     //

@@ -2,7 +2,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using static DentalData.Config;
-using DentalData.FileHandling;
 using DentalHelperLib;
 using EnumerableExtensions;
 using ExoNetBinarySerialization;

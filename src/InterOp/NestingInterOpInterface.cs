@@ -1,7 +1,6 @@
 using DentalData;
 using static DentalData.Config;
 using DentalHelperLib;
-using DentalNesting.Strategies;
 using EnumerableExtensions;
 using welnodor;
 using welnodor.Maintenance;

@@ -1,4 +1,3 @@
-using DentalNesting.Strategies;
 using System;
 using System.Runtime.CompilerServices;
 

@@ -3,11 +3,9 @@ using System.Windows;
 
 using DentalBaseDotNet;
 using DentalData;
-using DentalConfig.Metadata;
 
 using DentalConfig.Utils;
 
-using ExoNetBinarySerialization.NestingMessages;
 
 namespace DentalNesting.InterOp
 {

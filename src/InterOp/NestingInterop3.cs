@@ -7,7 +7,6 @@ using System.Windows;
 using DentalBaseDotNet;
 using DentalData;
 using static DentalData.Config;
-using DentalConfig.Metadata;
 
 using DentalConfig.Utils;
 using DentalNesting.InterOp.calvezaInterop3;

@@ -4,7 +4,6 @@ namespace DentalNesting.InterOp.MDW
     using System;
     using System.Xml.Serialization;
     using DentalBaseDotNet;
-    using DentalNesting.Wrapper.EdgeOfRegion;
     using System.Security.Cryptography;
     using DentalHelperLib;
     using DentalData;

@@ -10,7 +10,6 @@ using DentalNesting;
 using DentalConfig;
 using DentalData;
 using DentalBaseDotNet;
-using DentalBaseDotNet.StructuredInfosSchema;
 
 namespace DentalNesting.InterOp.MDW
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Utility;
 using DentalConfig;
 using DentalData;
 using static DentalData.Config;

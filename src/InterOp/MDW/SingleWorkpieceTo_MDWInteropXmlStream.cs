@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using DentalData;
 using DentalConfig;
 using DentalConfig.Utils;
-using DentalConfig.Log;
 
 using DentalBaseDotNet;
 

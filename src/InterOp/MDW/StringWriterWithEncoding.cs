@@ -3,10 +3,8 @@ using System.Text;
 using System.Windows.Forms;
 using System.IO;
 
-using DentalConfig.Metadata;
 using DentalData;
 
-using DentalBaseDotNet.Database;
 using DentalConfig.Utils;
 
 namespace DentalNesting.InterOp.MDW

@@ -1,7 +1,6 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalNesting.Interop;
 using ExoNetBinarySerialization;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
