@@ -16,7 +16,7 @@ namespace DentalNesting.InterOp.MDW
     /// exchanged format. Same fields as the calvezaInterop3 ImplantInfo.
     /// </summary>
     [Serializable()]
-    public class ImplantInfo
+    public partial class ImplantInfo
     {
 
         public int? ElementIndexInBridge;

@@ -4,6 +4,7 @@ using DentalData;
 using DentalData.SwitchingValues;
 using DentalHelperLib;
 using DentalNesting.CNCFileInformation;
+using File = System.IO.File;
 using DentalNesting.InterOp;
 using System;
 using System.Collections.Generic;

@@ -11,6 +11,7 @@ using DentalData;
 using static DentalData.Config;
 using DentalHelperLib;
 using DentalNesting.CNCFileInformation;
+using File = System.IO.File;
 
 namespace DentalNesting.InterOp.MDW
 {

@@ -20,6 +20,8 @@ namespace DentalNesting.InterOp.MDW
 	using welnodor.Maintenance;
 	using GreenBody = DentalBaseDotNet.GreenBody;
 	using static DentalData.Config;
+	using File = System.IO.File;
+	using Process = System.Diagnostics.Process;
 
 	/// <summary>
 	/// </summary>

@@ -12,6 +12,7 @@ using DentalData;
 using static DentalData.Config;
 using DentalConfig;
 using DentalNesting.CNCFileInformation;
+using File = System.IO.File;
 
 namespace DentalNesting.InterOp.calvezaInterop3
 {

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Xml;
+using System.Xml.Serialization;
+
+using DentalConfig;
+
+namespace DentalNesting.InterOp.calvezaInterop3
+{
+    /// <summary>
+    /// Part definition file ("partdef.xml") read by the calvezaInterop3 calculator: the parts to
+    /// machine with their meshes, curves, pins and variables, plus optional information about the
+    /// blank and the machine the nesting was written for.
+    /// </summary>
+    [Serializable()]
+    [System.Xml.Serialization.XmlRootAttribute("PartDef", Namespace = "calvezaInterop3", IsNullable = false)]
+    public class PartDef
+    {
+        [XmlElement("project_name")]
+        public string ProjectName;
+        [XmlIgnore()]
+        public bool ProjectNameSpecified { get { return !string.IsNullOrEmpty(ProjectName); } }
+
+        [XmlElement(Namespace = "CNCFileInformation")]
+        public DentalNesting.CNCFileInformation.Blank BlankInformation;
+        [XmlIgnore()]
+        public bool BlankInformationSpecified { get { return BlankInformation != null; } }
+
+        public string NestingMaterialBlockFileName;
+        [XmlIgnore()]
+        public bool NestingMaterialBlockFileNameSpecified { get { return !string.IsNullOrWhiteSpace(NestingMaterialBlockFileName); } }
+
+        public string NestingMachineNameInterop;
+        [XmlIgnore()]
+        public bool NestingMachineNameInteropSpecified { get { return !string.IsNullOrWhiteSpace(NestingMachineNameInterop); } }
+
+        public string NestingMachineNameGeneric;
+        [XmlIgnore()]
+        public bool NestingMachineNameGenericSpecified { get { return !string.IsNullOrWhiteSpace(NestingMachineNameGeneric); } }
+
+        public string NestingMachineNameForDisplay;
+        [XmlIgnore()]
+        public bool NestingMachineNameForDisplaySpecified { get { return !string.IsNullOrWhiteSpace(NestingMachineNameForDisplay); } }
+
+        public string NestingMachineNameTranslated;
+        [XmlIgnore()]
+        public bool NestingMachineNameTranslatedSpecified { get { return !string.IsNullOrWhiteSpace(NestingMachineNameTranslated); } }
+
+        public string NestingCAMProviderName;
+        [XmlIgnore()]
+        public bool NestingCAMProviderNameSpecified { get { return !string.IsNullOrWhiteSpace(NestingCAMProviderName); } }
+
+        [XmlElement("Part")]
+        public List<Part> Parts = new List<Part>();
+
+        /// <summary>
+        /// Writes the definition as indented UTF-8 XML, replacing an existing file. The text is
+        /// built in memory first, so a serialization error leaves no half-written file behind.
+        /// </summary>
+        public void WriteToFile(string fileName)
+        {
+            XmlSerializer xs = ConfigBase.GetXmlSerializer(typeof(PartDef));
+
+            string text;
+            using (StringWriterWithEncoding sw = new StringWriterWithEncoding(Encoding.UTF8))
+            {
+                XmlWriterSettings settings = new XmlWriterSettings();
+                settings.Indent = true;
+                settings.Encoding = Encoding.UTF8;
+                using (XmlWriter xw = XmlWriter.Create(sw, settings))
+                {
+                    xs.Serialize(xw, this);
+                }
+                text = sw.ToString();
+            }
+
+            if (File.Exists(fileName))
+            {
+                File.Delete(fileName);
+            }
+            File.WriteAllText(fileName, text, new UTF8Encoding(false));
+        }
+    }
+}
