@@ -414,7 +414,7 @@ namespace DentalNesting.InterOp
             allGenerateMultipartStrategies = procInfo.AllowMultiPartStrategy.Value;
           }
         }
-        var nestingToInterop3 = allGenerateMultipartStrategies ? (NestingToInterop3)new NestingToexocamInterop3MultiPart() : new NestingToInterop3();
+        var nestingToInterop3 = allGenerateMultipartStrategies ? (NestingToInterop3)new NestingToInterop3MultiPart() : new NestingToInterop3();
 
         var args = new string[6];
 

@@ -26,7 +26,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
     /// The parts of the calvezaInterop3 writer that run the external calculator: Run writes every
     /// reconstruction into its own folder (see WriteReconstruction), groups the written parts
     /// into calculations (one per reconstruction here, one for all in
-    /// NestingToexocamInterop3MultiPart), starts the calculator per calculation and collects its
+    /// NestingToInterop3MultiPart), starts the calculator per calculation and collects its
     /// NC output, statistics and collision status. The writer helpers below produce the same
     /// files and curve blocks as the MDW writer, for the calvezaInterop3 part types; the export
     /// options they read are the shared NestingInterop2 ones.

@@ -10,7 +10,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
     /// definition in the job folder (project "AllNC"), so the calculator writes one NC program for
     /// all of them.
     /// </summary>
-    public class NestingToexocamInterop3MultiPart : NestingToInterop3
+    public class NestingToInterop3MultiPart : NestingToInterop3
     {
         /// <summary>
         /// Project name of the combined calculation; the calculator names its output after it.
