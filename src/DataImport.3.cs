@@ -52,7 +52,7 @@ namespace DentalNesting
                 // Native formats come first. An empty mesh is discarded. With external STL import
                 // off, a mesh without stored sub-objects is discarded too, and later readers get
                 // their turn.
-                if (DentalData.MaterialBlockLibrary.SupportedFileExtensionsLowerCase.Contains(ext))
+                if (MaterialBlockLibrary.SupportedFileExtensionsLowerCase.Contains(ext))
                 {
                     try
                     {

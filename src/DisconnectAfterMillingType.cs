@@ -16,5 +16,13 @@ namespace DentalNesting
         WeightFromEnd = 4,
         Middle = 5,
         OnReconstructionSurface = 6,
+
+        /// <summary>
+        /// Default types when break-off is switched on: On for machines with a single break-off
+        /// type (the machine decides where to cut), MultiTypeDisabled for machines with several
+        /// types (Middle; the other types are chosen by the user).
+        /// </summary>
+        On = YesButMachineDecidesWhereToCut,
+        MultiTypeDisabled = Middle,
     }
 }

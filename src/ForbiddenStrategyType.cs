@@ -8,6 +8,11 @@ namespace DentalNesting
         None,
         IgnoreThisStrategy,
         ForbidToContinueIfThisStrategyMatchesWithAnyPriority,
-        ForbidToContinueIfThisStrategyMatchesWithHighestPriority
+        ForbidToContinueIfThisStrategyMatchesWithHighestPriority,
+
+        /// <summary>
+        /// Not set yet: another name of None.
+        /// </summary>
+        Unknown = None
     }
 }

@@ -1163,6 +1163,13 @@ namespace DentalNesting
         }
 
         /// <summary>
+        /// A copy of the block that is not added to the viewer.
+        /// </summary>
+        public MaterialBlock(Nesting nesting, MaterialBlock oldMaterialBlock) : this(nesting, oldMaterialBlock, false)
+        {
+        }
+
+        /// <summary>
         /// Copies a block. Setters that call UpdateDescriptors run before the mesh is copied. The
         /// mesh copy, metadata copy and scale factor then follow, and InitBlock finally writes all
         /// descriptors to the copied mesh.

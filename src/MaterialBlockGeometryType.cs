@@ -11,6 +11,10 @@ namespace DentalNesting
 
         //Positive values mean actual geometries that are actually built with geometry functions
         Cylindrical = 0,
+            /// <summary>
+            /// A round disc given by its diameter (Width); its collision border is a circle.
+            /// </summary>
+            Disk = 1,
             CylindricalXLeft = 10,
             CylindricalXRight = 11,
             CylindricalYLeft = 12,
@@ -24,5 +28,13 @@ namespace DentalNesting
             /// and a switch cannot list both.
             /// </summary>
             CuboidalSlot = 100,
+
+        //Shapes taken from the descriptor's blank file (MaterialBlockFile) as they are
+        Pad = 200,
+        Pins = 201,
+        StructuredBlank = 202,
+        BiteSplintBlank = 203,
+        ArbitraryBlankShape = 204,
+        ProducingBlank = 205,
     }
 }

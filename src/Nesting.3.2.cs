@@ -63,8 +63,27 @@ namespace DentalNesting
                 case ClampMachineAxisLimits.DefaultInclination:
                     return MachineAxisZ;
                 case ClampMachineAxisLimits.ManualRotation:
+                case ClampMachineAxisLimits.ManualRotationLimits:
+                case ClampMachineAxisLimits.UserInput:
                     limitAngleInRadA = this.LimitMachineAngleByMaterialParametersA(machineDescriptor.MaxUserManualRotationAngleA) / 180.0 * Math.PI;
                     limitAngleInRadB = this.LimitMachineAngleByMaterialParametersB(machineDescriptor.MaxUserManualRotationAngleB) / 180.0 * Math.PI;
+                    break;
+                case ClampMachineAxisLimits.XYZ:
+                case ClampMachineAxisLimits.XYOnly:
+                case ClampMachineAxisLimits.YMinusZPlus:
+                case ClampMachineAxisLimits.YMinusZOrYPlus:
+                    // The half-space rule comes first, then the machine limits.
+                    avgAxis = this.RestrictAxisToHalfSpaces(avgAxis, clampType);
+                    if (avgAxis.isZeroVector)
+                        return MachineAxisZ;
+                    limitAngleInRadA = this.LimitMachineAngleByMaterialParametersA(machineDescriptor.MachineAngleA) / 180.0 * Math.PI;
+                    limitAngleInRadB = this.LimitMachineAngleByMaterialParametersB(machineDescriptor.MachineAngleB) / 180.0 * Math.PI;
+                    break;
+                case ClampMachineAxisLimits.Limit0_20:
+                    limitAngleInRadA = limitAngleInRadB = 20.0 / 180.0 * Math.PI;
+                    break;
+                case ClampMachineAxisLimits.Limit0_30:
+                    limitAngleInRadA = limitAngleInRadB = 30.0 / 180.0 * Math.PI;
                     break;
             }
 

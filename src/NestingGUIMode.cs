@@ -13,6 +13,14 @@ namespace DentalNesting
         ToggleDisconnectSupportsFlag,
         CreateModifyDeleteSupports,
         CreateSupportToTopOrBottom,
-        DefineHolderClampOpenAreaDefinitionOnReconstructions
+        DefineHolderClampOpenAreaDefinitionOnReconstructions,
+        Edit,
+        ModifyFileObjects,
+        ShowCNC,
+
+        /// <summary>
+        /// Another name of None.
+        /// </summary>
+        Default = None
     }
 }

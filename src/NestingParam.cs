@@ -14,7 +14,7 @@ namespace DentalNesting
 {
     /// <summary>
     /// Keys are identified by their explicit numbers, not position. Members are grouped by topic,
-    /// so numbers jump around. Every value from 1 to 117 is taken, so a new key takes 118.
+    /// so numbers jump around. Every value from 1 to 124 is taken, so a new key takes 125.
     /// </summary>
     [Serializable]
     public enum NestingParam
@@ -201,5 +201,20 @@ namespace DentalNesting
         HolderClampOpenAreaDefinitionDistanceMarkerDefaultAngle = 116,
 
         NestingVisualizeCNCToolPathImplantScrewHoleDepthDeviationProblemMaxLimit = 117,
+
+        RemoveMaterialAxisOffset_PreparationBorder = 118,
+
+        /// <summary>
+        /// Default placement height of a new part: its bottom above the blank bottom (Height), or
+        /// its top below the blank top (BottomOnTopOfBlank), and the stock offset that forces the
+        /// middle placement. NaN leaves the placement unchanged. The _ToolingAndModels keys apply
+        /// to model builder parts.
+        /// </summary>
+        ReconstructionDefaultHeight = 119,
+        ReconstructionDefaultHeight_ToolingAndModels = 120,
+        ReconstructionDefaultBottomOnTopOfBlank = 121,
+        ReconstructionDefaultBottomOnTopOfBlank_ToolingAndModels = 122,
+        ReconstructionMaterialBlankStockOffsetAccordingToDefaultHeight = 123,
+        ReconstructionMaterialBlankStockOffsetAccordingToDefaultHeight_ToolingAndModels = 124,
     }
 }

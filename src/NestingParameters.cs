@@ -104,6 +104,15 @@ namespace DentalNesting
             SetDefaultValueIfNotExist(NestingParam.RemoveMaterialAxisOffset_CrownBottom, 0.5);
             SetDefaultValueIfNotExist(NestingParam.RemoveMaterialAxisOffset_EmergenceProfile, 0.5);
             SetDefaultValueIfNotExist(NestingParam.RemoveMaterialAxisOffset_BiteSplint, 0.5);
+            SetDefaultValueIfNotExist(NestingParam.RemoveMaterialAxisOffset_PreparationBorder, 0.5);
+
+            // NaN: no default placement height is configured.
+            SetDefaultValueIfNotExist(NestingParam.ReconstructionDefaultHeight, Double.NaN);
+            SetDefaultValueIfNotExist(NestingParam.ReconstructionDefaultHeight_ToolingAndModels, Double.NaN);
+            SetDefaultValueIfNotExist(NestingParam.ReconstructionDefaultBottomOnTopOfBlank, Double.NaN);
+            SetDefaultValueIfNotExist(NestingParam.ReconstructionDefaultBottomOnTopOfBlank_ToolingAndModels, Double.NaN);
+            SetDefaultValueIfNotExist(NestingParam.ReconstructionMaterialBlankStockOffsetAccordingToDefaultHeight, Double.NaN);
+            SetDefaultValueIfNotExist(NestingParam.ReconstructionMaterialBlankStockOffsetAccordingToDefaultHeight_ToolingAndModels, Double.NaN);
 
             SetDefaultValueIfNotExist(NestingParam.SupportDistanceToCrownBorderDefault, 0);
             SetDefaultValueIfNotExist(NestingParam.SupportDistanceToCrownBorderMinimum, Double.NaN);

@@ -13,6 +13,12 @@ namespace DentalNesting
         UndercutsByAnglesBottom,
         UndercutsByAnglesBoth,
         HolderClampOpenAreaMilling,
-        HolderClampOpenAreaMillingMarksOnReconstruction
+        HolderClampOpenAreaMillingMarksOnReconstruction,
+
+        /// <summary>
+        /// Other names of None.
+        /// </summary>
+        Off = None,
+        NoVisualization = None
     }
 }
