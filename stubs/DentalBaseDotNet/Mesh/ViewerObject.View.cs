@@ -3,14 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-// Types of the 3D viewer stand-in, which is not in stubs/ yet. When it is, point these at its types:
-// ViewerRef -> DentalBaseDotNet.Viewer, TextureRef -> DentalBaseDotNet.ITexture,
-// MouseObjectEvent -> OnMouseDownObjectEvent (OnMouseDownObject) and OnMouseUpObjectEvent (OnMouseUpObject),
-// MouseObjectHandler -> a delegate taking ViewerMouseEventArgs (OnMouseEnterObject, OnMouseLeaveObject).
-using ViewerRef = System.Object;
-using TextureRef = System.Object;
-using MouseObjectEvent = System.Action<object>;
-using MouseObjectHandler = System.Action<object>;
 
 namespace DentalBaseDotNet
 {
@@ -30,13 +22,26 @@ namespace DentalBaseDotNet
         private SavedMaterial renderMaterial = RenderMaterial.Default;
         private SavedMaterial? renderMaterialFreeforming;
         private readonly Dictionary<string, double> renderEffectParameters = new Dictionary<string, double>();
-        [NonSerialized] private Dictionary<int, (bool enabled, object texture)> textures;
-        private Dictionary<int, (bool enabled, object texture)> Textures => textures ?? (textures = new Dictionary<int, (bool, object)>());
+        [NonSerialized] private Dictionary<int, (bool enabled, ITexture texture)> textures;
+        private Dictionary<int, (bool enabled, ITexture texture)> Textures => textures ?? (textures = new Dictionary<int, (bool, ITexture)>());
         [NonSerialized] private List<IlluminationAcquiration> illuminations = new List<IlluminationAcquiration>();
 
+        private bool isAddedToViewer;
+
         /// <summary>The viewer or scene the object belongs to (not saved).</summary>
-        public ViewerRef Viewer { get => viewer as ViewerRef; set => viewer = value; }
-        public bool IsAddedToViewer { get; set; }
+        public Viewer Viewer { get => viewer as Viewer; set => viewer = value; }
+
+        /// <summary>Whether the object is shown; setting it adds the object to its viewer's object list or removes it.</summary>
+        public bool IsAddedToViewer
+        {
+            get => isAddedToViewer;
+            set
+            {
+                if (isAddedToViewer == value) return;
+                isAddedToViewer = value;
+                if (value) Viewer?.AddObject(this); else Viewer?.RemoveObject(this);
+            }
+        }
         public string Name { get; set; }
         public string NameShort { get; set; }
         [field: NonSerialized] public object Tag { get; set; }
@@ -69,6 +74,8 @@ namespace DentalBaseDotNet
         public Color IlluminationColorFreeformingAllowedAdd { get; set; }
 
         public DrawStyle3D DrawStyle3D { get; set; }
+        /// <summary>Draw the vertices only.</summary>
+        public bool PointCloud { get; set; }
         public bool Lighting { get; set; } = true;
         public int LineThickness { get; set; } = 1;
         public bool TriangleBackfaceCulling { get; set; }
@@ -97,9 +104,9 @@ namespace DentalBaseDotNet
         /// <summary>Viewer only: the renderer would rebuild the effect; nothing to do here.</summary>
         public void ReapplyRenderEffectOnNextDraw() { }
 
-        public void SetTexture(int index, bool enabled, TextureRef texture = null) => Textures[index] = (enabled, texture);
-        public TextureRef GetTexture(int index) => Textures.TryGetValue(index, out var t) ? t.texture as TextureRef : null;
-        public bool IsTextureEnabled(int index) => Textures.TryGetValue(index, out var t) && t.enabled;
+        public void SetTexture(int diffuseIndexAndRest, bool enabled, ITexture texture = null) => Textures[diffuseIndexAndRest] = (enabled, texture);
+        public ITexture GetTexture(int diffuseIndexAndRest) => Textures.TryGetValue(diffuseIndexAndRest, out var t) ? t.texture : null;
+        public bool IsTextureEnabled(int diffuseIndexAndRest) => Textures.TryGetValue(diffuseIndexAndRest, out var t) && t.enabled;
         /// <summary>Viewer only: the renderer would reload the texture coordinates; they are read from the vertices here.</summary>
         public void RefreshTextureCoordinates() { }
 
@@ -137,10 +144,10 @@ namespace DentalBaseDotNet
         #region events
 
         [field: NonSerialized] public event OnMeshChangedEvent OnMeshChanged;
-        [field: NonSerialized] public event MouseObjectEvent OnMouseDownObject;
-        [field: NonSerialized] public event MouseObjectEvent OnMouseUpObject;
-        [field: NonSerialized] public event MouseObjectHandler OnMouseEnterObject;
-        [field: NonSerialized] public event MouseObjectHandler OnMouseLeaveObject;
+        [field: NonSerialized] public event OnMouseDownObjectEvent OnMouseDownObject;
+        [field: NonSerialized] public event OnMouseUpObjectEvent OnMouseUpObject;
+        [field: NonSerialized] public event OnMouseObjectEvent OnMouseEnterObject;
+        [field: NonSerialized] public event OnMouseObjectEvent OnMouseLeaveObject;
         [field: NonSerialized] public event GetContextMenuStripContentEvent GetContextMenuStripContent;
         [field: NonSerialized] public event Action<ViewerObject> OnVisibilityChanged;
         [field: NonSerialized] public event Action<ViewerObject> OnRemoveObjectFromViewer;
@@ -148,6 +155,13 @@ namespace DentalBaseDotNet
         [field: NonSerialized] public event Action<ViewerObject, Matrix4> OnApplyTransformationToMesh;
         /// <summary>Raised when the placement moves the object; the second argument is the old location.</summary>
         [field: NonSerialized] public event Action<ViewerObject, Vec3> OnViewerObjectLocationChanged;
+
+        // Raised by the viewer (Viewer.RaiseMouseDown/Up/Move, Viewer.RaiseContextMenu) for the object under the mouse.
+        public void RaiseOnMouseDownObject(ViewerMouseEventArgs args) => OnMouseDownObject?.Invoke(args);
+        public void RaiseOnMouseUpObject(ViewerMouseEventArgs args) => OnMouseUpObject?.Invoke(args);
+        public void RaiseOnMouseEnterObject(ViewerMouseEventArgs args) => OnMouseEnterObject?.Invoke(args);
+        public void RaiseOnMouseLeaveObject(ViewerMouseEventArgs args) => OnMouseLeaveObject?.Invoke(args);
+        public void RaiseGetContextMenuStripContent(ToolStripItemCollection items, ObjectPartInfo picked) => GetContextMenuStripContent?.Invoke(items, picked);
 
         /// <summary>
         /// Sends the queued mesh-changed event (the viewer would send it before its next draw). Without a queued

@@ -1,7 +1,9 @@
 // Replacement for the CAD's implant library in DentalData (ImplantLibrary, its entries, ImplantConfig): a plain in-memory registry that the host or a test fills.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using DentalBaseDotNet;
 
 namespace DentalData
@@ -195,5 +197,22 @@ namespace DentalData
         public string SelectedSupportFilename => SelectedPartFileName(ToothPartType.AbutmentSupport);
 
         internal string SelectedPartFileName(ToothPartType part) => Resolve(n => n.PartFileNames.TryGetValue(part, out var f) ? f : null);
+
+        /// <summary>
+        /// Loads the selection's file for the part (relative to the library directory) into a ToothPart of the scene,
+        /// with HashFromFileOnLoad set to the file's SHA-256; FileNotFoundException when the selection has no such file.
+        /// </summary>
+        public ToothPart LoadImplantPart(Scene scene, ToothPartType partType)
+        {
+            string relative = SelectedPartFileName(partType);
+            if (string.IsNullOrEmpty(relative))
+                throw new FileNotFoundException("The implant library selection " + CAMDescriptorForSelected + " has no file for " + partType);
+            string fileName = Path.Combine(SelectedLibraryEntry?.FullDirectoryName ?? "", relative);
+            string hash;
+            using (var sha = SHA256.Create())
+            using (var stream = File.OpenRead(fileName))
+                hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+            return new ToothPart(scene, fileName) { PartType = partType, HashFromFileOnLoad = hash };
+        }
     }
 }
