@@ -15,7 +15,7 @@ using DentalGUIHelper;
 using DentalHelperLib;
 using ExoNetBinarySerialization;
 using Matrix4 = DentalBaseDotNet.Matrix4;
-using static CNCFileInformation;
+using CNCFileInformation;
 
 public partial class Reconstruction : ViewerObject {
 
