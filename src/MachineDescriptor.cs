@@ -2079,7 +2079,7 @@ namespace DentalNesting
                                         return;
                                     }
                                 }
-                                seldesc.SelectCNCStrategyParameterDefault(true);
+                                seldesc.SelectCNCStrategyParameterDefault(true, null, this);
                             }
                         }
                         #endregion                        
@@ -4565,7 +4565,7 @@ namespace DentalNesting
                 RegistryEditorBase reg = new RegistryEditorBase(@"Software\DentalCAD\CAMMachinePropertyCache\" + key);
 
                 // pick the profile submenu last selected
-                string s2 = RegistryPremillAbutmentHolderSelectionPrefix + string.Join('-', holderSelectionsAvailable.Select(x => x.HolderConfigurationName)).Replace(' ', '_').Replace('%', '_');
+                string s2 = RegistryPremillAbutmentHolderSelectionPrefix + string.Join("-", holderSelectionsAvailable.Select(x => x.HolderConfigurationName)).Replace(' ', '_').Replace('%', '_');
                 // Example: holders "H A" and "H%B" read "PremillAbutmentHolderSelection_H_A-H_B".
                 // A stored index outside the offered list is deleted and not returned.
                 var res = reg.GetInt32(s2);

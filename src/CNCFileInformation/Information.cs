@@ -298,12 +298,12 @@ namespace DentalNesting.CNCFileInformation
 
             // When any part carries a reconstruction type, parts without a translated type are
             // skipped. When none carries one, every part is kept.
-            bool recoTypeStringHasToBeUsed = rec.PartsInGlobalCS.Exists(p => p.recoType != ReconstructionType.None || !String.IsNullOrEmpty(p.recoTypeString));
+            bool recoTypeStringHasToBeUsed = rec.PartsInGlobalCS.Exists(p => p.recoType != (int)ReconstructionType.None || !String.IsNullOrEmpty(p.recoTypeString));
 
             foreach (Reconstruction.Part part in rec.PartsInGlobalCS)
             {
                 Part p = new Part();
-                string reconstructiontypeTranslatedString = part.recoType != ReconstructionType.None ? ConfigBase.Translation[((DentalData.ReconstructionType)part.recoType).ToString()] : part.recoTypeString;
+                string reconstructiontypeTranslatedString = part.recoType != (int)ReconstructionType.None ? ConfigBase.Translation[((DentalData.ReconstructionType)part.recoType).ToString()] : part.recoTypeString;
                 if (!String.IsNullOrEmpty(reconstructiontypeTranslatedString) || !recoTypeStringHasToBeUsed)
                 {
 

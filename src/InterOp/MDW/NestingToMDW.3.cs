@@ -551,7 +551,7 @@ namespace DentalNesting.InterOp.MDW
                 {
                     if (rec.Nesting.InPremillAbutmentMode)
                     {
-                        if (mbdesc.PremillAbutmentType.GetValueOrDefault() == default(PremillAbutmentType)
+                        if (mbdesc.PremillAbutmentType.GetValueOrDefault() == (int)default(PremillAbutmentType)
                             ||
                             mbdesc.MachineCollisionBorder == null)
                         {
@@ -644,7 +644,7 @@ namespace DentalNesting.InterOp.MDW
                                 double cellResolution = 7;
                                 switch (mbdesc.GeometryType)
                                 {
-                                    case GeometryType.Round:
+                                    case (MaterialBlockGeometryType)GeometryType.Round:
                                         {
                                             // INRAW Circular CollisionBorder 
                                             circularBorder = GreenBody.CreateCircularBorderCollider(scene, 0.5 * w, h, mbdesc.CollisionBorder, cellResolution, false);

@@ -269,7 +269,7 @@ namespace DentalNesting.InterOp.MDW
 				Vec3 insertionCenter = Vec3.Zero;
 				SendTextMessage(recoLogMessagePrefix + " meta", NestingTextMessage.eTextMessageType.Status);
 				Dictionary<int, ScrewChannelDescriptor> screwChannelDescriptorForEmergenceProfileExport = null;
-				if(!rec.CalculateCAMKernelOutputBasicInformation(out insertionCenter, out screwChannelDescriptorForEmergenceProfileExport, hasPerformPlacement))
+				if(!rec.CalculateCAMKernelOutputBasicInformation(out insertionCenter, out screwChannelDescriptorForEmergenceProfileExport, hasPerformPlacement, true))
 				{
 					throw new Exception("CAMInvalid no insertion axis found for part");
 				};
@@ -360,7 +360,7 @@ namespace DentalNesting.InterOp.MDW
 
                 foreach (var reco in parentrecos)
 				{
-					var removeprop = reco.GenerateRemoveMaterialProperties(writeDefaultValuesForAllProperties: false);
+					var removeprop = reco.GenerateRemoveMaterialProperties(useExistingVisualizationDistanceMarker: false);
 
 					if(!removeprop.StampOutAxisWorld.isNaN_Or_Infinity && !removeprop.StampOutAxisWorld.isZeroVector)
 					{
@@ -380,7 +380,7 @@ namespace DentalNesting.InterOp.MDW
 					ViewerObject distanceMarkerOfReco = null;
 					try
                     {
-                        distanceMarkerOfReco = reco.CreateSeparatedDistanceMarker(ref removeprop, boxForDistanceMarkerCreation, sawDirection: 0, false, ref localLoadFromExistingDM);
+                        distanceMarkerOfReco = reco.CreateSeparatedDistanceMarker(ref removeprop, boxForDistanceMarkerCreation, typeOfMarkerFlags: 0, false, ref localLoadFromExistingDM);
                     }
                     catch (Exception x)
                     {

@@ -322,7 +322,7 @@ namespace DentalNesting.InterOp.MDW
 						}
 					}
 				}
-				Nesting.SetCurrentMachineDescriptor(machineDescriptor);
+				Nesting.SetCurrentMachineDescriptor(machineDescriptor, null);
 				SendLogMessageForNestingParameters(Nesting);
 				if (MachineDescriptorOnWrite == null)
 				{
@@ -782,9 +782,9 @@ namespace DentalNesting.InterOp.MDW
 						{
 							if (construction.ImplantInfos == null)
 							{
-								construction.ImplantInfos = new List<ImplantInfo>();
+								construction.ImplantInfos = new List<DentalNesting.CNCFileInformation.ImplantInfo>();
 							}
-							foreach (ImplantInfo implantInfo in currentPart.ImplantInfos)
+							foreach (DentalNesting.CNCFileInformation.ImplantInfo implantInfo in currentPart.ImplantInfos)
 							{
 								implantInfo.NID = actualRecoAsPinDrillingSubObjectIndex;
 								implantInfo.RecoName = fnameReco;
@@ -2123,21 +2123,21 @@ namespace DentalNesting.InterOp.MDW
 			// Write fixture and clampholder
 			if (DentalData.Config.ApplicationSettings.NestingInterop2ExportHolderAndFixture)
 			{
-				WriteFixtureAndHolder(fnameEverythingOutputFolder: mainDirectory,
-					writeThisPartRootDir: writeThisPartRootDir,
+				WriteFixtureAndHolder(mainDirectory: mainDirectory,
+					outputDirectory: writeThisPartRootDir,
 					machineDescriptor: machineDescriptor,
 					materialBlockTypeDescriptor: materialBlockTypeDescriptor,
 					mb: mb,
-					recosToWrite: recosToWrite,
-					additionalSupports: supports,
+					recsAndStabs: recosToWrite,
+					connectors: supports,
 					partdef: partdef,
-					currentPart: part);
+					part: part);
 			}
 
 			// write curves
 			SendTextMessage(recoLogMessagePrefix + " meta", 1);
 
-			Dictionary<int, hak_cnc.Base_Object.ScrewChannelDescriptor> actualReconstructionSubSurfaceTypeToScrewChannelAxisIndexDictionary = null;
+			Dictionary<int, ScrewChannelDescriptor> actualReconstructionSubSurfaceTypeToScrewChannelAxisIndexDictionary = null;
 
 			// The suggested point must be finite. The milling axis uses the wider clamp limit only
 			// when preform placement is used. START_I holds the point and the point moved along
@@ -2146,7 +2146,7 @@ namespace DentalNesting.InterOp.MDW
 			if (!rec.CalculateCAMKernelOutputBasicInformation(
 				out millingAxisSuggested,
 				out actualReconstructionSubSurfaceTypeToScrewChannelAxisIndexDictionary,
-				preformPlacementUsed))
+				preformPlacementUsed, true))
 			{
 				throw new Exception("CAMInvalid no insertion axis found for part");
 			}
@@ -2155,8 +2155,8 @@ namespace DentalNesting.InterOp.MDW
 				throw new Exception("CAMInvalid centerbridge");
 			}
 			Vec3 millingAxis = rec.CalculateMillingAxis(true, preformPlacementUsed ?
-															 Reconstruction.ClampMachineAxisLimits.Limit0_30 :
-															 Reconstruction.ClampMachineAxisLimits.Limit0_20);
+															 ClampMachineAxisLimits.Limit0_30 :
+															 ClampMachineAxisLimits.Limit0_20);
 			if (millingAxis.isNaN_Or_Infinity || millingAxis.isZeroVector)
 			{
 				throw new Exception("CalculateMillingAxis failed for Reconstruction");
@@ -2224,7 +2224,7 @@ namespace DentalNesting.InterOp.MDW
 			// summed, and the smallest positive MaterialEmptySpace is kept for the part.
 			foreach (Reconstruction rc in recosToWrite)
 			{
-				GreenBody.RemoveMaterialProperties cfg = rc.GenerateRemoveMaterialProperties();
+				GreenBody.RemoveMaterialProperties cfg = rc.GenerateRemoveMaterialProperties(false);
 				if (!cfg.StampOutAxisWorld.isNaN_Or_Infinity && !cfg.StampOutAxisWorld.isZeroVector)
 					containmentCurvesAxisCombined.op_AdditionAssignment(cfg.StampOutAxisWorld);
 
@@ -2491,14 +2491,14 @@ namespace DentalNesting.InterOp.MDW
 
 				if (subpart.recoType == (int)hak_cnc.ReconstructionBase.ReconstructionType.RECO_SUPRASTRUCTURE_DENTURE)
 				{
-					WritePreManufacturedDenture(fnameEverythingOutputFolder: mainDirectory,
-						writeThisPartRootDir: writeThisPartRootDir,
+					WritePreManufacturedDenture(mainDirectory: mainDirectory,
+						outputDirectory: writeThisPartRootDir,
 						part: part,
-						actualReco: rec,
-						k: k,
-						message: message,
-						subPartIndex: k,
-						subpart: subpart);
+						rec: rec,
+						iRec: k,
+						mwdBuilder: message,
+						iRecoPart: k,
+						recoPart: subpart);
 				}
 				else if (subpart.surfaceType == SurfaceType.ST_CROWN_PREPARATION ||
 					subpart.surfaceType == SurfaceType.ST_MODEL_RESTORATION ||

@@ -285,8 +285,8 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 if (!rec.CalculateCAMKernelOutputBasicInformation(
 						out centerBridge, 
 						out screwChannelDescriptorsByStabilizerIndex, 
-						useInnerEdgeCurvesPreferred: useInvertedMerged, 
-		                bindHolderClampReferenceSurfaceAreaToOriginalDefinitionPoints: true))
+						IsPreform: useInvertedMerged, 
+		                alsoFetchMarginsInScrewChannelDescriptors: true))
 				{
                     throw new Exception("CAMInvalid no insertion axis found for part");
 				}	
@@ -368,7 +368,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 // The work list here includes the stabilizers collected above, not only rec.
                 foreach (Reconstruction recox in resolveSuppsRecos)
                 {
-                    var additionalSurplusSpaceForCustomCurveModificationInMill = recox.GenerateRemoveMaterialProperties();
+                    var additionalSurplusSpaceForCustomCurveModificationInMill = recox.GenerateRemoveMaterialProperties(false);
                     if (!additionalSurplusSpaceForCustomCurveModificationInMill.StampOutAxisWorld.isNaN_Or_Infinity &&
                         !additionalSurplusSpaceForCustomCurveModificationInMill.StampOutAxisWorld.isZeroVector)
                     {

@@ -1829,7 +1829,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 {
                     if (rec.Nesting.InPremillAbutmentMode)
                     {
-                        if (mbdesc.PremillAbutmentType.GetValueOrDefault() == default(PremillAbutmentType)
+                        if (mbdesc.PremillAbutmentType.GetValueOrDefault() == (int)default(PremillAbutmentType)
                             ||
                             mbdesc.MachineCollisionBorder == null)
                         {
@@ -1922,7 +1922,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                                 double cellResolution = 7;
                                 switch (mbdesc.GeometryType)
                                 {
-                                    case GeometryType.Round:
+                                    case (MaterialBlockGeometryType)GeometryType.Round:
                                         {
                                             // INRAW Circular CollisionBorder 
                                             circularBorder = GreenBody.CreateCircularBorderCollider(scene, 0.5 * w, h, mbdesc.CollisionBorder, cellResolution, false);

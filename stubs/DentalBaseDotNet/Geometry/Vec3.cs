@@ -93,15 +93,16 @@ namespace DentalBaseDotNet
 
         /// <summary>
         /// Limits this point so that its offset from reference, measured along direction, lies within
-        /// [-maxDistance, maxDistance]; the other components are kept.
+        /// [-maxDistance, maxDistance]; the other components are kept. Returns the distance moved along direction (0 when within).
         /// </summary>
-        public void ClampToMaximumDistanceFromInDirection(Vec3 direction, Vec3 reference, double maxDistance)
+        public double ClampToMaximumDistanceFromInDirection(Vec3 direction, Vec3 reference, double maxDistance)
         {
             Vec3 d = direction.GetNormalized();
-            if (d.isZeroVector || d.isNaN_Or_Infinity || double.IsNaN(maxDistance)) return;
+            if (d.isZeroVector || d.isNaN_Or_Infinity || double.IsNaN(maxDistance)) return 0;
             double t = (this - reference).Dot(d);
             double c = Math.Max(-maxDistance, Math.Min(maxDistance, t));
             this += d * (c - t);
+            return c - t;
         }
 
         /// <summary>

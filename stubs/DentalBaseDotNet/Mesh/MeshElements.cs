@@ -69,7 +69,7 @@ namespace DentalBaseDotNet
         public Triangle(ViewerObject mesh, int index) { Mesh = mesh; Index = index; }
 
         public bool IsNull => Mesh == null || Index < 0 || Index >= Mesh.TriangleCount;
-        public uint Feature { get => Mesh.tFeature[Index]; set => Mesh.tFeature[Index] = value; }
+        public int Feature { get => (int)Mesh.tFeature[Index]; set => Mesh.tFeature[Index] = (uint)value; }
         public byte FeatureLowByte
         {
             get => (byte)(Mesh.tFeature[Index] & 0xFF);

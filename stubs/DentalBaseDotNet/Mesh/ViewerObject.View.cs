@@ -77,7 +77,7 @@ namespace DentalBaseDotNet
         /// <summary>Draw the vertices only.</summary>
         public bool PointCloud { get; set; }
         public bool Lighting { get; set; } = true;
-        public int LineThickness { get; set; } = 1;
+        public double LineThickness { get; set; } = 1;
         public bool TriangleBackfaceCulling { get; set; }
         public bool UseVertexColoring { get; set; }
         public double RenderDepthOffset { get; set; }
