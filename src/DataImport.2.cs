@@ -1061,7 +1061,7 @@ namespace DentalNesting
                                                 // the setting is off. Failures and crashes only add
                                                 // to the warnings, and the fallback boxes below take
                                                 // over.
-                                                if (ci.XmlLoaderConstructionInfoImportType != CAMReader3OX.ConstructionInfoImportFrom3OX.XmlLoaderConstructionInfoImportType
+                                                if (ci.XmlLoaderConstructionInfoImportType != DentalCAMReaders.CAMReader3OX.ConstructionInfoImportFrom3OX.XmlLoaderConstructionInfoImportType
                                                     && Config.ApplicationSettings.NestingConstructionInfoImportTrySegmentImplantGeometry)
                                                 {
                                                     try

@@ -94,7 +94,7 @@ namespace DentalNesting
                 {
                     try
                     {
-                        var ci = CAMReader3OX.ConstructionInfoImportFrom3OX.ImportAsConstuctionInfoForConstruction(fname);
+                        var ci = DentalCAMReaders.CAMReader3OX.ConstructionInfoImportFrom3OX.ImportAsConstuctionInfoForConstruction(fname);
                         if (ci != null)
                         {
                             rec = TryLoadFileWithConstructionInfoDataForReconstruction(Nesting, fname, out doNotTryToImportRawData, ci);

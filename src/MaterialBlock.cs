@@ -1265,7 +1265,7 @@ namespace DentalNesting
                 if (_TransponderColliderActiveDuringLastWriting == null)
                 {
                     String subSettingValue = null;
-                    if (pPart.TryGetValue("MaterialBlockTransponderActive", out subSettingValue))
+                    if (pPart.TryGetValue("MaterialBlockTransponderActive", ref subSettingValue))
                     {
                         if (subSettingValue != null)
                         {
@@ -1280,77 +1280,77 @@ namespace DentalNesting
                 // The single "|" operators are deliberate. Unlike "||", they do not short-circuit,
                 // so all three TryGetValue calls run and lot number, block ID and descriptor are
                 // all read from the same part even when the first key is found.
-                foundMaterialBlockIDs |= pPart.TryGetValue("MaterialBlockLotNr", out m_MaterialBlockLotNr)
-                              | pPart.TryGetValue("MaterialBlockID", out m_MaterialBlockID)
-                              | pPart.TryGetValue("MaterialDescriptor", out m_MaterialDescriptor);
-                pPart.TryGetValue("MaterialBlockLabelSN", out m_materialBlockLabelSN);
-                pPart.TryGetValue("MaterialBlockMaterialGuid", out m_materialBlockMaterialGuid);
-                pPart.TryGetValue("MaterialBlockProductCode", out m_MaterialBlockProductCode);
-                pPart.TryGetValue("MaterialBlockProductCodeRawFromLibraryMapping", out m_MaterialBlockProductCodeRawFromLibraryMapping);
-                pPart.TryGetValue("MaterialBlockProductCodeRawFromLibraryMapping_ItemNbrOEM", out m_MaterialBlockProductCodeRawFromLibraryMapping_ItemNbrOEM);
-                pPart.TryGetValue("MaterialBlockProductCodeRawFromLibraryMapping_LICOEM", out m_MaterialBlockProductCodeRawFromLibraryMapping_LICOEM);
-                pPart.TryGetValue("MaterialBlockCustomUserInformation", out m_MaterialBlockCustomUserInformation);
+                foundMaterialBlockIDs |= pPart.TryGetValue("MaterialBlockLotNr", ref m_MaterialBlockLotNr)
+                              | pPart.TryGetValue("MaterialBlockID", ref m_MaterialBlockID)
+                              | pPart.TryGetValue("MaterialDescriptor", ref m_MaterialDescriptor);
+                pPart.TryGetValue("MaterialBlockLabelSN", ref m_materialBlockLabelSN);
+                pPart.TryGetValue("MaterialBlockMaterialGuid", ref m_materialBlockMaterialGuid);
+                pPart.TryGetValue("MaterialBlockProductCode", ref m_MaterialBlockProductCode);
+                pPart.TryGetValue("MaterialBlockProductCodeRawFromLibraryMapping", ref m_MaterialBlockProductCodeRawFromLibraryMapping);
+                pPart.TryGetValue("MaterialBlockProductCodeRawFromLibraryMapping_ItemNbrOEM", ref m_MaterialBlockProductCodeRawFromLibraryMapping_ItemNbrOEM);
+                pPart.TryGetValue("MaterialBlockProductCodeRawFromLibraryMapping_LICOEM", ref m_MaterialBlockProductCodeRawFromLibraryMapping_LICOEM);
+                pPart.TryGetValue("MaterialBlockCustomUserInformation", ref m_MaterialBlockCustomUserInformation);
                 int tmpInt = -1;
                 // Negative values mean "not stored" and leave the flag null. Zero means false, and
                 // positive means true.
-                if (pPart.TryGetValue("MaterialBlockProductCodeIsFromLibraryMappingOnly", out tmpInt) && tmpInt >= 0)
+                if (pPart.TryGetValue("MaterialBlockProductCodeIsFromLibraryMappingOnly", ref tmpInt) && tmpInt >= 0)
                     this.m_MaterialBlockProductCodeIsFromLibraryMappingOnly = tmpInt > 0;
-                pPart.TryGetValue("MaterialBlockSlotID", out m_materialBlockSlotID);
-                pPart.TryGetValue("MaterialFreeMaterialEstimate", out _freeMaterialEstimate);
-                pPart.TryGetValue("MaterialDiameter", out m_diameter);
-                pPart.TryGetValue("MaterialHeight", out m_height);
-                pPart.TryGetValue("MaterialWidth", out m_width);
-                pPart.TryGetValue("MaterialLength", out m_length);
+                pPart.TryGetValue("MaterialBlockSlotID", ref m_materialBlockSlotID);
+                pPart.TryGetValue("MaterialFreeMaterialEstimate", ref _freeMaterialEstimate);
+                pPart.TryGetValue("MaterialDiameter", ref m_diameter);
+                pPart.TryGetValue("MaterialHeight", ref m_height);
+                pPart.TryGetValue("MaterialWidth", ref m_width);
+                pPart.TryGetValue("MaterialLength", ref m_length);
                 Matrix4 mmTmp = Matrix4.Zero;
-                if (pPart.TryGetValue("PremillAbutmentMaterialBlockMatrix", out mmTmp))
+                if (pPart.TryGetValue("PremillAbutmentMaterialBlockMatrix", ref mmTmp))
                 {
                     this._PremillAbutmentMaterialBlockMatrix = mmTmp;
-                    pPart.TryGetValue("PremillAbutmentImplantLibraryCAMDescriptor", out this._PremillAbutmentImplantLibraryCAMDescriptor);
-                    pPart.TryGetValue("PremillAbutmentImplantLibraryDisplayInformation", out this._PremillAbutmentImplantLibraryDisplayInformation);
+                    pPart.TryGetValue("PremillAbutmentImplantLibraryCAMDescriptor", ref this._PremillAbutmentImplantLibraryCAMDescriptor);
+                    pPart.TryGetValue("PremillAbutmentImplantLibraryDisplayInformation", ref this._PremillAbutmentImplantLibraryDisplayInformation);
 
                 }
                 mmTmp = Matrix4.Zero;
-                if (pPart.TryGetValue("MatrixGenericMaterialBlankToMachineCoordinateSystem", out mmTmp))
+                if (pPart.TryGetValue("MatrixGenericMaterialBlankToMachineCoordinateSystem", ref mmTmp))
                 {
                     this._MatrixGenericMaterialBlankToMachineCoordinateSystem = mmTmp;
                 }
                 mmTmp = Matrix4.Zero;
-                if (pPart.TryGetValue("MatrixGenericMaterialBlankInMachineCoordinateSystem", out mmTmp))
+                if (pPart.TryGetValue("MatrixGenericMaterialBlankInMachineCoordinateSystem", ref mmTmp))
                 {
                     this._MatrixGenericMaterialBlankInMachineCoordinateSystem = mmTmp;
                 }
                 string stsTmp = null;
-                if (pPart.TryGetValue("GenericMaterialBlankInMachineCoordinateSystemIdentifier", out stsTmp))
+                if (pPart.TryGetValue("GenericMaterialBlankInMachineCoordinateSystemIdentifier", ref stsTmp))
                 {
                     this._GenericMaterialBlankInMachineCoordinateSystemIdentifier = stsTmp;
                 }
                 int intV = -1;
                 // Negative stored display types are ignored. They leave the value unset, so the
                 // getter falls back to the descriptor or the application default.
-                if (pPart.TryGetValue("MaterialBlockScaleFactorDisplayType", out intV) && intV >= 0)
+                if (pPart.TryGetValue("MaterialBlockScaleFactorDisplayType", ref intV) && intV >= 0)
                 {
                     this._ScaleFactorDisplayType = (NestingScaleFactorDisplayType)intV;
                 }
 
-                pPart.TryGetValue("MaterialColor", out this._MaterialColor);
+                pPart.TryGetValue("MaterialColor", ref this._MaterialColor);
 
-                pPart.TryGetValue("MaterialBlockFileNameAfterLoading", out this._FileNameAfterLoading);
-                pPart.TryGetValue("MaterialBlockFileNameBeforeStampOut", out this._FileNameBeforeStampOut);
+                pPart.TryGetValue("MaterialBlockFileNameAfterLoading", ref this._FileNameAfterLoading);
+                pPart.TryGetValue("MaterialBlockFileNameBeforeStampOut", ref this._FileNameBeforeStampOut);
                 // The machine name falls back from long descriptor name to machine name to interop
                 // name. Whichever is found is stored as the long descriptor name used for later
                 // lookups.
-                if (!pPart.TryGetValue("MaterialBlockMachineLongDescriptorName", out this._MachineLongDescriptorNameOnWrite))
+                if (!pPart.TryGetValue("MaterialBlockMachineLongDescriptorName", ref this._MachineLongDescriptorNameOnWrite))
                 {
-                    if (!pPart.TryGetValue("MaterialBlockMachineName", out this._MachineLongDescriptorNameOnWrite))
-                        pPart.TryGetValue("MaterialBlockMachineNameInterop", out this._MachineLongDescriptorNameOnWrite);
+                    if (!pPart.TryGetValue("MaterialBlockMachineName", ref this._MachineLongDescriptorNameOnWrite))
+                        pPart.TryGetValue("MaterialBlockMachineNameInterop", ref this._MachineLongDescriptorNameOnWrite);
                 }
 
 
-                pPart.TryGetValue("MaterialScaleFactor", out scaleFactorCurrently);
+                pPart.TryGetValue("MaterialScaleFactor", ref scaleFactorCurrently);
                 //update value from new tag
                 if (foundMaterialBlockIDs)
                     if (double.IsNaN(materialStampOutDistance))
-                        if (pPart.TryGetValue("MaterialStampOutDistance", out materialStampOutDistance))
+                        if (pPart.TryGetValue("MaterialStampOutDistance", ref materialStampOutDistance))
                             SetMaterialEmptySpace(materialStampOutDistance, 0);
                 // Parsing stops at the first part that carried a lot number, block ID or
                 // descriptor. Keys read from earlier parts stay in the fields unless this part

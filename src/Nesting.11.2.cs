@@ -54,7 +54,7 @@ namespace DentalNesting
             double autoFixHeightMaxDistance,
             ViewerObject copyThisMeshInsteadOfUpdate,
             ViewerObject m_MaterialBlockCollider,
-            double? allowSmallerDiameterMinimum
+            double? allowSmallerDiameterMinimum = null
         )
         {
             // A missing end object always yields null.

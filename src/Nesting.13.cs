@@ -21,6 +21,7 @@ using System.Xml.Linq;
 using DentalBaseDotNet;
 using EnumerableExtensions;
 using DentalNesting.CNCFileInformation;
+using File = System.IO.File;
 using System.Xml.Serialization;
 using System.Windows.Forms;
 

@@ -97,7 +97,7 @@ namespace DentalNesting
                 // maps the result back.
                 Vec3 avgAxisClampedToZ = AxisZ_To_MachineAxisZ.MultDirMatrix(avgAxis).GetNormalized();
 
-                Vec3 clampedAvgAxis = this.ClampAxisToAxisZ(avgAxisClampedToZ, limitAngleInRadA, limitAngleInRadB).GetNormalized();
+                Vec3 clampedAvgAxis = ClampAxisToAxisZ(avgAxisClampedToZ, limitAngleInRadA, limitAngleInRadB).GetNormalized();
                 // A clamp that changes nothing returns the caller's vector untouched, so a round
                 // trip through the rotation and its inverse cannot add rounding drift. The
                 // comparison is at single precision, so deviations below that count as unchanged.
@@ -109,7 +109,7 @@ namespace DentalNesting
             }
             else
             {
-                return this.ClampAxisToAxisZ(avgAxis, limitAngleInRadA, limitAngleInRadB);
+                return ClampAxisToAxisZ(avgAxis, limitAngleInRadA, limitAngleInRadB);
             }
         }
 
@@ -601,7 +601,7 @@ namespace DentalNesting
 
                 // NaN means the material gives no value and the check continues. Zero or a
                 // negative value disables it: 0 gives false, NaN goes on to the holder check.
-                double dimmingGood = this.GetNestingParameterOrDefault(NestingParam.HolderClampOpenAreaDefinitionAllowed, this.m_MaterialBlock);
+                double dimmingGood = GetNestingParameterOrDefault(NestingParam.HolderClampOpenAreaDefinitionAllowed, this.m_MaterialBlock);
                 if (!Double.IsNaN(dimmingGood) && dimmingGood <= 0)
                     return false;
 

@@ -678,12 +678,17 @@ namespace DentalNesting
 
             // Without an application the flag is cleared but not marked done, so the check runs
             // again later.
-            if (System.Windows.Application.Current == null || System.Windows.Application.Current.Dispatcher == null)
+            if (!IsWpfApplicationRunning())
             {
                 _NestingDisplayAllowed = false;
                 return;
             }
+            checkIFeatureOnceOnApplication();
+        }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void checkIFeatureOnceOnApplication()
+        {
             // Off the UI thread nothing is decided and the done flag stays false, so a later call
             // from the UI thread runs the check.
             if (System.Windows.Application.Current.Dispatcher.CheckAccess())
@@ -740,7 +745,7 @@ namespace DentalNesting
                 // later calls unless InitStaticReStartInitialization clears it.
                 InitStaticCalled = true;
 
-                if (System.Windows.Application.Current == null || System.Windows.Application.Current.Dispatcher == null)
+                if (!IsWpfApplicationRunning())
                 {
                     _NestingDisplayAllowed = false;
                 }
@@ -820,6 +825,22 @@ namespace DentalNesting
             }
         }
         #endregion
+
+        /// <summary>
+        /// False without a WPF application with a dispatcher, and also where WPF itself cannot be
+        /// loaded: only the separate method that names the WPF types fails then.
+        /// </summary>
+        private static bool IsWpfApplicationRunning()
+        {
+            try { return IsWpfApplicationWithDispatcher(); }
+            catch (FileNotFoundException) { return false; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool IsWpfApplicationWithDispatcher()
+        {
+            return System.Windows.Application.Current != null && System.Windows.Application.Current.Dispatcher != null;
+        }
 
         public static DentalConfig.FeatureDependentOptionValidator FeatureDependentOptionValidator { get; private set; }
 

@@ -90,9 +90,9 @@ namespace DentalNesting
             // replacement built below is disposed in the finally block.
             collider = m_MaterialBlockSupportHolderArea;
             // The mesh is brought to its current transform before any global-coordinate queries.
-            // The marker state is refreshed without showing it or writing it to NC.
+            // The marker state is refreshed without forcing the marker to be recreated.
             rec.ApplyTransformationToMesh();
-            rec.UpdateDistanceMarkerState(showDistanceMarkerAndSaveInNC: false);
+            rec.UpdateDistanceMarkerState(false);
 
             // Cancellation before any support work yields null. Later cancellations return the
             // possibly partial list.
@@ -639,7 +639,7 @@ namespace DentalNesting
                                     {
                                         var newSupport = Support.CreateOrUpdateSingleSupportToHolder(rec, partList, allowedUsingPartsForRecCutout, SupportDiameter,
                                                                                                      asyncOperationWatchDog, SupportDockingPointOnReconstruction,
-                                                                                                     createSupportBackgroundProcessInformation, allowRepositioningOfTheReconstructionToFitSupportDirection);
+                                                                                                     createSupportBackgroundProcessInformation);
                                         if (newSupport != null)
                                         {
                                             // Cancelled before the support was added: it is

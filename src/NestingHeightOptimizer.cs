@@ -136,13 +136,13 @@ namespace DentalNesting
                                     // Restrictions are applied before measuring, so heightStart is
                                     // compared in the same clamped state that the final placement
                                     // produces.
-                                    Nesting.EnforceNestingAxisRestrictions(rec, false, machineInfoUsage: ClampMachineAxisLimits.ManualRotation);
+                                    Nesting.EnforceNestingAxisRestrictions(rec, false, axisType: ClampMachineAxisLimits.ManualRotation);
 
                                     // 1. grob rotation
                                     if (is4Axis)
                                         if (Nesting.BestFitRotationFor4AxisMachines(rec, false, double.NaN)) {
                                             // may have restrictions from center of mass
-                                            Nesting.EnforceNestingAxisRestrictions(rec, false, machineInfoUsage: ClampMachineAxisLimits.ManualRotation);
+                                            Nesting.EnforceNestingAxisRestrictions(rec, false, axisType: ClampMachineAxisLimits.ManualRotation);
                                         }
 
                                     if (MaterialBlock != null && MaterialBlock.TriangleCount > 0 && NestingMinimizeHeightButtonPlaceToDefaultHeight > 0) {
@@ -195,7 +195,7 @@ namespace DentalNesting
                                         //
                                         Vec3 locationCenter = rec.Location;
                                         List<Vec3> millingAxesHardLimits = new List<Vec3>();
-                                        Vec3 millingAxis = rec.CalculateMillingAxis(true, machineInfoUsage: ClampMachineAxisLimits.ManualRotation, null, millingAxesHardLimits);
+                                        Vec3 millingAxis = rec.CalculateMillingAxis(true, clampToMachineAxis: ClampMachineAxisLimits.ManualRotation, null, millingAxesHardLimits);
                                         // The computed milling axis is added only if it is valid
                                         // and not within about 2.6° of an existing hard-limit axis
                                         // (dot product 0.999).
@@ -284,13 +284,13 @@ namespace DentalNesting
 
                                             // 1. enforce machine restrictions on rotations
                                             //    better to do that bevor first intersection to avoid more work
-                                            if (Nesting.EnforceNestingAxisRestrictions(rec, false, machineInfoUsage: ClampMachineAxisLimits.ManualRotation))
+                                            if (Nesting.EnforceNestingAxisRestrictions(rec, false, axisType: ClampMachineAxisLimits.ManualRotation))
                                                 return height;
 
                                             if (is4Axis)
                                                 if (Nesting.BestFitRotationFor4AxisMachines(rec, false, double.NaN)) {
                                                     // may have restrictions from center of mass
-                                                    Nesting.EnforceNestingAxisRestrictions(rec, false, machineInfoUsage: ClampMachineAxisLimits.ManualRotation);
+                                                    Nesting.EnforceNestingAxisRestrictions(rec, false, axisType: ClampMachineAxisLimits.ManualRotation);
                                                 }
 
                                             if (visualize)
@@ -378,7 +378,7 @@ namespace DentalNesting
                                 // start final milling / physical placement
                                 //
 
-                                Nesting.EnforceNestingAxisRestrictions(rec, false, machineInfoUsage: ClampMachineAxisLimits.ManualRotation);
+                                Nesting.EnforceNestingAxisRestrictions(rec, false, axisType: ClampMachineAxisLimits.ManualRotation);
 
                                 // The final placement repeats the sequence used at the start of
                                 // each retry, so the stored result satisfies the machine
@@ -386,7 +386,7 @@ namespace DentalNesting
                                 if (is4Axis)
                                     if (Nesting.BestFitRotationFor4AxisMachines(rec, false, double.NaN)) {
                                         // may have restrictions from center of mass
-                                        Nesting.EnforceNestingAxisRestrictions(rec, false, machineInfoUsage: ClampMachineAxisLimits.ManualRotation);
+                                        Nesting.EnforceNestingAxisRestrictions(rec, false, axisType: ClampMachineAxisLimits.ManualRotation);
                                     }
 
                                 if (MaterialBlock != null && MaterialBlock.TriangleCount > 0 && NestingMinimizeHeightButtonPlaceToDefaultHeight > 0) {

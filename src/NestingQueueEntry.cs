@@ -211,7 +211,7 @@ namespace DentalNesting
 				if (pipp != null)
 				{
 					int toothNumber = 0;
-					if (pipp.TryGetValue("ToothNumber", out toothNumber) && toothNumber > 0 && !result.Contains(toothNumber))
+					if (pipp.TryGetValue("ToothNumber", ref toothNumber) && toothNumber > 0 && !result.Contains(toothNumber))
 					{
 						result.Add(toothNumber);
 					}
@@ -219,9 +219,9 @@ namespace DentalNesting
 					string toothNumbers = null;
 					// The || short-circuits, so "ProstheticBase_ToothNumbers" is read only when
 					// "ToothNumbers" is missing or blank.
-					if ((pipp.TryGetValue("ToothNumbers", out toothNumbers) && !string.IsNullOrWhiteSpace(toothNumbers))
+					if ((pipp.TryGetValue("ToothNumbers", ref toothNumbers) && !string.IsNullOrWhiteSpace(toothNumbers))
 						||
-						(pipp.TryGetValue("ProstheticBase_ToothNumbers", out toothNumbers) && !string.IsNullOrWhiteSpace(toothNumbers)))
+						(pipp.TryGetValue("ProstheticBase_ToothNumbers", ref toothNumbers) && !string.IsNullOrWhiteSpace(toothNumbers)))
 					{
 						List<int> parsedTeeth = DentalData.ToothList.ParseToothNumbersForFileNames(toothNumbers);
 						if (parsedTeeth != null)
@@ -732,7 +732,7 @@ namespace DentalNesting
                             continue;
                         }
 						string matdesStr = null;
-                        if (pi.TryGetValue("ExternalImportedNesting_MaterialDescriptor", out matdesStr) && !string.IsNullOrEmpty(matdesStr))
+                        if (pi.TryGetValue("ExternalImportedNesting_MaterialDescriptor", ref matdesStr) && !string.IsNullOrEmpty(matdesStr))
 						{
 							if (Nesting.MaterialBlockTypeProvider.GetMaterialDescriptorByName(matdesStr) != null)
 							{
@@ -769,7 +769,7 @@ namespace DentalNesting
                             continue;
                         }
                         string matdesStr = null;
-                        if (pi.TryGetValue("ExternalImportedNesting_MaterialDescriptor", out matdesStr) && !string.IsNullOrEmpty(matdesStr))
+                        if (pi.TryGetValue("ExternalImportedNesting_MaterialDescriptor", ref matdesStr) && !string.IsNullOrEmpty(matdesStr))
                         {
                             MaterialBlockTypeDescriptor matdes = Nesting.MaterialBlockTypeProvider.GetMaterialDescriptorByName(matdesStr);
                             if (matdes != null)
@@ -980,9 +980,9 @@ namespace DentalNesting
                                         string t = piValue;
                                         if (t != null && t != "")
                                         {
-                                            string tB = null; pi.TryGetValue("MaterialNameCADForDisplay", out tB);
-                                            string tC = null; pi.TryGetValue("ToothColorSelection", out tC);
-                                            string tD = null; pi.TryGetValue("ToothColor", out tD);
+                                            string tB = null; pi.TryGetValue("MaterialNameCADForDisplay", ref tB);
+                                            string tC = null; pi.TryGetValue("ToothColorSelection", ref tC);
+                                            string tD = null; pi.TryGetValue("ToothColor", ref tD);
                                             ConstructionMaterial cm = new ConstructionMaterial(t, tB, tC, tD);
                                             if (!this._MaterialTypesFromProjectFile.Contains(cm))
                                                 this._MaterialTypesFromProjectFile.Add(cm);

@@ -655,7 +655,7 @@ namespace DentalNesting
       // The discrete layer value is passed by ref, so the callee can write the backing field
       // directly without going through the property setter, which would call UpdateRenderEffects
       // again.
-      this.UpdateRenderEffectsForViewerObjects(objects, this.m_MaterialBlock, this.MaterialBlockAllowedNonCollisionAreaWhereMaterialSpaceDistanceWasTrimmedAway, this.m_MaterialBlock.MaterialDescriptor, this.m_MaterialBlock.MaterialColorType, supports, ref this._RenderEffect_discrete_layers, this.RenderEffect_EnableOnDesignOnNextUpdate, false, null);
+      UpdateRenderEffectsForViewerObjects(objects, this.m_MaterialBlock, this.MaterialBlockAllowedNonCollisionAreaWhereMaterialSpaceDistanceWasTrimmedAway, this.m_MaterialBlock.MaterialDescriptor, this.m_MaterialBlock.MaterialColorType, supports, ref this._RenderEffect_discrete_layers, this.RenderEffect_EnableOnDesignOnNextUpdate, false, null);
     }
 
         //**************************************************************************************        
@@ -691,7 +691,7 @@ namespace DentalNesting
 
                     // A break-off setting changed by freeforming is marked as user-defined, and
                     // the nesting-wide reset flag is cleared so the change is kept.
-                    bool freeformChanged = supp.DisconnectAfterMillingSetFromNestingSettings(true, isFreeform: true);
+                    bool freeformChanged = supp.DisconnectAfterMillingSetFromNestingSettings(true, true);
                     if (freeformChanged)
                     {
                         DisconnectParamsWhereDefinedByUserReset = false;
@@ -1676,7 +1676,7 @@ namespace DentalNesting
                             // The nesting settings are applied again before the move, so a
                             // modified support picks up the current break-off, diameter and
                             // minimum diameter.
-                            suppTmp.DisconnectAfterMillingSetFromNestingSettings(true, isFreeform: true);
+                            suppTmp.DisconnectAfterMillingSetFromNestingSettings(true, true);
                             suppTmp.DiameterSetFromNestingSettings();
                             suppTmp.DiameterMinimumAllowed = GetNestingParameterOrDefault(NestingParam.SupportDiameterMinimum);
                             // Update runs only when UpdateByOneSide reports a change; the written

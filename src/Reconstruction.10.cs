@@ -363,7 +363,7 @@ namespace DentalNesting {
             return (retVal);
         }
 
-        public Vec3 CalculateMillingAxis(bool normalize, ClampMachineAxisLimits clampToMachineAxis) {
+        public Vec3 CalculateMillingAxis(bool normalize, ClampMachineAxisLimits clampToMachineAxis = ClampMachineAxisLimits.None) {
             return (this.CalculateMillingAxis(normalize, clampToMachineAxis, null, null));
 
         }

@@ -462,7 +462,7 @@ namespace DentalNesting
                     {
                         // The toggle is undoable. The label and check state reflect the value at
                         // the time the menu was built.
-                        this.Nesting.SetHolderClampOpenAreaDefinitionUsedInReconstruction(self, !self.HolderClampOpenAreaDefinitionUsedInReconstruction, submitUndoChangeAction: true, disableIfFixed: true, enableEvenIfFixedOnll: false);
+                        this.Nesting.SetHolderClampOpenAreaDefinitionUsedInReconstruction(self, !self.HolderClampOpenAreaDefinitionUsedInReconstruction, true, true, false);
                         self.Viewer.EnforceDrawNow();
                     }
                 });

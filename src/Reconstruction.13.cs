@@ -366,7 +366,7 @@ namespace DentalNesting
             {
                 PartOfProjectInfo pi = _ProjectInfos[id];
                 string guid = null;
-                if (pi.TryGetValue("NestingConstructionGUID", out guid) && guid != null && guid != "")
+                if (pi.TryGetValue("NestingConstructionGUID", ref guid) && guid != null && guid != "")
                     return guid;
             }
             return null;
@@ -628,7 +628,7 @@ namespace DentalNesting
                 if (toothNum.Count == 1)
                 {
                     string tooth_name = null;
-                    if (DentalConfig.ConfigBase.Translation.TryTranslate(toothNum[0].ToString(), out tooth_name))
+                    if (DentalConfig.ConfigBase.Translation.TryTranslate(toothNum[0].ToString(), ref tooth_name))
                     {
                         nameShort += " (" + tooth_name + ")";
                     }

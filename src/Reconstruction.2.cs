@@ -409,8 +409,8 @@ public partial class Reconstruction : ViewerObject {
             SetMaterialEmptySpace(e.NewValue.Value, m_BlockMaterialSpaceAngle);
             // The supports are queued first and then updated at once, so the redraw below shows
             // the new spacing.
-            Nesting.UpdateSupportsEnqueue(this);
-            Nesting.UpdateSupportPendingASAP();
+            Nesting.UpdateSupportsEnqueue(this, false);
+            Nesting.UpdateSupportPendingASAP(true);
             Scene.EnforceDrawNow();
         }
     }

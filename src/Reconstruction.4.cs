@@ -85,7 +85,7 @@ namespace DentalNesting
 			{
 				return this.Nesting.StampOutAxisZ;
 			}
-			return CalculateMillingAxis(useNestingSpecificAxes: true, ClampMachineAxisLimits.StampOut);
+			return CalculateMillingAxis(true, ClampMachineAxisLimits.StampOut);
 		}
 
 		#endregion
@@ -94,7 +94,7 @@ namespace DentalNesting
 		/// Only nesting colliders get distances, axes and sub-parts. For any other object the
 		/// result carries just the curve smoothing settings.
 		/// </summary>
-		public GreenBody.RemoveMaterialProperties GenerateRemoveMaterialProperties(bool useExistingVisualizationDistanceMarker)
+		public GreenBody.RemoveMaterialProperties GenerateRemoveMaterialProperties(bool useExistingVisualizationDistanceMarker = false)
 		{
 			GreenBody.RemoveMaterialProperties r = new GreenBody.RemoveMaterialProperties();
 
@@ -855,7 +855,7 @@ namespace DentalNesting
 		/// A null disconnect type leaves the type unchanged. The disconnect step runs when either
 		/// the percentage or the type is requested.
 		/// </summary>
-		public void UpdateSupports(bool applyCurrentNestingDiameters, bool applyCurrentNestingDisonnectPercentage, bool? applyCurrentNestingDisonnectType)
+		public void UpdateSupports(bool applyCurrentNestingDiameters, bool applyCurrentNestingDisonnectPercentage = false, bool? applyCurrentNestingDisonnectType = null)
 		{
 			if (m_Supports == null || m_Supports.Count == 0 || !this.IsConnectable)
 			{
@@ -894,7 +894,7 @@ namespace DentalNesting
 							this.Scene.EnforceDrawSoon();
 						}
 
-						if (!support.UpdateAndColorOnFail(useRedAsMissingMaterialColor: true, useBlueAsSplitCylinderColor: false))
+						if (!support.UpdateAndColorOnFail(true, false))
 						{
 							FailureDuringUpdatingOccured = true;
 						}
@@ -952,7 +952,7 @@ namespace DentalNesting
 		/// Returns null when no part qualifies. On equal distances the first part found wins, and a
 		/// NaN position never matches any part.
 		/// </summary>
-		public Part? GetNearestPartGlobalCS(Vec3 pos, bool needToothAxes, bool onlyMeaningfulCenters)
+		public Part? GetNearestPartGlobalCS(Vec3 pos, bool needToothAxes = false, bool onlyMeaningfulCenters = false)
 		{
 			Part bestPart = new Part();
 			double bestDist = double.MaxValue;

@@ -1066,7 +1066,7 @@ namespace DentalNesting
                 m_DistanceMarker = null;
             }
         }
-        public void UpdateDistanceMarkerState(bool forceRecreate)
+        public void UpdateDistanceMarkerState(bool forceRecreate = false)
         {
             bool cshow = false;
 

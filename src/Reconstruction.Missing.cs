@@ -9,6 +9,12 @@ namespace DentalNesting
     public partial class Reconstruction : ViewerObject
     {
         /// <summary>
+        /// The texture slot of the missing-material highlight; slot 0 holds the surface
+        /// visualizations.
+        /// </summary>
+        const int texCoordIdx1 = 1;
+
+        /// <summary>
         /// Loads the reconstruction from the file, the format taken from the file name.
         /// </summary>
         public Reconstruction(Nesting nesting, string fileName, bool addToViewer)

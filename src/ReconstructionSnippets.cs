@@ -193,7 +193,7 @@ namespace DentalNesting {
 
                 // Only a valid current axis can trigger a rebuild here. A zero, NaN or infinite
                 // stored axis counts as different.
-                if (!forceRecreate && !neverForceRecreateBecauseWeAreInAnInteractiveSituation && !stampOutAxisZ.isZeroVector && !stampOutAxisZ.isNaN_Or_Infinity && (lastStampoutAxis.isZeroVector || lastStampoutAxis.isNaN_Or_Infinity || !this.AreStampoutDirectionsEqual(lastStampoutAxis, stampOutAxisZ, false))) {
+                if (!forceRecreate && !neverForceRecreateBecauseWeAreInAnInteractiveSituation && !stampOutAxisZ.isZeroVector && !stampOutAxisZ.isNaN_Or_Infinity && (lastStampoutAxis.isZeroVector || lastStampoutAxis.isNaN_Or_Infinity || !AreStampoutDirectionsEqual(lastStampoutAxis, stampOutAxisZ, false))) {
                     forceRecreate = true;
                 }
 

@@ -1198,7 +1198,7 @@ namespace DentalNesting
 		/// On failure the pin is marked red and both connectable ends can be queued for a later
 		/// rebuild.
 		/// </summary>
-		public bool UpdateAndColorOnFail(bool dontAllowLargeChanges, bool enqueueToPendingSupportsOnFail)
+		public bool UpdateAndColorOnFail(bool dontAllowLargeChanges, bool enqueueToPendingSupportsOnFail = false)
 		{
 			if(this.Update(dontAllowLargeChanges) != RetVal.OK)
 			{
@@ -2296,7 +2296,7 @@ namespace DentalNesting
 		/// type disagree, or when No differs from the nesting's setting. A changed pin whose user
 		/// flag is unset gets it from the nesting.
 		/// </summary>
-		public bool DisconnectAfterMillingSetFromNestingSettings(bool applyPercetange, bool? applyCurrentNestingDisonnectType)
+		public bool DisconnectAfterMillingSetFromNestingSettings(bool applyPercetange, bool? applyCurrentNestingDisonnectType = null)
 		{
 			if(IsDrop && DentalData.Config.ApplicationSettings.NestingSupportDropsFixedDisconnectParameters)
 				return false;
@@ -2641,13 +2641,13 @@ namespace DentalNesting
 			Vec3 axisZ = Support.CalculateDefaultSupportAxisZ(rec);
 			CPlane tmpPlane = new CPlane(axisZ, 0.0);
 			bool hasImplantPart = parts.Exists(p => p.surfaceType == SurfaceType.ImplantPartTop || p.surfaceType == SurfaceType.ImplantPartCollar || p.surfaceType == SurfaceType.ImplantPartBottom);
-			bool isToJustBiteSplint = parts.Exists(p => p.recoType == DentalNesting.ReconstructionType.BiteSplint);
+			bool isToJustBiteSplint = parts.Exists(p => p.recoType == (int)DentalData.ReconstructionType.BiteSplint);
 			bool isWithWaxup = parts.Exists(p => p.HasWaxupBottom == true);
-			bool isWithImplants = parts.Exists(p => p.surfaceType == SurfaceType.ImplantPart || p.recoType == DentalNesting.ReconstructionType.ImplantCrown ||
-																			p.recoType == DentalNesting.ReconstructionType.ImplantBridge ||
-																			p.recoType == DentalNesting.ReconstructionType.ImplantOverdenture ||
+			bool isWithImplants = parts.Exists(p => p.surfaceType == SurfaceType.ImplantPart || p.recoType == (int)DentalData.ReconstructionType.ImplantCrown ||
+																			p.recoType == (int)DentalData.ReconstructionType.ImplantBridge ||
+																			p.recoType == (int)DentalData.ReconstructionType.ImplantOverdenture ||
 																			p.surfaceType == SurfaceType.PartialFramework ||
-																			p.recoType == DentalNesting.ReconstructionType.Embrace
+																			p.recoType == (int)DentalData.ReconstructionType.Embrace
 																			) || isToJustBiteSplint;
 			if(isWithWaxup && DentalData.Config.ApplicationSettings.NestingDefaultSupportOnWaxupBottomAlongMargin)
 				isWithImplants = true;

@@ -6,6 +6,7 @@ using DentalConfig;
 using System.Diagnostics;
 using System.Drawing;
 using DentalConfig.RenderEffectSettings;
+using DentalBaseDotNetCSharp;
 using DentalData;
 using DentalHelperLib;
 using DentalConfig.Utils;

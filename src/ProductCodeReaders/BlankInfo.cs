@@ -53,4 +53,5 @@ public class BlankInfo
 	public string ProductcodeRawFromLibraryMappingFile = null;
 	public string ProductcodeRawFromLibraryMappingFile_ItemNbrOEM = null;
 	public string ProductcodeRawFromLibraryMappingFile_LICOEM = null;
+	public string ProductcodeRawFromLibraryMappingFile_MandrelId = null;
 }

@@ -11,6 +11,7 @@ namespace DentalBaseDotNet
         public Color ColorSpecular { get; set; }
         public Color ColorEmissive { get; set; }
         public double BackSideColorScaling { get; set; }
+        public double ColorShininess { get; set; }
 
         public static RenderMaterial Default => GetDefaultRenderMaterial(Color.LightGray);
 

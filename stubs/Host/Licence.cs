@@ -41,3 +41,19 @@ namespace DentalData
         bool IsFeatureEnabled(string featureName, out DateTime? expiryDate);
     }
 }
+
+namespace DentalData
+{
+    /// <summary>
+    /// The host's licence check as the host hands it to DentalData.Config.FeatureEnabledCheckDelegate. There is no
+    /// licence server here: every feature is refused and no expiry date is given.
+    /// </summary>
+    public static class HostLicenceCheck
+    {
+        public static bool IsFeatureEnabled(string featureName, out DateTime? expiryDate)
+        {
+            expiryDate = null;
+            return false;
+        }
+    }
+}

@@ -59,7 +59,7 @@ namespace DentalNesting.DentalCAMReaders.Importer
         /// <summary>
         /// Tries to get a CAMConstruction.
         /// </summary>
-        public static List<CAMConstruction> Load(string locationFileOrDir, ParseMessageCollection parseMessages)
+        public static List<CAMConstruction> Load(string locationFileOrDir, ParseMessageCollection parseMessages = null)
         {
             // A missing collection is replaced by a local one, so messages then cannot reach the
             // caller. Failures still return null.

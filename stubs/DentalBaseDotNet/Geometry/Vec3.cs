@@ -93,7 +93,8 @@ namespace DentalBaseDotNet
 
         /// <summary>
         /// Limits this point so that its offset from reference, measured along direction, lies within
-        /// [-maxDistance, maxDistance]; the other components are kept. Returns the distance moved along direction (0 when within).
+        /// [-maxDistance, maxDistance]; the other components are kept. Returns the signed distance the
+        /// point was moved along direction (0 when it was within the limit).
         /// </summary>
         public double ClampToMaximumDistanceFromInDirection(Vec3 direction, Vec3 reference, double maxDistance)
         {

@@ -65,6 +65,13 @@ namespace DentalBaseDotNet
         public void SetMeshFrom(ViewerObject vobj, bool copyMesh) => SetMeshFrom(vobj, copyMesh, null);
 
         /// <summary>
+        /// The form with the library's extra switches: there is no mesh repair check and no automatic metadata
+        /// update here, so both are accepted and change nothing.
+        /// </summary>
+        public void SetMeshFrom(ViewerObject vobj, bool copyMesh = true, bool? deleteOldMesh = null,
+            bool bypassMeshRepairCheck = false, bool disableAutoMeshDataUpdate = false) => SetMeshFrom(vobj, copyMesh, deleteOldMesh);
+
+        /// <summary>
         /// Replaces this mesh by the one of vobj, including its metadata and placement. With copyMesh unset the
         /// geometry is moved (vobj is left empty); with deleteOldMesh false it is appended to the current mesh.
         /// Virtual because Reconstruction and its subclasses override it (the short overloads call it, since the
