@@ -86,14 +86,14 @@ namespace DentalNesting
         [NonSerialized]
         private CNCFileObject _CNCFileObject;
         private static readonly NestingScaleFactorDisplayType ___s_sd_default;
-        private static readonly DentalConfig.RegistryEditorBase _regEditor;
+        private static readonly DentalConfig.RegistryEditorBase _regEditor = DentalConfig.RegistryEditorManager.Register(typeof(Nesting));
         private static bool _ShowedErrorConvertScaleFactorForDisplay;
         public static NestingParameters DefaultNestingParameters;
         public static MaterialBlockTypeProvider MaterialBlockTypeProvider;
         private static bool CheckIFeatureOnceDone;
         private static bool InitStaticCalled;
         private static bool _InitBlankLibraryAndMachineDescriptorsCalled;
-        private static object _InitBlankLibraryAndMachineDescriptorsCalledSyncObject;
+        private static object _InitBlankLibraryAndMachineDescriptorsCalledSyncObject = new object();
         private static bool _NestingDisplayAllowed;
         [NonSerialized]
         public List<ViewerObject> _CNCCollisionMarkers;

@@ -1,5 +1,6 @@
 // Replacement for the CAD's DentalConfig.ErrorReporting: reports go to standard error, meta data is a plain table.
 using System;
+using DentalConfig.Utils;
 using System.Collections.Generic;
 
 namespace DentalConfig
@@ -10,18 +11,18 @@ namespace DentalConfig
 
         public static void HandleException(Exception exception, bool showToUser = true)
         {
-            Console.Error.WriteLine("ErrorReporting: " + exception);
+            Console.Error.WriteLine("ErrorReporting: " + ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(exception));
         }
 
         /// <summary>Reports the exception with extra text that says where it happened.</summary>
         public static void HandleException(Exception exception, bool showToUser, string additionalInformation)
         {
-            Console.Error.WriteLine("ErrorReporting: " + additionalInformation + ": " + exception);
+            Console.Error.WriteLine("ErrorReporting: " + additionalInformation + ": " + ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(exception));
         }
 
         public static void AddSessionEvent(string sessionEvent)
         {
-            Console.Error.WriteLine("SessionEvent: " + sessionEvent);
+            System.Diagnostics.Trace.WriteLine("SessionEvent: " + sessionEvent);
         }
 
         /// <summary>The meta data stored under key (assembly versions added below), or null.</summary>

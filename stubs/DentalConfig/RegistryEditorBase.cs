@@ -1,4 +1,5 @@
 // Replacement for the CAD's DentalConfig.RegistryEditorBase: values of one registry key under HKCU (or HKLM) through Microsoft.Win32.Registry.
+using System;
 using System.Globalization;
 using Microsoft.Win32;
 
@@ -85,5 +86,14 @@ namespace DentalConfig
             using (var key = Open(false))
                 return key?.GetValueNames() ?? new string[0];
         }
+    }
+}
+
+namespace DentalConfig
+{
+    /// <summary>Hands out the registry key in which a class keeps its user choices (HKCU\Software\DentalCAD\&lt;class&gt;).</summary>
+    public static class RegistryEditorManager
+    {
+        public static RegistryEditorBase Register(Type owner) => new RegistryEditorBase(@"Software\DentalCAD\" + owner.FullName);
     }
 }
