@@ -47,10 +47,10 @@ namespace DentalNesting.CNCFileInformation
             double mins = ts.TotalSeconds / 60;
             int minutes = (int)(Math.Floor(mins));
             int secs = 0;
-            double rest = (mins - minutes);
+            double rest = ts.TotalSeconds - minutes * 60.0;
             if (rest > 0)
             {
-                secs = Math.Min(59, (int)(rest * 60));
+                secs = Math.Min(59, (int)rest);
             }
 
             string str = String.Format("{0:D}:{1:D2}", minutes, secs);

@@ -750,8 +750,8 @@ namespace DentalNesting.CNCFileInformation
         }
         /// <summary>
         /// One line per problem followed by its translated solution. A problem type without its own
-        /// text falls back to the generic collision/tool-size text, and then to nothing. The
-        /// includePointDetails argument is not read here.
+        /// text falls back to the generic collision/tool-size text, and then to nothing. With
+        /// includePointDetails each problem text carries its coordinates.
         /// </summary>
         public String CreateCNCProblemString(bool includePointDetails)
         {
@@ -775,7 +775,7 @@ namespace DentalNesting.CNCFileInformation
                     }
 
                     problems +=
-                        problem.ToString()
+                        problem.ToString(includePointDetails)
                         + " " + solution
                         + System.Environment.NewLine;
                 }
