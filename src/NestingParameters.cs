@@ -211,10 +211,9 @@ namespace DentalNesting
                 !DentalConfig.Utils.DigitalSignature.CheckDigitalSignatureOfFileWithErrorMessage(filename, DigitalSignatureForNestingConfigurationFiles, ConfigBase.Translation["Nesting"]))
                 return;
 
-            List<Parameter> parameters = new List<Parameter>();
-            FileStream fs = File.OpenRead(filename);
-            parameters = (List<Parameter>)ConfigBase.GetXmlSerializer(typeof(ParameterList)).Deserialize(fs);
-            fs.Close();
+            List<Parameter> parameters;
+            using (FileStream fs = File.OpenRead(filename))
+                parameters = (List<Parameter>)ConfigBase.GetXmlSerializer(typeof(ParameterList)).Deserialize(fs);
 
             lock (m_DefaultNestingParams)
             {
