@@ -1,8 +1,9 @@
-// Replacement for the CAD's DentalConfig.ConfigBase: translations give the key back, icons are blank, XML serializers are plain ones.
+// Replacement for the CAD's DentalConfig.ConfigBase: translations give the key back, icons are blank, XML serializers are plain ones (get-only properties of types that cannot load here are left out, as XmlSerializer never uses them).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Xml.Serialization;
 
 namespace DentalConfig
@@ -28,10 +29,57 @@ namespace DentalConfig
             lock (serializers)
             {
                 if (!serializers.TryGetValue(key, out var ser))
-                    serializers[key] = ser = new XmlSerializer(type, null, extraTypes ?? Type.EmptyTypes,
+                    serializers[key] = ser = new XmlSerializer(type, IgnoreUnloadableGetOnlyProperties(type, extraTypes), extraTypes ?? Type.EmptyTypes,
                         rootElementName == null ? null : new XmlRootAttribute(rootElementName), null);
                 return ser;
             }
+        }
+
+        /// <summary>
+        /// XmlSerializer neither writes nor reads a property without a public setter (collections aside), so on .NET
+        /// the type of such a property is never needed. Mono's XmlSerializer reflects every property, though, and where
+        /// the type of a get-only property cannot be loaded (a WPF type here) it fails for the whole type. Those
+        /// properties, and only those, are marked ignored; the XML read and written stays the same.
+        /// </summary>
+        static XmlAttributeOverrides IgnoreUnloadableGetOnlyProperties(Type root, Type[] extraTypes)
+        {
+            var overrides = new XmlAttributeOverrides();
+            var seen = new HashSet<Type>();
+            var todo = new Stack<Type>(extraTypes ?? Type.EmptyTypes);
+            todo.Push(root);
+            while (todo.Count > 0)
+            {
+                Type t = todo.Pop();
+                if (t == null || !seen.Add(t))
+                    continue;
+                if (t.HasElementType)
+                    todo.Push(t.GetElementType());
+                if (t.IsGenericType)
+                    foreach (Type a in t.GetGenericArguments())
+                        todo.Push(a);
+                if (t.HasElementType || t.IsPrimitive || t.IsEnum || t.Assembly == typeof(object).Assembly)
+                    continue;
+                todo.Push(t.BaseType);
+                foreach (XmlIncludeAttribute include in t.GetCustomAttributes(typeof(XmlIncludeAttribute), false))
+                    todo.Push(include.Type);
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    if (!f.IsDefined(typeof(XmlIgnoreAttribute), false))
+                        todo.Push(f.FieldType);
+                foreach (PropertyInfo p in t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                {
+                    if (p.IsDefined(typeof(XmlIgnoreAttribute), false))
+                        continue;
+                    try
+                    {
+                        todo.Push(p.PropertyType);
+                    }
+                    catch (FileNotFoundException) when (p.GetSetMethod() == null)
+                    {
+                        overrides.Add(t, p.Name, new XmlAttributes { XmlIgnore = true });
+                    }
+                }
+            }
+            return overrides;
         }
 
         public static string MakePathRelativeToOrReturnOriginal(string path, string baseDirectory)
