@@ -89,15 +89,19 @@ namespace DentalBaseDotNet
         /// <summary>Moves the object in the world by m (applied after its current placement).</summary>
         public void Transform(Matrix4 m) => MatrixToWorld = matrixToWorld * m;
 
-        /// <summary>Bakes MatrixToWorld into the vertices and resets it to identity (OnApplyTransformationToMesh is raised first).</summary>
+        /// <summary>
+        /// Bakes MatrixToWorld into the vertices and resets it to identity, then raises OnApplyTransformationToMesh with
+        /// the matrix that was applied (handlers find the mesh baked: a part that bakes itself again in its handler, as a
+        /// Reconstruction re-reading its parts does, finds nothing left to do).
+        /// </summary>
         public void ApplyTransformationToMesh()
         {
             Matrix4 m = matrixToWorld;
             if (m.isIdentity) return;
-            OnApplyTransformationToMesh?.Invoke(this, m);
             TransformVertices(m);
             matrixToWorld = matrixFromWorld = Matrix4.Identity;
             Touch(true, true);
+            OnApplyTransformationToMesh?.Invoke(this, m);
         }
 
         /// <summary>Moves the mesh by m given in world coordinates, keeping MatrixToWorld.</summary>
