@@ -3,7 +3,7 @@ using DentalBaseDotNet;
 namespace DentalNesting
 {
     /// <summary>
-    /// One event for both directions: added is true for an addition and false for a removal.
+    /// One event for both directions: wasRemoved is false for an addition and true for a removal.
     /// </summary>
-    public delegate void NestingOnAddedOrRemovedSupportEvent(Nesting sender, Support s, bool added);
+    public delegate void NestingOnAddedOrRemovedSupportEvent(Nesting sender, Support s, bool wasRemoved);
 }
