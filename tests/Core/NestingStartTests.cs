@@ -3,6 +3,7 @@ using Xunit;
 
 namespace DentalNesting.Tests.Core
 {
+    [Collection("Nesting statics")]
     public class NestingStartTests
     {
         [Fact]
