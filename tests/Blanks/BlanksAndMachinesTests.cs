@@ -181,5 +181,35 @@ namespace DentalNesting.Tests.Blanks
             Assert.False(Mill.IsMaterialDescriptorSettingsForbidden(desc, holder));
             Assert.Null(Nesting.MaterialBlockTypeProvider.CreateMaterialDescriptorInstance(Mill, "Unknown", null, false));
         }
+
+        // Job 4: a second descriptor list file adds a blank type with slots and colours; slots give their matrices.
+        [Fact]
+        public void DescriptorListFileGivesSlotsAndColours()
+        {
+            File.Copy(Path.Combine(ConfigFolder, "nestingmaterialblocktypes.xml"), Path.Combine(files.Dir, "nestingmaterialblocktypes.xml"));
+            files.Write("nestingmaterialblocktypes_slots.xml", @"<MaterialBlockTypeDescriptorList><MaterialBlockTypeDescriptor>
+  <MaterialDescriptor>Block40</MaterialDescriptor><MaterialType>PMMA</MaterialType><Width>40</Width><Length>20</Length><Height>15</Height>
+  <MaterialBlockSlots><Slot ID=""1"" X=""5"" Y=""0"" Z=""0"" /><Slot ID=""2"" X=""0"" Y=""-7"" Z=""0"" /></MaterialBlockSlots>
+  <MaterialColors><Color Name=""A1"" /><Color Name=""B2"" /><Color Name=""C3"" /></MaterialColors>
+</MaterialBlockTypeDescriptor></MaterialBlockTypeDescriptorList>");
+            Config.ApplicationSettings.ConfigDir = files.Dir;
+            var provider = new MaterialBlockTypeProvider();
+            provider.Load(RunCNCProcess.MachineDescriptors);
+            Config.ApplicationSettings.ConfigDir = Path.GetFullPath(ConfigFolder);
+            Assert.NotNull(provider.GetMaterialDescriptorByName("Disc98"));
+            MaterialBlockTypeDescriptor block = provider.GetMaterialDescriptorByName("Block40");
+            Assert.Equal(new[] { "1", "2" }, block.Slots.Select(sl => sl.ID));
+            Assert.True(block.HasMultipleSlots);
+            Assert.Equal(new Vec3(5, 0, 0), block.CalculateSlotTransformationMatrix(block.Slots[0], false, true) * Vec3.Zero);
+            Assert.Equal(new Vec3(0, -7, 0), block.CalculateSlotTransformationMatrix(block.Slots[1], false, true) * Vec3.Zero);
+            Assert.True(block.CalculateSlotTransformationMatrix(null, false, true).isIdentity);
+
+            // Colours: the same name matches best; otherwise the list position ranks (first or last preferred).
+            MaterialBlockColorType a1 = block.MaterialColorList[0], c3 = block.MaterialColorList[2];
+            Assert.Equal(double.MaxValue, block.EstimateColorMatch("a1", a1, true));
+            Assert.True(block.EstimateColorMatch("D4", a1, true) > block.EstimateColorMatch("D4", c3, true));
+            Assert.True(block.EstimateColorMatch("D4", a1, false) < block.EstimateColorMatch("D4", c3, false));
+            Assert.True(double.IsNaN(block.EstimateColorMatch("A1", null, true)));
+        }
     }
 }
