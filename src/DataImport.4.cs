@@ -82,7 +82,6 @@ public partial class DataImport
         if (margin is { Count: > 0 })
         {
             string newKeyPost = null;
-            rec.SetMeshData_PointArray(preparationKey, null, false);
             if (implantMarginType == SurfaceType.MarginEmergenceProfile)
             {
                 newKeyPost = "MarginEmergenceProfile";
@@ -101,6 +100,8 @@ public partial class DataImport
                                     implantMarginType);
             }
 
+            // The preparation margin is cleared only once the type is known good: a wrong type throws and keeps it.
+            rec.SetMeshData_PointArray(preparationKey, null, false);
             var newKey = "SubObject_" + newKeyPost + "_" + iSubObject;
             rec.SetMeshData_PointArray(newKey, margin, false);
             rec.SetMeshData_Int("SubObject_SurfaceType_" + iSubObject, (int)implantMarginType);
