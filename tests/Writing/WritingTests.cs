@@ -174,6 +174,26 @@ namespace DentalNesting.Tests.Writing
         }
 
         [Fact]
+        public void AnEmptyNestingIsSavedToAFileAndLoadedBack()
+        {
+            DentalNestingExample.Program.Configure(ConfigFolder);
+            using (var files = new TestFiles())
+            using (var nesting = DentalNestingExample.Program.CreateNesting(TextWriter.Null))
+            {
+                string file = Path.Combine(files.Dir, "scene.dentalNesting");
+                new NestingFile(nesting).Serialize(file);
+                NestingFile loaded = NestingFile.Deserialize(file);
+                using (loaded._nesting)
+                {
+                    Assert.Equal(NestingFile._nestingSceneVersionCurrently, loaded._nestingSceneVersion);
+                    Assert.Empty(loaded._nesting.Reconstructions);
+                    Assert.Empty(loaded._nesting.Supports);
+                    Assert.Null(loaded._nesting.MaterialBlock);
+                }
+            }
+        }
+
+        [Fact]
         public void SavingANestingWithAPartStopsAtTheReconstructionsWpfSliderHandler()
         {
             using (var files = new TestFiles())
