@@ -1140,7 +1140,8 @@ namespace DentalNesting
 				foreach(Support s in rec.Supports)
 					check.Add(s);
 			}
-			check.Add(nesting.MaterialBlock);
+			if(nesting.MaterialBlock != null)
+				check.Add(nesting.MaterialBlock);
 
 			foreach(ViewerObject obj in check)
 			{

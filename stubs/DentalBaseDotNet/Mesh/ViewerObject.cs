@@ -13,8 +13,21 @@ namespace DentalBaseDotNet
     /// nearest-point queries), .Data (metadata), .Files (mesh files), .View (viewer and render state).
     /// </summary>
     [Serializable]
-    public partial class ViewerObject : IDisposable
+    public partial class ViewerObject : IDisposable, IComparable
     {
+        // Orders objects by creation, as the module's sorted collections of parts (SortedDictionary<Reconstruction, ...>
+        // with the default comparer) need.
+        private static long lastSerial;
+        private readonly long serial = System.Threading.Interlocked.Increment(ref lastSerial);
+
+        public int CompareTo(object other)
+        {
+            if (ReferenceEquals(this, other)) return 0;
+            if (!(other is ViewerObject o)) return 1;
+            int c = serial.CompareTo(o.serial);
+            return c != 0 ? c : System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this).CompareTo(System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o));
+        }
+
         internal List<Vec3> pos = new List<Vec3>();
         internal List<int> tri = new List<int>();
         internal List<long> vLabel = new List<long>();
