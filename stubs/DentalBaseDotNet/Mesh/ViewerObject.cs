@@ -83,7 +83,7 @@ namespace DentalBaseDotNet
         public virtual Vec3 Location
         {
             get => Origin;
-            set { Matrix4 m = matrixToWorld; m.m30 = value.x; m.m31 = value.y; m.m32 = value.z; MatrixToWorld = m; }
+            set { Vec3 d = value - Location; Matrix4 m = matrixToWorld; m.m30 += d.x; m.m31 += d.y; m.m32 += d.z; MatrixToWorld = m; } // moves so that the (possibly overridden) getter reads value
         }
 
         /// <summary>Moves the object in the world by m (applied after its current placement).</summary>
