@@ -4,12 +4,15 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
 using DentalBaseDotNet;
+using DentalConfig.Utils;
 using DentalNesting.CNCFileInformation;
+using welnodor.Maintenance;
 
 using File = System.IO.File;
 using Process = System.Diagnostics.Process;
@@ -583,6 +586,348 @@ namespace DentalNesting.InterOp
 
         #endregion
 
+        #region run steps
+
+        /// <summary>
+        /// True when the screw channel margin of the descriptor cannot form a cap (no descriptor,
+        /// no screw channel geometry margin, or fewer than three points): the middle cap is then
+        /// left out.
+        /// </summary>
+        public static bool ScrewChannelMarginCannotFormCap(ScrewChannelDescriptor sDesc)
+        {
+            if (sDesc == null || sDesc.SubObjectWithMargin == null)
+            {
+                return true;
+            }
+            ScrewChannelDescriptor.SubObject so;
+            if (!sDesc.SubObjectWithMargin.TryGetValue(SurfaceType.ScrewChannelGeometry, out so))
+            {
+                return true;
+            }
+            return so.SubObjectMargin == null || so.SubObjectMargin.Count < 3;
+        }
+
+        /// <summary>
+        /// Build number of the entry (else this) assembly for the debug log, "" when it cannot be
+        /// read.
+        /// </summary>
+        public static string EntryAssemblyBuildVersion()
+        {
+            string version = "";
+            try
+            {
+                Assembly entry = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+                version = entry.GetName().Version.Build.ToString();
+            }
+            catch (Exception)
+            {
+            }
+            return version;
+        }
+
+        /// <summary>
+        /// The first lines of the debug log of a run, in the order they are logged: the log file
+        /// with start time and version, the nesting file, the output folder.
+        /// </summary>
+        public static string[] DebugLogHeaderLines(string debugLogFileName, DateTime startTime, string version, string nestingFileName, string outputFolder)
+        {
+            return new[]
+            {
+                "Initialize DebugOutputLogFileNameForWelnodor: " + debugLogFileName + " on " + startTime.ToString() + " Version:" + version + " BuildInfo: " + BuildInfo.BuildSystemString,
+                "NestingInputFile(" + nestingFileName + ")",
+                "NestingOutputFolder(" + outputFolder + ")",
+            };
+        }
+
+        /// <summary>
+        /// Writes debug_cmdline.txt into the job folder: the arguments of the run, start time,
+        /// version and files. Errors are ignored.
+        /// </summary>
+        public static void WriteDebugCommandLine(string outputFolder, string[] args, DateTime startTime, string version, string nestingFileName)
+        {
+            try
+            {
+                using (StreamWriter sw = new StreamWriter(outputFolder + "\\debug_cmdline.txt"))
+                {
+                    sw.WriteLine(string.Join(" ", args));
+                    sw.WriteLine("Called on " + startTime.ToString());
+                    sw.WriteLine("Version:" + version + " BuildInfo: " + BuildInfo.BuildSystemString);
+                    sw.WriteLine("NestingInputfile:" + nestingFileName);
+                    sw.WriteLine("NestingOutputfolder:" + outputFolder);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// The machine for the run: the one the blank was written for, which must match the
+        /// requested name; otherwise the configured machine matching the name by long name, machine
+        /// name or interop name (in this order), else the first configured machine.
+        /// </summary>
+        public static MachineDescriptor FindMachineDescriptorForRun(MaterialBlock mb, string strMachineName)
+        {
+            MachineDescriptor mda = mb.MachineDescriptorOnWrite;
+            if (mda != null)
+            {
+                if (String.IsNullOrEmpty(strMachineName) ||
+                    string.Equals(strMachineName, mda.LongDescriptorName, StringComparison.InvariantCultureIgnoreCase) ||
+                    string.Equals(strMachineName, mda.MachineNameInterop, StringComparison.InvariantCultureIgnoreCase) ||
+                    string.Equals(strMachineName, mda.MachineName, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    return mda;
+                }
+                throw new NestingDataImportException("MachineType-Mismatch( MachineNameOnWrite=" + mda.ToString() + " cncMachineName=" + strMachineName);
+            }
+
+            if (string.IsNullOrEmpty(strMachineName))
+            {
+                return null;
+            }
+            try
+            {
+                List<MachineDescriptor> mds = RunCNCProcess.MachineDescriptors;
+                return mds.FirstOrDefault(s => string.Equals(s.LongDescriptorName, strMachineName, StringComparison.InvariantCultureIgnoreCase))
+                    ?? mds.FirstOrDefault(s => string.Equals(s.MachineName, strMachineName, StringComparison.InvariantCultureIgnoreCase))
+                    ?? mds.FirstOrDefault(s => s.MachineNameInterop != null && string.Equals(s.MachineNameInterop, strMachineName, StringComparison.InvariantCultureIgnoreCase))
+                    ?? mds.FirstOrDefault();
+            }
+            catch (Exception ex)
+            {
+                throw new RunCNCCalculationException("Could not find machine descriptor for machine:" + strMachineName, ex);
+            }
+        }
+
+        /// <summary>
+        /// Removes stabilizers and colliders (they are written with the reconstruction they hold)
+        /// and, when constructions are given, every reconstruction whose nesting ID has none or
+        /// one marked to be ignored. Returns the construction of each remaining reconstruction.
+        /// </summary>
+        public static Dictionary<Reconstruction, RunCNCConstruction> SelectReconstructionsToCalculate(List<Reconstruction> recos, List<RunCNCConstruction> runCNCConstructions)
+        {
+            var result = new Dictionary<Reconstruction, RunCNCConstruction>();
+            for (int i = 0; i < recos.Count; i++)
+            {
+                Reconstruction r = recos[i];
+                if (r is Stabilizer || r is ColliderReconstruction)
+                {
+                    recos.RemoveAt(i);
+                    i--;
+                    continue;
+                }
+                int nid = NestingIDOfReconstruction(r);
+                RunCNCConstruction runCNCCon = null;
+                if (nid >= 0 && runCNCConstructions != null && runCNCConstructions.Count > 0)
+                {
+                    runCNCCon = runCNCConstructions.FirstOrDefault(rco => rco.NID == nid);
+                    if (runCNCCon == null || runCNCCon.IgnoreDuringCalculation)
+                    {
+                        recos.RemoveAt(i);
+                        i--;
+                        continue;
+                    }
+                }
+                result[r] = runCNCCon;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Water cooling of one calculation: required by the material, switched off by the
+        /// strategy, else the strategy's wish, else what the current machine of the nesting has. A
+        /// strategy that needs water cooling on a machine without it stops the run.
+        /// </summary>
+        public static bool? DecideWaterCooling(MaterialBlockTypeDescriptor mbt, CNCStrategyDescriptor strategy, Nesting nesting)
+        {
+            bool? partWants = null;
+            bool? strategyWants = null;
+            if (mbt != null && mbt.WaterCoolingRequired.GetValueOrDefault(false))
+            {
+                partWants = true;
+            }
+            if (strategy != null)
+            {
+                strategyWants = strategy.WaterCooling;
+                if (strategy.WaterCoolingAlwaysDisabled.GetValueOrDefault(false))
+                {
+                    partWants = false;
+                    strategyWants = false;
+                }
+            }
+            MachineDescriptor md = nesting != null ? nesting.CurrentMachineDescriptor : null;
+            if (md != null && md.HasWaterCooling.HasValue)
+            {
+                if (strategyWants.GetValueOrDefault(false) && !md.HasWaterCooling.Value)
+                {
+                    throw new RunCNCCalculationException("Selected strategy needs water cooling, but water cooling is not supported by the selected Machine.");
+                }
+                if (!strategyWants.HasValue)
+                {
+                    strategyWants = md.HasWaterCooling.Value;
+                }
+            }
+            return partWants ?? strategyWants;
+        }
+
+        /// <summary>
+        /// The script of a calculation: the strategy file of the strategy if it has one, else the
+        /// script given to Run; a relative name is looked up for the current machine of the
+        /// nesting. Throws when the script does not exist.
+        /// </summary>
+        public static string ResolveScriptForRun(string scriptPath, CNCStrategyDescriptor strategy, Nesting nesting)
+        {
+            string script = scriptPath;
+            if (strategy != null && !string.IsNullOrEmpty(strategy.StrategyFile))
+            {
+                script = strategy.StrategyFile.Trim('"');
+            }
+            MachineDescriptor md = nesting != null ? nesting.CurrentMachineDescriptor : null;
+            if (!string.IsNullOrEmpty(script) && !Path.IsPathRooted(script) && md != null)
+            {
+                string fallback;
+                string absolute = md.FindMachineScriptFileNameAbsolute(script, strategy, out fallback);
+                script = (!string.IsNullOrEmpty(absolute) && File.Exists(absolute)) ? absolute : fallback;
+            }
+            if (string.IsNullOrEmpty(script) || !File.Exists(script))
+            {
+                throw new RunCNCCalculationException("Could not find script " + script);
+            }
+            return script;
+        }
+
+        /// <summary>
+        /// Command line options of a calculation after the part definition: the configured
+        /// arguments, the append mode of the statistics file, the blank holder, material and
+        /// machine variables (blankParams), debug mode, tool and machine definition files of the
+        /// current machine of the nesting, water cooling and, with writeApt, APT output. Options
+        /// the configured arguments already set are not added again.
+        /// </summary>
+        public static string BuildCalculatorArguments(string interopArguments, string blankParams, bool debugMode, Nesting nesting, bool? waterCooling, bool writeApt)
+        {
+            string stlcalcparams = interopArguments ?? "";
+            if (!stlcalcparams.ToLowerInvariant().Contains("-statsfilemode:"))
+            {
+                stlcalcparams += " -statsfilemode:1";
+            }
+            stlcalcparams += blankParams;
+            if (debugMode)
+            {
+                stlcalcparams += " -mode:debug";
+            }
+            MachineDescriptor md = nesting != null ? nesting.CurrentMachineDescriptor : null;
+            if (md != null)
+            {
+                string toolFile = md.FindExistingMachineToolDefinitionFileName();
+                if (!string.IsNullOrEmpty(toolFile) && File.Exists(toolFile))
+                {
+                    stlcalcparams += " -tool:\"" + toolFile + "\" ";
+                }
+                string machineFile = md.FindExistingMachineInteropDefinitionFileName();
+                if (!string.IsNullOrEmpty(machineFile) && File.Exists(machineFile))
+                {
+                    stlcalcparams += " -machine:\"" + machineFile + "\" ";
+                }
+            }
+            if (waterCooling.GetValueOrDefault(false) && !stlcalcparams.ToLowerInvariant().Contains("variable:watercooling"))
+            {
+                stlcalcparams += " -variable:WaterCooling=1 ";
+            }
+            if (writeApt && !stlcalcparams.ToLowerInvariant().Contains("variable:writeapt"))
+            {
+                stlcalcparams += " -variable:writeapt=1";
+            }
+            return stlcalcparams;
+        }
+
+        /// <summary>
+        /// Writes target as the files in order, one after the other (a single file is copied).
+        /// </summary>
+        public static void JoinFiles(List<string> files, string target)
+        {
+            DeleteExistingFile(target);
+            try
+            {
+                if (files.Count == 1)
+                {
+                    File.Copy(files[0], target);
+                }
+                else
+                {
+                    foreach (string f in files)
+                    {
+                        AppendFile(f, target);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new RunCNCCalculationException("Could not open output file:" + string.Join(";", files) + " -> " + target, ex);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the file if it exists; a failure stops the run.
+        /// </summary>
+        public static void DeleteExistingFile(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
+            {
+                return;
+            }
+            try
+            {
+                File.Delete(fileName);
+            }
+            catch (Exception ex)
+            {
+                throw new RunCNCCalculationException("Could not delete file:" + fileName, ex);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the file if it exists; errors are ignored.
+        /// </summary>
+        public static void DeleteExistingFileQuietly(string fileName)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
+                {
+                    File.Delete(fileName);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Takes the job folders out of the list and removes them with their content; errors are
+        /// ignored.
+        /// </summary>
+        public static void DeleteTemporaryDirectories(List<string> temporaryDirectories)
+        {
+            List<string> dirs;
+            lock (temporaryDirectories)
+            {
+                dirs = temporaryDirectories.ToList();
+                temporaryDirectories.Clear();
+            }
+            foreach (string dir in dirs)
+            {
+                try
+                {
+                    FileUtil.RecursivelyTryToDeleteFiles(dir);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        #endregion
+
         #region child processes
 
         /// <summary>
@@ -673,6 +1018,99 @@ namespace DentalNesting.InterOp
                     watchFolders.Add(folder);
                 }
             }
+        }
+
+        /// <summary>
+        /// The calculator process for one part definition: "-part:"partDefFileName" " followed by
+        /// the options, run in workingDirectory without a window, its output redirected (the
+        /// caller attaches the handlers). Not started yet.
+        /// </summary>
+        public static Process NewCalculatorProcess(string interopPath, string workingDirectory, string partDefFileName, string stlcalcparams)
+        {
+            Process p = new Process();
+            p.StartInfo.FileName = interopPath;
+            p.StartInfo.Arguments = "-part:\"" + partDefFileName + "\" " + stlcalcparams;
+            p.StartInfo.WorkingDirectory = workingDirectory;
+            p.StartInfo.UseShellExecute = false;
+            p.StartInfo.RedirectStandardError = true;
+            p.StartInfo.RedirectStandardOutput = true;
+            p.StartInfo.CreateNoWindow = true;
+            return p;
+        }
+
+        /// <summary>
+        /// Writes stlcalc_cmdline.txt into the working directory: the command line of the process
+        /// and the start time of the run. Errors are ignored.
+        /// </summary>
+        public static void WriteCalculatorCommandLine(string workingDirectory, Process p, DateTime startTime)
+        {
+            try
+            {
+                File.WriteAllText(Path.Combine(workingDirectory, "stlcalc_cmdline.txt"), p.StartInfo.FileName + " " + p.StartInfo.Arguments + Environment.NewLine + "Called on " + startTime.ToString() + Environment.NewLine);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Starts the process and begins reading its error and standard output; a process that
+        /// cannot start throws RunCNCCalculationException("Could not start process").
+        /// </summary>
+        public static void StartCalculatorProcess(Process p)
+        {
+            try
+            {
+                if (!p.Start())
+                {
+                    throw new RunCNCCalculationException("Could not start process");
+                }
+            }
+            catch (RunCNCCalculationException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                throw new RunCNCCalculationException("Could not start process", ex);
+            }
+            p.BeginErrorReadLine();
+            p.BeginOutputReadLine();
+        }
+
+        /// <summary>
+        /// Stops reading the redirected output of the process; errors are ignored.
+        /// </summary>
+        public static void StopReadingOutput(Process p)
+        {
+            try
+            {
+                p.CancelErrorRead();
+                p.CancelOutputRead();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// After the calculator ended: when it left its error file, reports "Calculation stopped
+        /// with an error...:" and the file's text through reportError and throws it; when the
+        /// result file is missing, throws. Otherwise returns the result file.
+        /// </summary>
+        public static string CheckCalculatorResult(string errorPath, string resultPath, Action<string> reportError)
+        {
+            if (File.Exists(errorPath))
+            {
+                string err = "Calculation stopped with an error...:" + FileUtil.ReadAllText(errorPath);
+                reportError(err);
+                throw new RunCNCCalculationException(err);
+            }
+            if (!File.Exists(resultPath))
+            {
+                throw new RunCNCCalculationException("Calculation stopped with unknown error (missing result): " + resultPath);
+            }
+            return resultPath;
         }
 
         #endregion

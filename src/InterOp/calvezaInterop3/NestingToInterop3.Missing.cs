@@ -100,22 +100,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
             {
                 return;
             }
-            List<string> dirs;
-            lock (this.temporaryDirectories)
-            {
-                dirs = this.temporaryDirectories.ToList();
-                this.temporaryDirectories.Clear();
-            }
-            foreach (string dir in dirs)
-            {
-                try
-                {
-                    RecursivelyTryToDeleteFiles(dir);
-                }
-                catch (Exception)
-                {
-                }
-            }
+            CNCInteropTools.DeleteTemporaryDirectories(this.temporaryDirectories);
         }
 
         #endregion
@@ -192,16 +177,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
         /// </summary>
         protected bool SkipMarinOnScrewChannelGeometry(Part part, Reconstruction rec, ScrewChannelDescriptor sDesc)
         {
-            if (sDesc == null || sDesc.SubObjectWithMargin == null)
-            {
-                return true;
-            }
-            ScrewChannelDescriptor.SubObject so;
-            if (!sDesc.SubObjectWithMargin.TryGetValue(SurfaceType.ScrewChannelGeometry, out so))
-            {
-                return true;
-            }
-            return so.SubObjectMargin == null || so.SubObjectMargin.Count < 3;
+            return CNCInteropTools.ScrewChannelMarginCannotFormCap(sDesc);
         }
 
         /// <summary>
@@ -498,8 +474,8 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 resultFilename = args[1];
                 RunCNCProcess.DeleteCNCFile(resultFilename);
                 cncInfoFilename = Path.ChangeExtension(resultFilename, ".cncInfo");
-                DeleteExistingFile(resultFilename);
-                DeleteExistingFile(cncInfoFilename);
+                CNCInteropTools.DeleteExistingFile(resultFilename);
+                CNCInteropTools.DeleteExistingFile(cncInfoFilename);
                 string simulationMeshDefaultFilename = resultFilename + ".simulation" + ApplicationSettings.NestingInteropSimulationMeshExtension;
 
                 if (_KillReceived)
@@ -547,7 +523,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 }
                 mb.FileName = nestingFileName;
 
-                MachineDescriptor machineDescriptor = FindMachineDescriptorForRun(mb, strMachineName);
+                MachineDescriptor machineDescriptor = CNCInteropTools.FindMachineDescriptorForRun(mb, strMachineName);
                 Nesting.SetCurrentMachineDescriptor(machineDescriptor, null);
                 SendLogMessageForNestingParameters(Nesting);
                 if (MachineDescriptorOnWrite == null)
@@ -557,7 +533,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
 
                 resInformation = new Information(Nesting.CurrentMachineDescriptor);
 
-                Dictionary<Reconstruction, RunCNCConstruction> recoToRunCNCConstruction = SelectReconstructionsToCalculate(recos, RunCNCConstructions);
+                Dictionary<Reconstruction, RunCNCConstruction> recoToRunCNCConstruction = CNCInteropTools.SelectReconstructionsToCalculate(recos, RunCNCConstructions);
                 if (recos.Count == 0)
                 {
                     throw new RunCNCCalculationException("No reconstruction selected for calculation in " + nestingFileName);
@@ -644,7 +620,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                     SendTextMessage(recoLogMessagePrefix, (int)MessageType.MainStepMessage);
                     this.CurrentPercentage = -1;
 
-                    waterCoolings.Add(DecideWaterCooling(mbtAll, strategy));
+                    waterCoolings.Add(CNCInteropTools.DecideWaterCooling(mbtAll, strategy, Nesting));
                     grindings.Add(mbtAll != null && mbtAll.IsGrindingMaterial ? true : (strategy != null ? strategy.IsGrindingStrategy : null));
 
                     string recoFolder = Path.Combine(fnameEverythingOutputFolder, recoName);
@@ -680,7 +656,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                         }
                     }
 
-                    string script = ResolveScriptForRun(scriptPath, strategy);
+                    string script = CNCInteropTools.ResolveScriptForRun(scriptPath, strategy, Nesting);
                     part.script_xml = script;
                     partdef.WriteToFile(partdefFile);
 
@@ -751,7 +727,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                     }
                     anyWaterCooling |= waterCooling.GetValueOrDefault(false);
 
-                    string stlcalcparams = BuildCalculatorArguments(interopArguments, resInformation.BlankHolder, mbtAll, machineDescriptor, isGrinding, waterCooling) + unit.AdditionalArguments;
+                    string stlcalcparams = CNCInteropTools.BuildCalculatorArguments(interopArguments, CreateBlankSTLCalcParams(resInformation.BlankHolder, mbtAll, machineDescriptor, isGrinding), ApplicationSettings.NestingInterop3DebugFlags != 0, Nesting, waterCooling, false) + unit.AdditionalArguments;
                     SendTextMessage("Executing Calculation ...", (int)MessageType.MainStepMessage);
                     ncFiles.Add(RunCalculator(interopPath, unit.WorkingDirectory, unit.PartDefFileName, unit.ProjectName, stlcalcparams, startStep, stepsPerCalculation));
 
@@ -815,7 +791,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 resInformation.Process.method = anyWaterCooling ? "1" : "0";
 
                 SendTextMessage("Calculation internally finished successfully, copying nc-data to output file!", (int)MessageType.MainStepMessage);
-                JoinFiles(ncFiles, resultFilename);
+                CNCInteropTools.JoinFiles(ncFiles, resultFilename);
 
                 if (ApplicationSettings.NestingInterop2CNCInfoContainsLog)
                 {
@@ -861,8 +837,8 @@ namespace DentalNesting.InterOp.calvezaInterop3
             {
                 this.SendLogMessage("Exception occured:" + Environment.NewLine + ex?.ToString());
                 // A failed or broken run leaves no output that could look complete.
-                DeleteExistingFileQuietly(resultFilename);
-                DeleteExistingFileQuietly(cncInfoFilename);
+                CNCInteropTools.DeleteExistingFileQuietly(resultFilename);
+                CNCInteropTools.DeleteExistingFileQuietly(cncInfoFilename);
                 throw;
             }
             finally
@@ -885,33 +861,17 @@ namespace DentalNesting.InterOp.calvezaInterop3
         /// </summary>
         private void StartDebugLog(string fnameEverythingOutputFolder, string nestingFileName, string[] args)
         {
-            string version = "";
-            try
-            {
-                Assembly entry = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-                version = entry.GetName().Version.Build.ToString();
-            }
-            catch (Exception)
-            {
-            }
+            string version = CNCInteropTools.EntryAssemblyBuildVersion();
 
             if (SendLogMessageShouldDoSomething)
             {
                 _SendLogMessageAllLines.Clear();
                 DebugOutputLogFileNameForWelnodor = fnameEverythingOutputFolder + "\\debug_NestingToInterop3.log";
-                try
+                CNCInteropTools.DeleteExistingFileQuietly(DebugOutputLogFileNameForWelnodor);
+                foreach (string line in CNCInteropTools.DebugLogHeaderLines(DebugOutputLogFileNameForWelnodor, StartTime, version, nestingFileName, fnameEverythingOutputFolder))
                 {
-                    if (File.Exists(DebugOutputLogFileNameForWelnodor))
-                    {
-                        File.Delete(DebugOutputLogFileNameForWelnodor);
-                    }
+                    SendLogMessage(line);
                 }
-                catch (Exception)
-                {
-                }
-                SendLogMessage("Initialize DebugOutputLogFileNameForWelnodor: " + DebugOutputLogFileNameForWelnodor + " on " + StartTime.ToString() + " Version:" + version + " BuildInfo: " + BuildInfo.BuildSystemString);
-                SendLogMessage("NestingInputFile(" + nestingFileName + ")");
-                SendLogMessage("NestingOutputFolder(" + fnameEverythingOutputFolder + ")");
             }
             else
             {
@@ -920,195 +880,8 @@ namespace DentalNesting.InterOp.calvezaInterop3
 
             if (ApplicationSettings.NestingInterop3DebugFlags != 0)
             {
-                try
-                {
-                    using (StreamWriter sw = new StreamWriter(fnameEverythingOutputFolder + "\\debug_cmdline.txt"))
-                    {
-                        sw.WriteLine(string.Join(" ", args));
-                        sw.WriteLine("Called on " + StartTime.ToString());
-                        sw.WriteLine("Version:" + version + " BuildInfo: " + BuildInfo.BuildSystemString);
-                        sw.WriteLine("NestingInputfile:" + nestingFileName);
-                        sw.WriteLine("NestingOutputfolder:" + fnameEverythingOutputFolder);
-                    }
-                }
-                catch (Exception)
-                {
-                }
+                CNCInteropTools.WriteDebugCommandLine(fnameEverythingOutputFolder, args, StartTime, version, nestingFileName);
             }
-        }
-
-        /// <summary>
-        /// The machine for the run: the one the blank was written for, which must match the
-        /// requested name; otherwise the configured machine matching the name by long name, machine
-        /// name or interop name (in this order), else the first configured machine.
-        /// </summary>
-        private MachineDescriptor FindMachineDescriptorForRun(MaterialBlock mb, string strMachineName)
-        {
-            MachineDescriptor mda = mb.MachineDescriptorOnWrite;
-            if (mda != null)
-            {
-                if (String.IsNullOrEmpty(strMachineName) ||
-                    string.Equals(strMachineName, mda.LongDescriptorName, StringComparison.InvariantCultureIgnoreCase) ||
-                    string.Equals(strMachineName, mda.MachineNameInterop, StringComparison.InvariantCultureIgnoreCase) ||
-                    string.Equals(strMachineName, mda.MachineName, StringComparison.InvariantCultureIgnoreCase))
-                {
-                    return mda;
-                }
-                throw new NestingDataImportException("MachineType-Mismatch( MachineNameOnWrite=" + mda.ToString() + " cncMachineName=" + strMachineName);
-            }
-
-            if (string.IsNullOrEmpty(strMachineName))
-            {
-                return null;
-            }
-            try
-            {
-                List<MachineDescriptor> mds = RunCNCProcess.MachineDescriptors;
-                return mds.FirstOrDefault(s => string.Equals(s.LongDescriptorName, strMachineName, StringComparison.InvariantCultureIgnoreCase))
-                    ?? mds.FirstOrDefault(s => string.Equals(s.MachineName, strMachineName, StringComparison.InvariantCultureIgnoreCase))
-                    ?? mds.FirstOrDefault(s => s.MachineNameInterop != null && string.Equals(s.MachineNameInterop, strMachineName, StringComparison.InvariantCultureIgnoreCase))
-                    ?? mds.FirstOrDefault();
-            }
-            catch (Exception ex)
-            {
-                throw new RunCNCCalculationException("Could not find machine descriptor for machine:" + strMachineName, ex);
-            }
-        }
-
-        /// <summary>
-        /// Removes stabilizers and colliders (they are written with the reconstruction they hold)
-        /// and, when constructions are given, every reconstruction whose nesting ID has none or
-        /// one marked to be ignored. Returns the construction of each remaining reconstruction.
-        /// </summary>
-        private static Dictionary<Reconstruction, RunCNCConstruction> SelectReconstructionsToCalculate(List<Reconstruction> recos, List<RunCNCConstruction> runCNCConstructions)
-        {
-            var result = new Dictionary<Reconstruction, RunCNCConstruction>();
-            for (int i = 0; i < recos.Count; i++)
-            {
-                Reconstruction r = recos[i];
-                if (r is Stabilizer || r is ColliderReconstruction)
-                {
-                    recos.RemoveAt(i);
-                    i--;
-                    continue;
-                }
-                int nid = CNCInteropTools.NestingIDOfReconstruction(r);
-                RunCNCConstruction runCNCCon = null;
-                if (nid >= 0 && runCNCConstructions != null && runCNCConstructions.Count > 0)
-                {
-                    runCNCCon = runCNCConstructions.FirstOrDefault(rco => rco.NID == nid);
-                    if (runCNCCon == null || runCNCCon.IgnoreDuringCalculation)
-                    {
-                        recos.RemoveAt(i);
-                        i--;
-                        continue;
-                    }
-                }
-                result[r] = runCNCCon;
-            }
-            return result;
-        }
-
-        /// <summary>
-        /// Water cooling of one reconstruction: required by the material, switched off by the
-        /// strategy, else the strategy's wish, else what the machine has. A strategy that needs
-        /// water cooling on a machine without it stops the run.
-        /// </summary>
-        private bool? DecideWaterCooling(MaterialBlockTypeDescriptor mbt, CNCStrategyDescriptor strategy)
-        {
-            bool? partWants = null;
-            bool? strategyWants = null;
-            if (mbt != null && mbt.WaterCoolingRequired.GetValueOrDefault(false))
-            {
-                partWants = true;
-            }
-            if (strategy != null)
-            {
-                strategyWants = strategy.WaterCooling;
-                if (strategy.WaterCoolingAlwaysDisabled.GetValueOrDefault(false))
-                {
-                    partWants = false;
-                    strategyWants = false;
-                }
-            }
-            MachineDescriptor md = Nesting != null ? Nesting.CurrentMachineDescriptor : null;
-            if (md != null && md.HasWaterCooling.HasValue)
-            {
-                if (strategyWants.GetValueOrDefault(false) && !md.HasWaterCooling.Value)
-                {
-                    throw new RunCNCCalculationException("Selected strategy needs water cooling, but water cooling is not supported by the selected Machine.");
-                }
-                if (!strategyWants.HasValue)
-                {
-                    strategyWants = md.HasWaterCooling.Value;
-                }
-            }
-            return partWants ?? strategyWants;
-        }
-
-        /// <summary>
-        /// The script of a reconstruction: the strategy file of its strategy if it has one, else
-        /// the script given to Run; a relative name is looked up for the current machine. Throws
-        /// when the script does not exist.
-        /// </summary>
-        private string ResolveScriptForRun(string scriptPath, CNCStrategyDescriptor strategy)
-        {
-            string script = scriptPath;
-            if (strategy != null && !string.IsNullOrEmpty(strategy.StrategyFile))
-            {
-                script = strategy.StrategyFile.Trim('"');
-            }
-            MachineDescriptor md = Nesting != null ? Nesting.CurrentMachineDescriptor : null;
-            if (!string.IsNullOrEmpty(script) && !Path.IsPathRooted(script) && md != null)
-            {
-                string fallback;
-                string absolute = md.FindMachineScriptFileNameAbsolute(script, strategy, out fallback);
-                script = (!string.IsNullOrEmpty(absolute) && File.Exists(absolute)) ? absolute : fallback;
-            }
-            if (string.IsNullOrEmpty(script) || !File.Exists(script))
-            {
-                throw new RunCNCCalculationException("Could not find script " + script);
-            }
-            return script;
-        }
-
-        /// <summary>
-        /// Command line options of a calculation after the part definition: the configured
-        /// arguments, the append mode of the statistics file, blank holder, material and machine
-        /// variables, debug mode, tool and machine definition files of the machine and water
-        /// cooling. Options the configured arguments already set are not added again.
-        /// </summary>
-        private string BuildCalculatorArguments(string interopArguments, BlankHolder blankHolder, MaterialBlockTypeDescriptor mbt, MachineDescriptor machineDescriptor, bool? isGrinding, bool? waterCooling)
-        {
-            string stlcalcparams = interopArguments ?? "";
-            if (!stlcalcparams.ToLowerInvariant().Contains("-statsfilemode:"))
-            {
-                stlcalcparams += " -statsfilemode:1";
-            }
-            stlcalcparams += CreateBlankSTLCalcParams(blankHolder, mbt, machineDescriptor, isGrinding);
-            if (ApplicationSettings.NestingInterop3DebugFlags != 0)
-            {
-                stlcalcparams += " -mode:debug";
-            }
-            MachineDescriptor md = Nesting != null ? Nesting.CurrentMachineDescriptor : null;
-            if (md != null)
-            {
-                string toolFile = md.FindExistingMachineToolDefinitionFileName();
-                if (!string.IsNullOrEmpty(toolFile) && File.Exists(toolFile))
-                {
-                    stlcalcparams += " -tool:\"" + toolFile + "\" ";
-                }
-                string machineFile = md.FindExistingMachineInteropDefinitionFileName();
-                if (!string.IsNullOrEmpty(machineFile) && File.Exists(machineFile))
-                {
-                    stlcalcparams += " -machine:\"" + machineFile + "\" ";
-                }
-            }
-            if (waterCooling.GetValueOrDefault(false) && !stlcalcparams.ToLowerInvariant().Contains("variable:watercooling"))
-            {
-                stlcalcparams += " -variable:WaterCooling=1 ";
-            }
-            return stlcalcparams;
         }
 
         /// <summary>
@@ -1178,20 +951,13 @@ namespace DentalNesting.InterOp.calvezaInterop3
             string resultPath = Path.Combine(workingDirectory, projectName + CNCResultFileNameExtension(MachineDescriptorOnWrite));
             string errorPath = Path.Combine(workingDirectory, "stlpathcalc.err");
             string progressPath = Path.Combine(workingDirectory, projectName + "_progress.txt");
-            DeleteExistingFile(resultPath);
-            DeleteExistingFile(errorPath);
-            DeleteExistingFile(progressPath);
-            DeleteExistingFile(Path.Combine(workingDirectory, CNCInteropTools.StopFileName));
+            CNCInteropTools.DeleteExistingFile(resultPath);
+            CNCInteropTools.DeleteExistingFile(errorPath);
+            CNCInteropTools.DeleteExistingFile(progressPath);
+            CNCInteropTools.DeleteExistingFile(Path.Combine(workingDirectory, CNCInteropTools.StopFileName));
 
-            using (Process p = new Process())
+            using (Process p = CNCInteropTools.NewCalculatorProcess(interopPath, workingDirectory, partDefFileName, stlcalcparams))
             {
-                p.StartInfo.FileName = interopPath;
-                p.StartInfo.Arguments = "-part:\"" + partDefFileName + "\" " + stlcalcparams;
-                p.StartInfo.WorkingDirectory = workingDirectory;
-                p.StartInfo.UseShellExecute = false;
-                p.StartInfo.RedirectStandardError = true;
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.CreateNoWindow = true;
                 p.OutputDataReceived += new DataReceivedEventHandler(p_OutputDataReceived);
                 p.ErrorDataReceived += new DataReceivedEventHandler(p_ErrorDataReceived);
 
@@ -1199,13 +965,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 SendTextMessage("p.StartInfo.Arguments=" + p.StartInfo.Arguments, (int)MessageType.LogOnly);
                 if (ApplicationSettings.NestingInterop3DebugFlags != 0)
                 {
-                    try
-                    {
-                        File.WriteAllText(Path.Combine(workingDirectory, "stlcalc_cmdline.txt"), p.StartInfo.FileName + " " + p.StartInfo.Arguments + Environment.NewLine + "Called on " + StartTime.ToString() + Environment.NewLine);
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    CNCInteropTools.WriteCalculatorCommandLine(workingDirectory, p, StartTime);
                 }
 
                 if (_KillReceived)
@@ -1220,23 +980,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 }
                 try
                 {
-                    try
-                    {
-                        if (!p.Start())
-                        {
-                            throw new RunCNCCalculationException("Could not start process");
-                        }
-                    }
-                    catch (RunCNCCalculationException)
-                    {
-                        throw;
-                    }
-                    catch (Exception ex)
-                    {
-                        throw new RunCNCCalculationException("Could not start process", ex);
-                    }
-                    p.BeginErrorReadLine();
-                    p.BeginOutputReadLine();
+                    CNCInteropTools.StartCalculatorProcess(p);
                     SendTextMessage("Calculation running ...", (int)MessageType.MainStepMessage);
 
                     while (!p.WaitForExit(100))
@@ -1254,14 +998,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 }
                 finally
                 {
-                    try
-                    {
-                        p.CancelErrorRead();
-                        p.CancelOutputRead();
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    CNCInteropTools.StopReadingOutput(p);
                     lock (childProcesses)
                     {
                         childProcesses.Remove(p);
@@ -1273,17 +1010,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
             {
                 throw new UserBreakException();
             }
-            if (File.Exists(errorPath))
-            {
-                string err = "Calculation stopped with an error...:" + FileUtil.ReadAllText(errorPath);
-                SendTextMessage(err, (int)MessageType.MainStepMessage);
-                throw new RunCNCCalculationException(err);
-            }
-            if (!File.Exists(resultPath))
-            {
-                throw new RunCNCCalculationException("Calculation stopped with unknown error (missing result): " + resultPath);
-            }
-            return resultPath;
+            return CNCInteropTools.CheckCalculatorResult(errorPath, resultPath, err => SendTextMessage(err, (int)MessageType.MainStepMessage));
         }
 
         /// <summary>
@@ -1307,62 +1034,6 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 {
                     ii.Deviation = d;
                 }
-            }
-        }
-
-        /// <summary>
-        /// Writes target as the files in order, one after the other (a single file is copied).
-        /// </summary>
-        private static void JoinFiles(List<string> files, string target)
-        {
-            DeleteExistingFile(target);
-            try
-            {
-                if (files.Count == 1)
-                {
-                    File.Copy(files[0], target);
-                }
-                else
-                {
-                    foreach (string f in files)
-                    {
-                        CNCInteropTools.AppendFile(f, target);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                throw new RunCNCCalculationException("Could not open output file:" + string.Join(";", files) + " -> " + target, ex);
-            }
-        }
-
-        private static void DeleteExistingFile(string fileName)
-        {
-            if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
-            {
-                return;
-            }
-            try
-            {
-                File.Delete(fileName);
-            }
-            catch (Exception ex)
-            {
-                throw new RunCNCCalculationException("Could not delete file:" + fileName, ex);
-            }
-        }
-
-        private static void DeleteExistingFileQuietly(string fileName)
-        {
-            try
-            {
-                if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
-                {
-                    File.Delete(fileName);
-                }
-            }
-            catch (Exception)
-            {
             }
         }
 
