@@ -52,8 +52,8 @@ namespace DentalNesting
         }
 
         /// <summary>
-        /// The CAD's construction info files are the ones its exocad-compatible design writes, so
-        /// this is the same source as NestingDataImportIsFromWelnodor.
+        /// Parts read with the CAD's construction info come from the CAD's own design, so this is
+        /// the same source as NestingDataImportIsFromWelnodor.
         /// </summary>
         public bool NestingDataImportIsFromExocad
         {
