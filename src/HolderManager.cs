@@ -143,7 +143,7 @@ namespace DentalNesting
 			if (points == null)
 				return null;
 			// Null entries stay null. The new points start with no PropertyChanged subscribers.
-			return points.Select(p => p == null ? null : new SlicePoint() { Number = p.Number, Width = p.Width, Height = p.Height }).ToList();
+			return points.Select(p => (object)p == null ? null : new SlicePoint() { Number = p.Number, Width = p.Width, Height = p.Height }).ToList();
 		}
 
 		[XmlIgnore]

@@ -222,7 +222,7 @@ namespace DentalNesting
                         if (nf._nesting != null)
                         {
                             using (nf._nesting)
-                                mb = new MaterialBlock(this, nf._nesting.MaterialBlock, true);
+                                mb = nf._nesting.MaterialBlock == null ? null : new MaterialBlock(this, nf._nesting.MaterialBlock, true);
                         }
                         // The catch below reports this error and shows it, and the method then
                         // returns null.
