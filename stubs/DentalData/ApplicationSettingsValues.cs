@@ -475,7 +475,7 @@ namespace DentalData
         public string RenderEffectsDir { get; set; }
         public bool ShowExoSearchWindowInsteadOfContextMenuIn3DViewer { get; set; }
         public bool ShowExpertMenu { get; set; }
-        public string TEMP { get; set; }
+        public string TEMP { get; set; } = System.IO.Path.GetTempPath();
         public string ToothNumberWrapText { get; set; }
         public bool TotalProsthesisNestingConstructionInfoConsiderBridgeTeethAsPontics { get; set; }
         public bool TotalProsthesisNestingLoadProstheticTeethFromConstructionInfo { get; set; }

@@ -32,7 +32,7 @@ namespace DentalNesting.Tests.Import
         }
 
         /// <summary>The loader ImportReconstruction calls for construction, partial and 3OX info (private; called as ImportTests does).</summary>
-        static Reconstruction LoadWithInfo(Nesting nesting, string mesh, out bool invalid, ConstructionInfoFileXML.ConstuctionInfo ci = null)
+        internal static Reconstruction LoadWithInfo(Nesting nesting, string mesh, out bool invalid, ConstructionInfoFileXML.ConstuctionInfo ci = null)
         {
             var args = new object[] { nesting, mesh, false, ci };
             var rec = (Reconstruction)typeof(DataImport).GetMethod("TryLoadFileWithConstructionInfoDataForReconstruction", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);

@@ -10,12 +10,14 @@ namespace DentalBaseDotNet
 {
     // Files hold world coordinates (the placement is applied on writing; a loaded mesh has identity placement).
     // EOFF is OFF with per-vertex label, surface type and number, a feature word per face and the metadata in
-    // "#meshdata" comment lines; OBJ carries the metadata in the same comments; the other formats put it in a
+    // "#meshdata" comment lines; OBJ carries the metadata in the same comments and the feature words in "#feature" ones; the other formats put it in a
     // sidecar file "<name>.meshdata" when there is any. Encrypted formats are not supported here.
     public partial class ViewerObject
     {
         private const string MeshDataTag = "#meshdata ";
         private const string SidecarExtension = ".meshdata";
+        // OBJ comment that sets the feature word of the faces after it (nesting IDs live in its upper 16 bits).
+        private const string FeatureTag = "#feature ";
         // The library has no name for plain OFF; this value stands for it inside this file.
         private const MeshFileFormat PlainOff = (MeshFileFormat)(-1);
 
@@ -91,6 +93,13 @@ namespace DentalBaseDotNet
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException("No mesh file name given");
             format = FormatOf(path, format);
+            // Other extensions (.nest ...) may hold OBJ text: the first bytes tell.
+            if (format == MeshFileFormat.STL_BINARY && !path.EndsWith(".stl", StringComparison.OrdinalIgnoreCase))
+            {
+                var head = new byte[2];
+                using (var fs = File.OpenRead(path)) fs.Read(head, 0, 2);
+                if ((head[0] == '#' || head[0] == 'v') && (head[1] == 'm' || head[1] == ' ')) format = MeshFileFormat.OBJ;
+            }
             using (var fs = File.OpenRead(path)) Read(fs, format);
             if (meshData.Count == 0 && File.Exists(path + SidecarExtension)) ReadMeshDataLines(File.ReadAllLines(path + SidecarExtension));
         }
@@ -123,7 +132,11 @@ namespace DentalBaseDotNet
                 {
                     foreach (string l in MeshDataLines(m)) tw.WriteLine(MeshDataTag + l);
                     foreach (Vec3 v in w) tw.WriteLine("v " + P(v));
-                    for (int t = 0; t < TriangleCount; t++) tw.WriteLine("f " + string.Join(" ", Corners(t).Select(i => (i + 1).ToString(Inv))));
+                    for (int t = 0; t < TriangleCount; t++)
+                    {
+                        if (tFeature[t] != (t == 0 ? 0u : tFeature[t - 1])) tw.WriteLine(FeatureTag + tFeature[t].ToString(Inv));
+                        tw.WriteLine("f " + string.Join(" ", Corners(t).Select(i => (i + 1).ToString(Inv))));
+                    }
                 }
                 else if (format == MeshFileFormat.DXF)
                 {
@@ -228,8 +241,10 @@ namespace DentalBaseDotNet
             var lines = new List<string>();
             using (var r = new StreamReader(s)) { string l; while ((l = r.ReadLine()) != null) lines.Add(l); }
             ReadMeshDataLines(lines.Where(l => l.StartsWith(MeshDataTag)).Select(l => l.Substring(MeshDataTag.Length)));
+            uint feature = 0;
             foreach (string raw in lines)
             {
+                if (raw.StartsWith(FeatureTag)) feature = uint.Parse(raw.Substring(FeatureTag.Length).Trim(), Inv);
                 string[] f = raw.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length == 0) continue;
                 double D(int i) => i < f.Length ? double.Parse(f[i], NumberStyles.Float, Inv) : 0;
@@ -251,7 +266,7 @@ namespace DentalBaseDotNet
                         }
                         ids.Add(vi);
                     }
-                    for (int k = 1; k + 1 < ids.Count; k++) AddTriangle(ids[0], ids[k], ids[k + 1]);
+                    for (int k = 1; k + 1 < ids.Count; k++) AddTriangle(ids[0], ids[k], ids[k + 1], feature);
                 }
             }
         }
