@@ -61,10 +61,10 @@ namespace DentalNesting.Tests.Cnc
         }
 
         /// <summary>Runs the calculation of input for a machine of the interop, as the module's RunCNCProcess does.</summary>
-        static RunCNCProcess Calculate(NestingInteropInterface interop, TestFiles files, string input, NestingRunCNCRetVal expected, List<RunCNCConstruction> constructions = null)
+        static RunCNCProcess Calculate(NestingInteropInterface interop, TestFiles files, string input, NestingRunCNCRetVal expected, List<RunCNCConstruction> constructions = null, bool simulation = false)
         {
             var machine = new MachineDescriptor { MachineNameGeneric = "GenericMill", NestingInteropInterface = interop };
-            var proc = new RunCNCProcess(machine, input, Path.Combine(files.Dir, "out.nc")) { StrategyName = files.Write("strategy.xml", "<script/>"), RunCNCConstructions = constructions };
+            var proc = new RunCNCProcess(machine, input, Path.Combine(files.Dir, "out.nc")) { StrategyName = files.Write("strategy.xml", "<script/>"), RunCNCConstructions = constructions, TryToCreateSimulationFile = simulation };
             NestingRunCNCRetVal result = proc.Run();
             Assert.True(expected == result, result + ": " + proc.nip?.ErrorException);
             return proc;
@@ -84,7 +84,7 @@ namespace DentalNesting.Tests.Cnc
                     // The constructions of the file, as the host asks for them before choosing strategies.
                     List<RunCNCConstruction> constructions = RunCNCSettings.GetRunCNCConstructions(input);
                     Assert.Equal(1, Assert.Single(constructions).NID);
-                    RunCNCProcess proc = Calculate(interop, files, input, NestingRunCNCRetVal.CNCModule_Ok, constructions);
+                    RunCNCProcess proc = Calculate(interop, files, input, NestingRunCNCRetVal.CNCModule_Ok, constructions, simulation: true);
                     string nc = File.ReadAllText(proc.OutputFileName);
                     // The crown (z 5 to 13) milled below the blank's top (z 20), with the blank's material handed on.
                     Assert.Contains("(MaterialType='Zirconia')", nc);
@@ -94,6 +94,9 @@ namespace DentalNesting.Tests.Cnc
                     Assert.Equal("Ball 1.0", Assert.Single(proc.CNCFileInformation.Tools).name);
                     Assert.True(proc.CNCFileInformation.Statistic.G1Length > 0);
                     Assert.Null(proc.CNCFileInformation.Problems);
+                    // The calculator's progress reached the host, and its simulation mesh was kept beside the NC file.
+                    Assert.Equal(100, proc.nip._lastProgressStepPercentage);
+                    Assert.True(File.Exists(proc.OutputFileName + ".simulation"));
 
                     // A part marked to be ignored is not calculated: with none left the run fails and leaves no output.
                     constructions[0].IgnoreDuringCalculation = true;
