@@ -94,8 +94,8 @@ namespace DentalNesting.Tests.Cnc
                     Assert.Equal("Ball 1.0", Assert.Single(proc.CNCFileInformation.Tools).name);
                     Assert.True(proc.CNCFileInformation.Statistic.G1Length > 0);
                     Assert.Null(proc.CNCFileInformation.Problems);
-                    // The calculator's progress reached the host, and its simulation mesh was kept beside the NC file.
-                    Assert.Equal(100, proc.nip._lastProgressStepPercentage);
+                    // The run's progress reached the host to its end, and the calculator's simulation mesh was kept beside the NC file.
+                    Assert.EndsWith("( 100% )", proc.nip._lastProgressStepPercentageInfo);
                     Assert.True(File.Exists(proc.OutputFileName + ".simulation"));
 
                     // A part marked to be ignored is not calculated: with none left the run fails and leaves no output.
