@@ -348,6 +348,34 @@ namespace DentalNesting.InterOp
 
         #endregion
 
+        /// <summary>
+        /// Writes value as indented UTF-8 XML, replacing an existing file. The text is built in
+        /// memory first, so a serialization error leaves no half-written file behind.
+        /// </summary>
+        public static void WriteXmlFile(object value, string fileName)
+        {
+            XmlSerializer xs = DentalConfig.ConfigBase.GetXmlSerializer(value.GetType());
+
+            string text;
+            using (var sw = new MDW.StringWriterWithEncoding(Encoding.UTF8))
+            {
+                var settings = new System.Xml.XmlWriterSettings();
+                settings.Indent = true;
+                settings.Encoding = Encoding.UTF8;
+                using (var xw = System.Xml.XmlWriter.Create(sw, settings))
+                {
+                    xs.Serialize(xw, value);
+                }
+                text = sw.ToString();
+            }
+
+            if (File.Exists(fileName))
+            {
+                File.Delete(fileName);
+            }
+            File.WriteAllText(fileName, text, new UTF8Encoding(false));
+        }
+
         #region calculator output
 
         /// <summary>

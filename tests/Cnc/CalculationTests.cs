@@ -54,8 +54,7 @@ namespace DentalNesting.Tests.Cnc
         /// <summary>Settings of a CAM provider whose calculator is stlpathcalc.exe, read from the config folder.</summary>
         static RunCNCSettings CalculatorSettings()
         {
-            var xs = DentalConfig.ConfigBase.GetXmlSerializer(typeof(RunCNCSettings));
-            var settings = (RunCNCSettings)xs.Deserialize(new StringReader("<RunCNCSettings><CNCInteropSettings><InterOpPath64>stlpathcalc.exe</InterOpPath64></CNCInteropSettings></RunCNCSettings>"));
+            RunCNCSettings settings = CncTests.ReadSettings("<RunCNCSettings><CNCInteropSettings><InterOpPath64>stlpathcalc.exe</InterOpPath64></CNCInteropSettings></RunCNCSettings>");
             settings.CNCInteropSettings.CNCInteropSettingsFileName = Path.Combine(ConfigFolder, "runcncsettings.xml");
             return settings;
         }

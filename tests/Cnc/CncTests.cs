@@ -16,7 +16,7 @@ namespace DentalNesting.Tests.Cnc
     {
         static readonly string ConfigFolder = Path.Combine(Path.GetDirectoryName(typeof(CncTests).Assembly.Location), "config");
 
-        static RunCNCSettings ReadSettings(string xml)
+        internal static RunCNCSettings ReadSettings(string xml)
         {
             XmlSerializer xs = DentalConfig.ConfigBase.GetXmlSerializer(typeof(RunCNCSettings));
             using (var r = new StringReader(xml)) return (RunCNCSettings)xs.Deserialize(r);

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Text;
-using System.Xml;
 using System.Xml.Serialization;
-
-using DentalConfig;
 
 namespace DentalNesting.InterOp.MDW
 {
@@ -56,31 +51,11 @@ namespace DentalNesting.InterOp.MDW
 		public List<Part> Parts = new List<Part>();
 
 		/// <summary>
-		/// Writes the definition as indented UTF-8 XML, replacing an existing file. The text is
-		/// built in memory first, so a serialization error leaves no half-written file behind.
+		/// Writes the definition as indented UTF-8 XML, replacing an existing file.
 		/// </summary>
 		public void WriteToFile(string fileName)
 		{
-			XmlSerializer xs = ConfigBase.GetXmlSerializer(typeof(PartDef));
-
-			string text;
-			using (StringWriterWithEncoding sw = new StringWriterWithEncoding(Encoding.UTF8))
-			{
-				XmlWriterSettings settings = new XmlWriterSettings();
-				settings.Indent = true;
-				settings.Encoding = Encoding.UTF8;
-				using (XmlWriter xw = XmlWriter.Create(sw, settings))
-				{
-					xs.Serialize(xw, this);
-				}
-				text = sw.ToString();
-			}
-
-			if (File.Exists(fileName))
-			{
-				File.Delete(fileName);
-			}
-			File.WriteAllText(fileName, text, new UTF8Encoding(false));
+			CNCInteropTools.WriteXmlFile(this, fileName);
 		}
 	}
 }

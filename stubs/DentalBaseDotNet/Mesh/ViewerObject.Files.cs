@@ -93,14 +93,18 @@ namespace DentalBaseDotNet
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException("No mesh file name given");
             format = FormatOf(path, format);
-            // Other extensions (.nest ...) may hold OBJ text: the first bytes tell.
-            if (format == MeshFileFormat.STL_BINARY && !path.EndsWith(".stl", StringComparison.OrdinalIgnoreCase))
+            using (var fs = File.OpenRead(path))
             {
-                var head = new byte[2];
-                using (var fs = File.OpenRead(path)) fs.Read(head, 0, 2);
-                if ((head[0] == '#' || head[0] == 'v') && (head[1] == 'm' || head[1] == ' ')) format = MeshFileFormat.OBJ;
+                // Other extensions (.nest ...) may hold OBJ text: the first bytes tell.
+                if (format == MeshFileFormat.STL_BINARY && !path.EndsWith(".stl", StringComparison.OrdinalIgnoreCase))
+                {
+                    var head = new byte[2];
+                    fs.Read(head, 0, 2);
+                    fs.Position = 0;
+                    if ((head[0] == '#' || head[0] == 'v') && (head[1] == 'm' || head[1] == ' ')) format = MeshFileFormat.OBJ;
+                }
+                Read(fs, format);
             }
-            using (var fs = File.OpenRead(path)) Read(fs, format);
             if (meshData.Count == 0 && File.Exists(path + SidecarExtension)) ReadMeshDataLines(File.ReadAllLines(path + SidecarExtension));
         }
 
