@@ -106,31 +106,39 @@ namespace DentalNesting
             }
         }
 
+        /// <summary>
+        /// An empty entry, for the XML serializer of the queue entries' metadata caches, which also
+        /// needs the public setters.
+        /// </summary>
+        public MaterialBlockLibraryEntry()
+        {
+        }
+
         private readonly string MaterialColor;
         private readonly string MachineLongDescriptorNameOnWrite;
 
-        public string FileName { get; private set; }
-        public string MaterialBlockID { get; private set; }
-        public string MaterialDescriptor { get; private set; }
-        public string MaterialBlockLotNr { get; private set; }
-        public string MaterialBlockLabelSN { get; private set; }
+        public string FileName { get; set; }
+        public string MaterialBlockID { get; set; }
+        public string MaterialDescriptor { get; set; }
+        public string MaterialBlockLotNr { get; set; }
+        public string MaterialBlockLabelSN { get; set; }
 
         /// <summary>
         /// The scale factor the blank is used with (1 for unscaled blanks).
         /// </summary>
-        public double ScaleFactor { get; private set; }
+        public double ScaleFactor { get; set; }
 
         /// <summary>
         /// The blank height in mm; from the blank type when the file does not say. NaN when unknown.
         /// </summary>
-        public double Height { get; private set; }
+        public double Height { get; set; }
 
         /// <summary>
         /// The product code colour ID of the blank's colour, else of its blank type.
         /// </summary>
-        public string ProductCodeColorId { get; private set; }
+        public string ProductCodeColorId { get; set; }
 
-        public string MandrelID { get; private set; }
+        public string MandrelID { get; set; }
 
         /// <summary>
         /// True when the machine the blank was nested for can produce it (it has a production

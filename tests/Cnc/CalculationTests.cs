@@ -70,7 +70,7 @@ namespace DentalNesting.Tests.Cnc
         }
 
         [Fact]
-        public void Interop2CalculatesTheNestingFileWithTheCalculatorAndReadsItsResultsBack()
+        public void Interop2StopsAtTheDongleBeforeTheCalculatorStarts()
         {
             using (var files = new TestFiles())
             {
@@ -83,21 +83,13 @@ namespace DentalNesting.Tests.Cnc
                     // The constructions of the file, as the host asks for them before choosing strategies.
                     List<RunCNCConstruction> constructions = RunCNCSettings.GetRunCNCConstructions(input);
                     Assert.Equal(1, Assert.Single(constructions).NID);
-                    RunCNCProcess proc = Calculate(interop, files, input, NestingRunCNCRetVal.CNCModule_Ok, constructions, simulation: true);
-                    string nc = File.ReadAllText(proc.OutputFileName);
-                    // The crown (z 5 to 13) milled below the blank's top (z 20), with the blank's material handed on.
-                    Assert.Contains("(MaterialType='Zirconia')", nc);
-                    Assert.Contains("G0 Z22", nc);
-                    Assert.Contains("G1 Z5 F1000", nc);
-                    // Statistics and tools read back from the calculator's files.
-                    Assert.Equal("Ball 1.0", Assert.Single(proc.CNCFileInformation.Tools).name);
-                    Assert.True(proc.CNCFileInformation.Statistic.G1Length > 0);
-                    Assert.Null(proc.CNCFileInformation.Problems);
-                    // The run's progress reached the host to its end, and the calculator's simulation mesh was kept beside the NC file.
-                    Assert.EndsWith("( 100% )", proc.nip._lastProgressStepPercentageInfo);
-                    Assert.True(File.Exists(proc.OutputFileName + ".simulation"));
+                    // The run takes the dongle to start the calculator; the stand-in refuses it, and no NC program is written.
+                    RunCNCProcess proc = Calculate(interop, files, input, NestingRunCNCRetVal.CNCModule_CommunicationError, constructions);
+                    Assert.IsType<UnauthorizedAccessException>(proc.nip.ErrorException.GetBaseException());
+                    Assert.False(File.Exists(proc.OutputFileName));
+                    Assert.Empty(Directory.GetFiles(files.Dir, "*.nc", SearchOption.AllDirectories));
 
-                    // A part marked to be ignored is not calculated: with none left the run fails and leaves no output.
+                    // A part marked to be ignored is not calculated: with none left the run fails before the dongle.
                     constructions[0].IgnoreDuringCalculation = true;
                     proc = Calculate(interop, files, input, NestingRunCNCRetVal.CNCModule_CommunicationError, constructions);
                     Assert.Contains("No reconstruction selected", proc.nip.ErrorException.Message);

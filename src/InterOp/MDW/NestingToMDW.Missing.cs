@@ -1488,15 +1488,25 @@ namespace DentalNesting.InterOp.MDW
 				{
 					childProcesses.Add(p);
 				}
+				// the dongle is held while the calculator starts, until it reports progress
+				DAccessSynchronizer di = null;
 				try
 				{
+					SendTextMessage("Calculation dsync ...", (int)MessageType.MainStepMessage);
+					di = new DAccessSynchronizer();
 					CNCInteropTools.StartCalculatorProcess(p);
 					SendTextMessage("Calculation running ...", (int)MessageType.MainStepMessage);
 
 					while (!p.WaitForExit(100))
 					{
 						int percentage;
-						if (CNCInteropTools.TryReadProgressPercentage(progressPath, out percentage) && percentage != CurrentPercentage)
+						bool progress = CNCInteropTools.TryReadProgressPercentage(progressPath, out percentage);
+						if (progress && di != null)
+						{
+							di.Dispose();
+							di = null;
+						}
+						if (progress && percentage != CurrentPercentage)
 						{
 							CurrentPercentage = percentage;
 							NumberOfMainStepsDone = (int)(startStep + stepsCalculation * percentage / 100.0);
@@ -1508,6 +1518,7 @@ namespace DentalNesting.InterOp.MDW
 				}
 				finally
 				{
+					di?.Dispose();
 					CNCInteropTools.StopReadingOutput(p);
 					lock (childProcesses)
 					{
