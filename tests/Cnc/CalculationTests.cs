@@ -12,8 +12,9 @@ using Xunit;
 namespace DentalNesting.Tests.Cnc
 {
     /// <summary>
-    /// Issue 12: the Interop 2 and 3 calculations, run as RunCNCProcess runs them, on a nesting file with blank and
-    /// crown, with the calculator stand-in (stubs/Calculator) found through the InterOpPath setting.
+    /// Issues 12 and 18: the Interop 2 and 3 runs, run as RunCNCProcess runs them, on a nesting file with blank and
+    /// crown, with the calculator stand-in (stubs/Calculator) found through the InterOpPath setting; Interop 2 stops
+    /// at the dongle.
     /// </summary>
     [Collection("Nesting statics")]
     public class CalculationTests
