@@ -61,10 +61,10 @@ namespace DentalNesting.Tests.Cnc
         }
 
         /// <summary>Runs the calculation of input for a machine of the interop, as the module's RunCNCProcess does.</summary>
-        static RunCNCProcess Calculate(NestingInteropInterface interop, TestFiles files, string input, NestingRunCNCRetVal expected, List<RunCNCConstruction> constructions = null, bool simulation = false)
+        static RunCNCProcess Calculate(NestingInteropInterface interop, TestFiles files, string input, NestingRunCNCRetVal expected, List<RunCNCConstruction> constructions = null)
         {
             var machine = new MachineDescriptor { MachineNameGeneric = "GenericMill", NestingInteropInterface = interop };
-            var proc = new RunCNCProcess(machine, input, Path.Combine(files.Dir, "out.nc")) { StrategyName = files.Write("strategy.xml", "<script/>"), RunCNCConstructions = constructions, TryToCreateSimulationFile = simulation };
+            var proc = new RunCNCProcess(machine, input, Path.Combine(files.Dir, "out.nc")) { StrategyName = files.Write("strategy.xml", "<script/>"), RunCNCConstructions = constructions };
             NestingRunCNCRetVal result = proc.Run();
             Assert.True(expected == result, result + ": " + proc.nip?.ErrorException);
             return proc;
