@@ -601,8 +601,8 @@ namespace DentalNesting.CNCFileInformation
 
             // The replacement relies on the enum name of these three inlay types containing
             // "INLAY". Otherwise Replace would silently change nothing.
-            Trace.Assert(elementtype.Contains("INLAY"));
-            return elementtype.Replace("INLAY", replacementSurfaceType);
+            Trace.Assert(elementtype.ToUpperInvariant().Contains("INLAY"));
+            return elementtype.ToUpperInvariant().Replace("INLAY", replacementSurfaceType);
         }
         /// <summary>
         /// Merges the list into its first element in place. Any field still blank there takes the

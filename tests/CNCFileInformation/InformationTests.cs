@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using DentalBaseDotNet;
 using DentalData;
 using DentalNesting.CNCFileInformation;
 using Xunit;
@@ -262,6 +264,26 @@ namespace DentalNesting.Tests.CNCFileInformation
                 string xml = files.Write("info.xml", Doc(Problems("Collision")));
                 Assert.Equal("CNCProblem.Collision " + NL, Information.CreateCNCProblemString(xml, true, false));
                 Assert.Null(Information.CreateCNCProblemString(xml, false, false));
+            }
+        }
+
+        // With the veneer setting, an inlay-family part of a veneer or overlay crown gets INLAY replaced in its upper-case type name.
+        [Fact]
+        public void InlayTypesOfAVeneerOrOverlayCrownAreRenamedWithTheSetting()
+        {
+            bool saved = Config.ApplicationSettings.NestingCNCInformationElementTypeInlayToVeneer;
+            TraceListener[] listeners = Trace.Listeners.Cast<TraceListener>().ToArray();
+            try
+            {
+                Config.ApplicationSettings.NestingCNCInformationElementTypeInlayToVeneer = true;
+                Trace.Listeners.Clear();    // a failing Trace.Assert must not stop the runner
+                Assert.Equal("VENEER", Information.ConvertSurfaceTypeToElementTypeString("Veneer", SurfaceType.Inlay));
+                Assert.Equal("OVERLAYCROWNONLAY", Information.ConvertSurfaceTypeToElementTypeString("OverlayCrown", SurfaceType.InlayOnlay));
+            }
+            finally
+            {
+                Trace.Listeners.AddRange(listeners);
+                Config.ApplicationSettings.NestingCNCInformationElementTypeInlayToVeneer = saved;
             }
         }
 
