@@ -992,12 +992,12 @@ namespace DentalNesting
         {
             get
             {
-                // When not configured, the application setting being on gives an explicit false,
+                // When not configured, the application setting being on gives an explicit true,
                 // and otherwise null.
                 if (_MockupToothSpecificStrategy != null)
                     return this._MockupToothSpecificStrategy;
                 if (DentalData.Config.ApplicationSettings.NestingMaterialStrategiesMockupToothSpecificDefault)
-                    return false;
+                    return true;
                 return null;
             }
             set
