@@ -120,10 +120,14 @@ namespace DentalNesting
                 return null;
             }
 
-            // When constructions are given, only the implant library restriction decides and the
-            // collet check is skipped; an undecided check counts as allowed.
+            // When constructions are given, the machine's collet type and the implant library
+            // restriction decide; an undecided check counts as allowed.
             if (rncsOrNull != null && rncsOrNull.Count > 0)
             {
+                if (machineDescriptor != null && !IsCNCStrategyParameterColletTypeValidForMachine(machineDescriptor, sp))
+                {
+                    return false;
+                }
                 // All returns true for every parameter only if each construction accepts it.
                 return rncsOrNull.All(r => sp.IsRestrictedToImplantLibraryCAMDescriptorCheck(null, r) ?? true);
             }

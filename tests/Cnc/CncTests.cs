@@ -180,6 +180,17 @@ namespace DentalNesting.Tests.Cnc
             Assert.Same(coarse, sel.LastSelection);
         }
 
+        // With constructions given, a parameter needing a collet the machine has not selected is not the default.
+        [Fact]
+        public void DefaultForConstructionsSkipsAParameterWhoseColletDoesNotFitTheMachine()
+        {
+            var machine = new MachineDescriptor { ColletTypes = { new MachineColletType { Keyword = "A", IsDefault = 1 }, new MachineColletType { Keyword = "B" } } };
+            var onB = new CNCStrategyParameter { Name = "OnB", ColletTypeKeywordRequired = "B" };
+            var onA = new CNCStrategyParameter { Name = "OnA", ColletTypeKeywordRequired = "A" };
+            var sel = new CNCStrategyParameterSelection { StrategyParameters = { onB, onA } };
+            Assert.Same(onA, sel.GetDefault(new List<RunCNCConstruction> { new RunCNCConstruction() }, machine));
+        }
+
         // --- RunCNCConstruction helpers on the CNC files of a blank ---
 
         [Fact]
