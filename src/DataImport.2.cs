@@ -1395,7 +1395,7 @@ namespace DentalNesting
                                                 {
                                                     // The projected curve is labelled as margin line
                                                     // before it is stored.
-                                                    var meshCurvature = MeshWay.ProjectMeshCurveWithoutSubdivision(retVal, axisOfInsertionOutline, 1.0, true, true, true);
+                                                    var meshCurvature = MeshWay.ProjectMeshCurveWithoutSubdivision(retVal, t.MarginOverpress, 1.0, true, true, true);
                                                     emergenceProfileProjection = meshCurvature;
                                                     if (meshCurvature != null && meshCurvature.Count > 0)
                                                     {
@@ -1721,7 +1721,7 @@ namespace DentalNesting
                                                             {
                                                                 var objectVertex = objectPart_closestPoint.Vertex;
                                                                 objectVertex.SurfaceType = SurfaceType.ATTACHMENT;
-                                                                objectVertices.Add(viewerObj.GetIndexInMesh(objectVertex));
+                                                                objectVertices.Add(retVal.GetIndexInMesh(objectVertex));
 
                                                                 nMatch++;
                                                             }
