@@ -28,13 +28,14 @@ namespace DentalNesting
                 return null;
 
             Reconstruction rr = null;
+            bool tryBlockCompleted = false;
 
             try
             {
                 string fext = Path.GetExtension(fname).ToLowerInvariant();
 
-                // The returned null stands even though the finally block still runs its fallbacks
-                // on rr.
+                // The returned null stands; the finally block runs no fallbacks after an early
+                // return.
                 if (fext.EndsWith(".cam") || fext.EndsWith(".inf"))
                     return null;
 
@@ -133,6 +134,7 @@ namespace DentalNesting
                             // Count starts at 0 so that an import producing no margins is still
                             // recognised by the fallback in finally.
                             rr.SetMeshData_Int("SubObject_Count", 0);
+                            Dictionary<DentalCAMReaders.Importer.CAMMargin, ViewerObject> importedImplantGeometryComponents = new Dictionary<DentalCAMReaders.Importer.CAMMargin, ViewerObject>();
                             try
                             {
                                 if ((cc.Margins == null) || (cc.Margins.Count == 0))
@@ -142,7 +144,6 @@ namespace DentalNesting
 
                                 List<DentalCAMReaders.Importer.CAMMargin> displayedMargins = new();
                                 HashSet<string> importedStlFileNames = new HashSet<string>();
-                                Dictionary<DentalCAMReaders.Importer.CAMMargin, ViewerObject> importedImplantGeometryComponents = new Dictionary<DentalCAMReaders.Importer.CAMMargin, ViewerObject>();
 
                                 if ((cc.Margins != null) && (cc.Margins.Count > 0))
                                 {
@@ -307,7 +308,7 @@ namespace DentalNesting
                                                                 //**********************************************************************
                                                                 // Only import Implant-Geometry when no Impant-Margin has been loaded...
                                                                 //**********************************************************************
-                                                                if (!cc.Margins.Exists(m => (m.Type == DentalCAMReaders.Importer.MarginType.ImplantGeometry) && (m.ToothId >= 0) && (part.ToothIdList != null && part.ToothIdList.Contains(m.ToothId))))
+                                                                if ((cc.Margins == null) || !cc.Margins.Exists(m => (m.Type == DentalCAMReaders.Importer.MarginType.ImplantGeometry) && (m.ToothId >= 0) && (part.ToothIdList != null && part.ToothIdList.Contains(m.ToothId))))
                                                                 {
                                                                     try
                                                                     {
@@ -346,7 +347,7 @@ namespace DentalNesting
 
                                                                                                 ViewerObject fIdentMesh = vo2;
 
-                                                                                                foreach (var m in cc.Margins)
+                                                                                                foreach (var m in cc.Margins ?? new List<DentalCAMReaders.Importer.CAMMargin>())
                                                                                                 {
                                                                                                     // The tooth is taken from the first CementGap margin
                                                                                                     // with more than three points whose box center,
@@ -391,6 +392,9 @@ namespace DentalNesting
                                                                                         // handle boundary exception
                                                                                         pmc.Add(new DentalCAMReaders.Importer.ParseMessage("BorderProblem in ImplantGeometry:" + file.FileName + ". ", DentalCAMReaders.Importer.ParseMessageType.Warning));
                                                                                     }
+
+                                                                                    if (!importedImplantGeometryComponents.ContainsValue(vo2))
+                                                                                        vo2.Dispose();
                                                                                 }
                                                                             }
                                                                             else
@@ -1309,6 +1313,11 @@ namespace DentalNesting
                                     rr = null;
                                 }
                             }
+                            finally
+                            {
+                                foreach (var voImplant in importedImplantGeometryComponents.Values)
+                                    voImplant.Dispose();
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -1322,6 +1331,8 @@ namespace DentalNesting
                         ErrorReporting.HandleException(new Exception("CAMConstruction-DataImportError", ex), false);
                     }
                 }
+
+                tryBlockCompleted = true;
             }
             finally
             {
@@ -1332,7 +1343,7 @@ namespace DentalNesting
                     rr = null;
                 }
 
-                if (rr == null)
+                if ((rr == null) && tryBlockCompleted)
                 {
                     // The fallback reloads natively supported files as plain meshes. An empty mesh
                     // is disposed, and the next calls then run with rr null.
