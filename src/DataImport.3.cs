@@ -22,7 +22,7 @@ namespace DentalNesting
         /// <summary>
         /// Tries native load, construction info, 3OX, XNC decryption and CAM construction readers
         /// in that order; the last two run only for matching extensions. Whatever leaves rec null
-        /// or empty falls to the raw import in the finally block, and the method returns null when
+        /// or empty without an early return falls to the raw import in the finally block, and the method returns null when
         /// nothing loads. doNotTryToImportRawData tells the caller that a reader claimed the file
         /// without producing a result.
         /// </summary>
@@ -36,15 +36,20 @@ namespace DentalNesting
                 return null;
 
             Reconstruction rec = null;
+            bool skipFallbackImport = false;
             try
             {
                 // The extension includes the dot and is lower-cased: "Case.CAM" gives ".cam".
                 string ext = Path.GetExtension(fname).ToLowerInvariant();
                 if (ext.EndsWith(".cam"))
+                {
+                    skipFallbackImport = true;
                     return null;
+                }
 
                 if (ext.EndsWith(".inf"))
                 {
+                    skipFallbackImport = true;
                     return null;
                 }
 
@@ -125,6 +130,7 @@ namespace DentalNesting
                     // import is off.
                     if (doNotTryToImportRawData && !Config.ApplicationSettings.NestingExternalSTLImportAllowed)
                     {
+                        skipFallbackImport = true;
                         return null;
                     }
                 }
@@ -256,7 +262,10 @@ namespace DentalNesting
                     if (ext == ".stl")
                     {
                         if (!Config.ApplicationSettings.NestingExternalSTLImportAllowed)
+                        {
+                            skipFallbackImport = true;
                             return null;
+                        }
                         try
                         {
                             ParseMessageCollection messages = new ParseMessageCollection();
@@ -280,6 +289,7 @@ namespace DentalNesting
                                 bool validMetaData = false;
                                 rec = new Reconstruction(Nesting);
                                 rec.SetMeshData_Int("SubObject_Count", 0);
+                                Dictionary<CAMMargin, ViewerObject> MarginImplantDisc = new Dictionary<CAMMargin, ViewerObject>();
                                 try
                                 {
                                     if (cc.Margins == null || cc.Margins.Count == 0)
@@ -290,7 +300,6 @@ namespace DentalNesting
                                     List<CAMMargin> margins = new List<CAMMargin>();
                                     HashSet<string> loadedImplantGeometryFileNames = new HashSet<string>();
 
-                                    Dictionary<CAMMargin, ViewerObject> MarginImplantDisc = new Dictionary<CAMMargin, ViewerObject>();
                                     if (cc.Margins != null && cc.Margins.Count > 0)
                                     {
                                         // These presence flags look at all margins, including
@@ -442,7 +451,7 @@ namespace DentalNesting
                                                                     // An implant part is skipped when any
                                                                     // ImplantGeometry margin with a real tooth id
                                                                     // belongs to one of its teeth.
-                                                                    if (!cc.Margins.Exists(m => (m.Type == MarginType.ImplantGeometry && m.ToothId >= 0 && camPart.ToothIdList != null && camPart.ToothIdList.Contains(m.ToothId))))
+                                                                    if (cc.Margins == null || !cc.Margins.Exists(m => (m.Type == MarginType.ImplantGeometry && m.ToothId >= 0 && camPart.ToothIdList != null && camPart.ToothIdList.Contains(m.ToothId))))
                                                                     {
                                                                         //only if parts has no margin with toothId
                                                                         try
@@ -479,7 +488,7 @@ namespace DentalNesting
 
                                                                                                 CAMMargin toothmarginfile = null;
                                                                                                 ViewerObject viewerImplMarginDisc = v;
-                                                                                                foreach (var margin in cc.Margins)
+                                                                                                foreach (var margin in cc.Margins ?? new List<CAMMargin>())
                                                                                                 {
                                                                                                     // Only cement-gap margins with more than 3 points
                                                                                                     // are tested. The first whose box centre lies on a
@@ -528,6 +537,9 @@ namespace DentalNesting
                                                                                             // component is tried.
                                                                                             messages.Add(new ParseMessage("BorderProblem in ImplantGeometry:" + file.FileName + ". ", ParseMessageType.Warning));
                                                                                         }
+
+                                                                                        if (!MarginImplantDisc.ContainsValue(v))
+                                                                                            v.Dispose();
                                                                                     }
                                                                                 }
                                                                                 else
@@ -1437,6 +1449,7 @@ namespace DentalNesting
                                             {
                                                 rec.Dispose();
                                                 rec = null;
+                                                skipFallbackImport = true;
                                                 return null;
                                             }
                                         }
@@ -1446,6 +1459,7 @@ namespace DentalNesting
                                             {
                                                 rec.Dispose();
                                                 rec = null;
+                                                skipFallbackImport = true;
                                                 return null;
                                             }
                                             doNotTryToImportRawData = false;
@@ -1473,6 +1487,11 @@ namespace DentalNesting
                                         rec = null;
                                     }
                                 }
+                                finally
+                                {
+                                    foreach (var disc in MarginImplantDisc.Values)
+                                        disc.Dispose();
+                                }
                             }
                         }
                         catch (Exception exc)
@@ -1496,7 +1515,7 @@ namespace DentalNesting
                     rec = null;
                 }
 
-                if (rec == null)
+                if (rec == null && !skipFallbackImport)
                 {
                     // as a fall back try to import as an external tooth if enabled
                     if (Nesting.IsSupportedImportFileType(fname, false, false))
