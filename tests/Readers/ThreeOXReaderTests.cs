@@ -132,6 +132,17 @@ namespace DentalNesting.Tests.Readers
             }
         }
 
+        // A CAM file listed twice in a model element is imported once, not refused as a match that is not unique.
+        [Fact]
+        public void CamFileListedTwiceIsImportedOnce()
+        {
+            using (var files = new TestFiles())
+            {
+                var info = Import(files, Element(Tooth(8, "Crown"), Cam("Order.stl", "Order.stl")));
+                Assert.Equal("Order.stl", Assert.Single(info.ConstructionFileList).Filename);
+            }
+        }
+
         [Fact]
         public void ImplantFileGivesTheImplantAxesOfTheOrderTeeth()
         {
@@ -158,7 +169,9 @@ namespace DentalNesting.Tests.Readers
             using (var files = new TestFiles())
             {
                 files.Write("ImplantDirectionPosition_8.xml", "<root><ToothIndex unn=\"20\">" + V("Direction", 0, 0, 1) + "</ToothIndex></root>");
-                var info = Import(files, Element(Tooth(8, "Crown", V("InsertionDirLower", 0, 0, -1)), Cam("Order.stl", "Order.pts", "ImplantDirectionPosition_8.xml")));
+                // An implant file that cannot be read is one more warning, not a failed import.
+                files.Write("ImplantDirectionPosition_9.xml", "<root>");
+                var info = Import(files, Element(Tooth(8, "Crown", V("InsertionDirLower", 0, 0, -1)), Cam("Order.stl", "Order.pts", "ImplantDirectionPosition_8.xml", "ImplantDirectionPosition_9.xml")));
                 Assert.Equal(new[] { "PTSImportError", "ImplantXmlImportError" },
                     info.XmlLoaderImportWarnings.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(w => w.Split('(')[0].Split('.').Last()).Distinct());
                 Assert.Contains("NoMatchingToothNumber", info.XmlLoaderImportWarnings);

@@ -107,7 +107,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                 {
                                     string filename = camFile.Path;
                                     if (string.IsNullOrWhiteSpace(filename)
-                                        || list.Any(x => x.Key == filename))
+                                        || list.Any(x => x.Key == Path.Combine(Path.GetDirectoryName(order3OX.XmlLoaderFullFilePath), Path.GetFileName(filename))))
                                         continue;
 
                                     string fileNameOnly = Path.GetFileName(filename);
@@ -141,7 +141,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                 // files was added.
                                 if (!anyAdded
                                 && !string.IsNullOrWhiteSpace(filename)
-                                && !list.Any(x => x.Key == filename))
+                                && !list.Any(x => x.Key == Path.Combine(Path.GetDirectoryName(order3OX.XmlLoaderFullFilePath), Path.GetFileName(filename))))
                                 {
 
                                     string fileNameOnly = Path.GetFileName(filename);
@@ -497,7 +497,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                         // ignores that setting.
                         if (iRoundFileNameMatch == 0 && (importedMargin || (Config.ApplicationSettings.Nesting3OXImportCAMFileNameStrictMatch && iCamTypeFileMatching == 0)))
                             break;
-                        foreach (CAMFile camFile in modelElement.CAMFiles.CAMFileList)
+                        foreach (CAMFile camFile in modelElement.CAMFiles?.CAMFileList ?? Enumerable.Empty<CAMFile>())
                         {
                             if(!string.IsNullOrWhiteSpace(camFile.Path))
                             {
@@ -674,7 +674,7 @@ namespace DentalNesting.DentalCAMReaders.CAMReader3OX
                                         {
                                             var implantDirectionCollection = DentalCAMReaders.CAMReaderD3S.D3SImplantDirectionPosition.LoadD3SImplantDirectionPositionContainer(camFileFilePath);
                                             if (implantDirectionCollection == null)
-                                                return null;
+                                                throw new Exception("ImplantDirectionPosition could not be loaded");
                                             if (implantDirectionCollection.Teeth.IsNullOrEmpty())
                                                 throw new Exception("Teeth is empty");
                                             bool anyImplant = false;
