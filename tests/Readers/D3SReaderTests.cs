@@ -116,6 +116,18 @@ namespace DentalNesting.Tests.Readers
             }
         }
 
+        // Only the innermost elements give margins; a parent's text does not repeat its children's points as a margin of its own.
+        [Fact]
+        public void NestedAscElementsGiveOnlyTheInnerMargins()
+        {
+            using (var files = new TestFiles())
+            {
+                files.Write("job.stl", ReaderTest.Stl);
+                var c = Assert.Single(CAMConstructionProvider.Load(files.Write("job.asc", "<Margins>\n<M1>\n0 0 1\n<\\M1>\n<M2>\n0 0 2\n<\\M2>\n<\\Margins>\n"), new ParseMessageCollection()));
+                Assert.Equal(new[] { ("M1", 1), ("M2", 1) }, c.Margins.Select(m => (m.Name, m.Points.Count)));
+            }
+        }
+
         [Fact]
         public void BrokenAscKeepsItsMeshButHasNoMargins()
         {

@@ -64,11 +64,11 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
 
 
 			var root = xd.Root;
-			// Descendants includes nested elements, so a parent containing point lines may also
-			// match and duplicate its children's points.
+			// Descendants includes nested elements; only elements without child elements are read,
+			// so a parent does not duplicate its children's points.
 			foreach (var node in root.Descendants())
 			{
-				if (node.NodeType == System.Xml.XmlNodeType.Element)
+				if (node.NodeType == System.Xml.XmlNodeType.Element && !node.HasElements)
 				{
 					var val = node.Value;
 					var match = xyzRegex.IsMatch(val);
