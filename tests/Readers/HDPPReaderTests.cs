@@ -31,10 +31,11 @@ namespace DentalNesting.Tests.Readers
                 Assert.Equal(("Blank98", "m1", "C", "PMMA"), (c.BlankName, c.BlankMap, c.BlankCoverName, c.BlankMaterial));
                 var part = Assert.Single(c.Parts);
                 Assert.Equal((1, CAMPartType.PreformBlankDenture, Path.ChangeExtension(hdpp, ".stl")), (part.Id, part.Type, part.CAMFiles.Single().FileName));
-                Assert.Equal(new[] { (MarginType.ProstheticBasePlate, 2), (MarginType.ProstheticTeethShell, 1) }, c.Margins.Select(m => (m.Type, m.Points.Count)));
-                Assert.Equal(new[] { (new Vec3(1, 0, 0), new Vec3(1, 0, 1)), (new Vec3(0, 4.5, 0), new Vec3(0, 4.5, 1)) },
+                Assert.Equal(new[] { (MarginType.ProstheticBasePlate, 2), (MarginType.ProstheticTeethShell, 1), (MarginType.ProstheticAlveolarRidge, 1) }, c.Margins.Select(m => (m.Type, m.Points.Count)));
+                Assert.Equal(new[] { (new Vec3(1, 0, 0), new Vec3(1, 0, 1)), (new Vec3(0, 4.5, 0), new Vec3(0, 4.5, 1)), (new Vec3(9, 9, 9), new Vec3(9, 9, 10)) },
                     c.Margins.Select(m => (m.Axes.Single().SourcePoint, m.Axes[0].TargetPoint)));
-                var centre = new Vec3(2 / 3.0, 1.5, 0);
+                Assert.Equal(new bool?[] { null, null, true }, c.Margins.Select(m => m.Axes[0].NotAMillingAxis));
+                var centre = new Vec3(2.75, 3.375, 2.25);
                 Assert.Equal(new[] { ("Direction", centre, centre + new Vec3(0, 0, 1)), ("SecondaryDirection", centre, centre + new Vec3(1, 0, 0)) },
                     c.Axes.Select(a => (a.Id, a.SourcePoint, a.TargetPoint)));
             }

@@ -155,10 +155,9 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderHDPP
 							case "alveolarridge":
 								marginCam.Type = MarginType.ProstheticAlveolarRidge;
 								notAMillingAxis = true;
-								// continue skips the rest of the loop body, so alveolar ridge
-								// margins are never added and never contribute to the centroids or
-								// axes; the assignments before it have no effect.
-								continue;
+								// Alveolar ridge margins are added like the others, but their
+								// direction axis is marked as not a milling axis.
+								break;
 							case "baseplate":
 								marginCam.Type = MarginType.ProstheticBasePlate;
 								break;
