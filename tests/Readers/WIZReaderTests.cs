@@ -56,6 +56,18 @@ namespace DentalNesting.Tests.Readers
             }
         }
 
+        // Curve C1 takes only its own lines, not those of C10 and up.
+        [Fact]
+        public void TenCurvesKeepTheirOwnAngles()
+        {
+            using (var files = new TestFiles())
+            {
+                string cam = files.Write("case.cam", Job("01", Enumerable.Range(1, 10).SelectMany(i => new[] { $"Curve=C{i} AngleA={i}", $"Curve=C{i} AngleB={-i}" }).ToArray()));
+                var c = Assert.Single(CAMConstructionProvider.Load(cam, new ParseMessageCollection()));
+                Assert.Equal(Enumerable.Range(1, 10).Select(i => ((double)i, (double)-i)), c.WIZ_MarginAngles.Select(m => (m.AngleA, m.AngleB)));
+            }
+        }
+
         [Fact]
         public void JobBlocksNeedAJobEndAndTheirFileLines()
         {

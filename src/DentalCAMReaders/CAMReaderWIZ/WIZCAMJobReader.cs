@@ -187,9 +187,10 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderWIZ
                     // look for C1 and C2.
                     for (int i = 1; i <= propertyLine.Count / 2; i++)
                     {
-                        // This prefix match is case-sensitive and "Curve=C1" also matches
-                        // "Curve=C10", so with ten or more curves C1 collects C10's lines too.
-                        List<string> cLines = propertyLine.Where(a => a.StartsWith("Curve=C" + i.ToString())).ToList();
+                        // This prefix match is case-sensitive and must not be followed by a digit,
+                        // so "Curve=C1" does not match "Curve=C10".
+                        string curvePrefix = "Curve=C" + i.ToString();
+                        List<string> cLines = propertyLine.Where(a => a.StartsWith(curvePrefix) && (a.Length == curvePrefix.Length || !char.IsDigit(a[curvePrefix.Length]))).ToList();
                         if (cLines.Count > 0)
                         {
                             Curve curve = new Curve();
