@@ -54,6 +54,32 @@ namespace DentalNesting.Tests.Readers
             }
         }
 
+        // In a folder import a critical message from an earlier file does not stop a later mesh from loading its job.
+        [Fact]
+        public void FolderLoadKeepsLaterJobsAfterACriticalFile()
+        {
+            using (var files = new TestFiles())
+            {
+                string dir = files.Folder("jobs");
+                File.WriteAllText(Path.Combine(dir, "lone.asc"), "<M1>\n0 0 1\n<\\M1>\n");
+                File.WriteAllText(Path.Combine(dir, "case.hdpp"), Part("<restauration/>"));
+                File.WriteAllText(Path.Combine(dir, "case.stl"), ReaderTest.Stl);
+                var settings = DentalData.Config.ApplicationSettings;
+                bool allowed = settings.NestingDataImportAllowHDPP;
+                try
+                {
+                    settings.NestingDataImportAllowHDPP = true;
+                    var msgs = new ParseMessageCollection();
+                    Assert.Equal("HDDP1", Assert.Single(CAMConstructionProvider.Load(dir, msgs)).CAMFileFormatDescriptor);
+                    Assert.Equal(new[] { "CAMReader.Load.IncompleteData" }, ReaderTest.Keys(msgs));
+                }
+                finally
+                {
+                    settings.NestingDataImportAllowHDPP = allowed;
+                }
+            }
+        }
+
         [Fact]
         public void StlBesideAnHdppIsLoadedThroughItOnlyWhenAllowed()
         {

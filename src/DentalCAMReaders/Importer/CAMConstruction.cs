@@ -287,9 +287,9 @@ namespace DentalNesting.DentalCAMReaders.Importer
                 case ".stl":
                     // The STL holds no job data, so the project file next to it is located first.
                     string camJobName = ResolveCAMProjectFromSTL(fullFileName, parseMessages);
-                    // HasCritical checks the whole collection, so a critical message added before
-                    // this call also stops here.
-                    if (parseMessages.HasCritical)
+                    // A critical message only stops here when the lookup itself failed, so earlier
+                    // messages in the collection do not stop this file.
+                    if (camJobName == null && parseMessages.HasCritical)
                     {
                         return null;
                     }
@@ -309,7 +309,7 @@ namespace DentalNesting.DentalCAMReaders.Importer
                         // Only constructions with a part listing this STL are returned, compared
                         // by file name ignoring case and folder. The list may be empty.
                         string name = Path.GetFileName(fullFileName);
-                        return camData.Where(c => c.Parts.Where(
+                        return camData.Where(c => c.Parts != null && c.Parts.Where(
                             p => p.CAMFiles.FirstOrDefault(f => Path.GetFileName(f.FileName).Equals(Path.GetFileName(name), StringComparison.InvariantCultureIgnoreCase)) != null).Count() > 0).ToList();
                     }
 
