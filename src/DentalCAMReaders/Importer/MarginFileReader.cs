@@ -72,9 +72,10 @@ namespace DentalNesting.DentalCAMReaders.Importer
         private static List<CAMMargin> GetMarginsAll(XDocument xdoc, MarginType marginType, ParseMessageCollection parseMessages)
         {
             List<CAMMargin> resCollection = new List<CAMMargin>();
-            // Descendants includes nested elements. Each element with parsable point lines becomes
-            // a margin named after its tag; elements without any are skipped.
-            foreach (XElement el in xdoc.Root.Descendants())
+            // Descendants includes nested elements; only elements without child elements are read,
+            // so a parent does not duplicate its children's points. Each element with parsable point
+            // lines becomes a margin named after its tag; elements without any are skipped.
+            foreach (XElement el in xdoc.Root.Descendants().Where(e => !e.HasElements))
             {
                 List<Vec3> points = ToVec3List(el, marginType, parseMessages);
 
@@ -85,7 +86,7 @@ namespace DentalNesting.DentalCAMReaders.Importer
                     newMargin.Points = points;
                     // The file names no tooth, so ToothId is set to -1.
                     newMargin.ToothId = -1;
-                    newMargin.Type = MarginType.Preparation;
+                    newMargin.Type = marginType;
                     resCollection.Add(newMargin);
                 }
             }
@@ -117,7 +118,7 @@ namespace DentalNesting.DentalCAMReaders.Importer
                         CAMMargin newMargin = new CAMMargin();
                         newMargin.Name = marginName;
                         newMargin.Points = points;
-                        newMargin.Type = MarginType.Preparation;
+                        newMargin.Type = marginType;
                         resCollection.Add(newMargin);
                     }
                 }
