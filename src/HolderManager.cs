@@ -421,9 +421,9 @@ namespace DentalNesting
 			//wenn hier abgezweigt wird, ist der name gleich oder soll nicht berücksichtigt werden
 			if (this.Diameter != mt.Diameter )
 				return false;
-			if ( this.FluteLength != mt.FluteLength)
+			if ( this.FluteLength != mt.FluteLength && !(Double.IsNaN(this.FluteLength) && Double.IsNaN(mt.FluteLength)))
 				return false;
-			if ( this.ShaftLength != mt.ShaftLength )
+			if ( this.ShaftLength != mt.ShaftLength && !(Double.IsNaN(this.ShaftLength) && Double.IsNaN(mt.ShaftLength)))
 				return false;
 			// Length uses the fallback getter. An explicit length of 20 therefore matches a tool
 			// with no length and flute 8 plus shaft 12.
@@ -582,11 +582,14 @@ namespace DentalNesting
 				{
 					// Parsing also uses the current culture, so text produced by the getter can be
 					// read back.
-					if (String.IsNullOrEmpty(value) || !Double.TryParse(value, out this._Width))
+					double width;
+					if (String.IsNullOrEmpty(value) || !Double.TryParse(value, out width))
 					{
 						this.NotifyPropertyChanged("Width");	//damit die Änderung, die im Grid schon drinsthet, wieder überschrieben wird
 						this.NotifyPropertyChanged("WidthString");	//damit die Änderung, die im Grid schon drinsthet, wieder überschrieben wird
 					}
+					else
+						this._Width = width;
 				}
 			}
 			[XmlIgnore]
@@ -598,11 +601,14 @@ namespace DentalNesting
 				}
 				set
 				{
-					if (String.IsNullOrEmpty(value) || !Double.TryParse(value, out this._Height))
+					double height;
+					if (String.IsNullOrEmpty(value) || !Double.TryParse(value, out height))
 					{
 						this.NotifyPropertyChanged("Height");	//damit die Änderung, die im Grid schon drinsthet, wieder überschrieben wird
 						this.NotifyPropertyChanged("HeightString");	//damit die Änderung, die im Grid schon drinsthet, wieder überschrieben wird
 					}
+					else
+						this._Height = height;
 				}
 			}
 		}
