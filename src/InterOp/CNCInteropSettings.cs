@@ -150,9 +150,9 @@ namespace DentalNesting.InterOp
             return null;
           }
         }
-        // Collapses doubled backslashes left by combining, which also turns a leading UNC prefix
-        // into a single backslash.
-        return path2_1.Replace("\\\\", "\\");
+        // Collapses doubled backslashes left by combining, while a leading UNC prefix
+        // keeps its double backslash.
+        return (path2_1.StartsWith("\\\\") ? "\\" : "") + path2_1.Replace("\\\\", "\\");
       }
       set
       {
