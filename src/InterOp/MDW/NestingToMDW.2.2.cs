@@ -591,14 +591,14 @@ namespace DentalNesting.InterOp.MDW
 					{
 						if (ma.Center.isNaN_Or_Infinity == false && ma.Center.isZeroVector == false && ma.AxisZ.isNaN_Or_Infinity == false && ma.AxisZ.isZeroVector == false)
 						{
-							var pointNameB = "START_IE" + iIE.ToString();
+							var pointNameB = "START_IE" + (iIE + iIT).ToString();
 							mwdBuilder.AppendLine(pointNameB);
 							var pointB_mwdString = "";
 							mwdBuilder.AppendLine(pointB_mwdString = MDWPointString(ma.Center));
 							// The second point lies one unit along the attachment axis from the
 							// center.
 							mwdBuilder.AppendLine(MDWPointString(ma.Center + ma.AxisZ));
-							mwdBuilder.AppendLine("END_IE" + iIE.ToString());
+							mwdBuilder.AppendLine("END_IE" + (iIE + iIT).ToString());
 							if (ma.IsTextAttachment ?? false)
 								iIT++;
 							else
