@@ -628,13 +628,13 @@ namespace DentalNesting.InterOp.MDW
                         && !ma.AxisZ.isNaN_Or_Infinity && !ma.AxisZ.isZeroVector
                         )
                     {
-                        string dir = ("START_IE" + attachmentCounter.ToString());
+                        string dir = ("START_IE" + (attachmentCounter + attachmentTextCounter).ToString());
                         mwdBuilder.AppendLine(dir);
                         string mwdPoint = "";
                         mwdBuilder.AppendLine(mwdPoint = MDWPointString(ma.Center));
                         // The second point is one unit along AxisZ from the centre.
                         mwdBuilder.AppendLine(MDWPointString(ma.Center + ma.AxisZ));
-                        mwdBuilder.AppendLine("END_IE" + attachmentCounter.ToString());
+                        mwdBuilder.AppendLine("END_IE" + (attachmentCounter + attachmentTextCounter).ToString());
                         if (ma.IsTextAttachment == true)
                             attachmentTextCounter++;
                         else
