@@ -571,8 +571,8 @@ namespace DentalNesting.InterOp.MDW
                 // 1.5 give "Slot_3" + P + "CollisionBorder=1.5". Any input that changes the
                 // written mesh has to be part of it, or parts would share one file.
                 string matchingString = "";
-                // From here on this section needs a non-null mb.
-                if (mb.MaterialBlockSlotID != null)
+                // The slot is part of the key only when mb is given.
+                if (mb != null && mb.MaterialBlockSlotID != null)
                 {
                     matchingString += "Slot_" + mb.MaterialBlockSlotID;
                 }
