@@ -92,18 +92,20 @@ namespace DentalNesting.InterOp.MDW
       {
         outputDirectory += @"\";
       }
+      try
+      {
       var groupPart = new Part();
       groupPart.Out_Mode.format   = out_format;
       groupPart.name              = recoName;
       this.SetPartInformationFromReco(groupPart, mb, rec, recIndexInThisCalculation);
  
-      // Both flags stay false when no block type descriptor is given. The descriptor is still read
-      // unguarded just below and in the connector branches.
+      // Both flags stay false when no block type descriptor is given. The reads of the descriptor
+      // below and in the connector branches are guarded the same way.
       bool MBOSupportHolder         = materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.IsSupportHolderMaterial;
       bool MBOGrindingMatrerial     = materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.IsGrindingMaterial;
 
       // premill abutment case: preform placement
-      bool bRemovePremillMeshSTLPath  = materialBlockTypeDescriptor.PreformPlacementUsed;
+      bool bRemovePremillMeshSTLPath  = materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.PreformPlacementUsed;
 
       if (this.Nesting.MaterialBlockSupportHolderArea != null && this.Nesting.MaterialBlockSupportHolderArea.VertexCount > 0)
       {
@@ -123,13 +125,13 @@ namespace DentalNesting.InterOp.MDW
         {
           // If the holder area cannot be written, the connector from the block type descriptor is
           // used, as in the case without a holder area.
-          groupPart.connector_collcheck = materialBlockTypeDescriptor.SupportConnector;
+          groupPart.connector_collcheck = materialBlockTypeDescriptor?.SupportConnector;
         }
         this.Nesting.MaterialBlockSupportHolderArea.FileName = oldFileName;
       }
       else
       {
-        groupPart.connector_collcheck = materialBlockTypeDescriptor.SupportConnector;
+        groupPart.connector_collcheck = materialBlockTypeDescriptor?.SupportConnector;
       }
 
       // A failed copy is ignored, and blankSTL then keeps the caller's original path for the part
@@ -157,8 +159,6 @@ namespace DentalNesting.InterOp.MDW
       groupPart.is_support_holder    = MBOSupportHolder;
 
       SendTextMessage(recoLogMessagePrefix + " mesh");
-      try
-      {
         groupPart.blank = blankSTL;
 
         var recoFileName = outputDirectory + "reco" + MeshFileExtension;
@@ -488,8 +488,8 @@ namespace DentalNesting.InterOp.MDW
             SendLogMessage("Additional overall containment curve created with additional spacing of " + rme.MaterialEmptySpace.ToString() + moreInfo);
             containment = GreenBody.CreateDistanceMarker(rme, mbTightAABox, 0, false);
 
-            merged.Dispose();
             rme.MaterialToRemove.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final_source.eoff");
+            merged.Dispose();
             containment.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final.eoff");
             enlargedContainmentCurve = CreateCurveFromDistanceMarker(containment);
 
@@ -846,7 +846,7 @@ namespace DentalNesting.InterOp.MDW
 
         string curvesFile = outputDirectory + "curves.mwd";
         SendTextMessage(recoLogMessagePrefix + ".");
-        using (var fs = new FileStream(curvesFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+        using (var fs = new FileStream(curvesFile, FileMode.Create, FileAccess.Write, FileShare.None))
         {
           using (var sw = new StreamWriter(fs))
           {
