@@ -79,6 +79,8 @@ namespace DentalNesting.InterOp.MDW
 				outputDirectory = outputDirectory + "\\";
 			}
 
+			try
+			{
 			Part part = new Part();
 			part.Out_Mode.format = out_format;
 			part.name = recoName;
@@ -141,8 +143,6 @@ namespace DentalNesting.InterOp.MDW
 
 			SendTextMessage(recoLogMessagePrefix + " mesh", NestingTextMessage.eTextMessageType.Status);
 
-			try
-			{
 				part.blank = blankSTL;
 
 				string recostlPath = outputDirectory + "reco" + NestingToMDW.MeshFileExtension;
@@ -514,11 +514,11 @@ namespace DentalNesting.InterOp.MDW
 						SendLogMessage("Additional overall containment curve created with additional spacing of " + removeprop.MaterialEmptySpace + strMsg);
 						finalDistanceMarker = GreenBody.CreateDistanceMarker(removeprop, boxForDistanceMarkerCreation, 0, false);
 
+						removeprop.MaterialToRemove.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final_source.eoff");
 						//delete source
 						mergedSourceForFinalDistanceMarker.Dispose();
 
 
-						removeprop.MaterialToRemove.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final_source.eoff");
 						finalDistanceMarker.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final.eoff");
 
 
@@ -951,7 +951,7 @@ namespace DentalNesting.InterOp.MDW
 
 				SendTextMessage(recoLogMessagePrefix + ".", NestingTextMessage.eTextMessageType.Status);
 
-				using(FileStream fs = new FileStream(curvePath, System.IO.FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+				using(FileStream fs = new FileStream(curvePath, System.IO.FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					using(StreamWriter sw = new StreamWriter(fs))
 					{
