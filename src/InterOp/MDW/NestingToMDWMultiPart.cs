@@ -253,7 +253,7 @@ namespace DentalNesting.InterOp.MDW
 						// A machine stored in the blank must match the argument by long name,
 						// interop name or machine name, compared case-insensitively. Any other
 						// machine aborts the run.
-						if (String.IsNullOrEmpty(strMachineName) || strMachineName.ToLowerInvariant() == mda.LongDescriptorName.ToLowerInvariant() || strMachineName.ToLowerInvariant() == mda.MachineNameInterop.ToLowerInvariant() || strMachineName.ToLowerInvariant() == mda.MachineName.ToLowerInvariant())
+						if (String.IsNullOrEmpty(strMachineName) || strMachineName.ToLowerInvariant() == mda.LongDescriptorName.ToLowerInvariant() || strMachineName.ToLowerInvariant() == mda.MachineNameInterop?.ToLowerInvariant() || strMachineName.ToLowerInvariant() == mda.MachineName?.ToLowerInvariant())
 						{
 							machineDescriptor = mda;
 						}
@@ -1864,7 +1864,7 @@ namespace DentalNesting.InterOp.MDW
 						}
 						try
 						{
-							if (!p.HasExited)
+							if (p.HasExited)
 							{
 								p.Close();
 							}
@@ -2329,8 +2329,8 @@ namespace DentalNesting.InterOp.MDW
 					}
 					SendLogMessage("Additional overall containment curve created with additional spacing of " + dmrm.MaterialEmptySpace.ToString() + sSmoothInfos);
 					markerVOFinalCombined = GreenBody.CreateDistanceMarker(dmrm, materialBlockMaxExtent, 0 /*bs.NestingClusterIndex*/, false /*bs.NestingRemoveMaterialPropertiesContainmentCurveChordTolerance*/);
-					voCombined.Dispose();
 					dmrm.MaterialToRemove.__SaveToDebugFile(writeThisPartRootDir + "_debug_CreateDistanceMarker_final_source.eoff");
+					voCombined.Dispose();
 					markerVOFinalCombined.__SaveToDebugFile(writeThisPartRootDir + "_debug_CreateDistanceMarker_final.eoff");
 
 					outerCurves = CreateCurveFromDistanceMarker(markerVOFinalCombined);
@@ -2709,7 +2709,7 @@ namespace DentalNesting.InterOp.MDW
 
 			// curves.mwd holds every block collected in message for this part and is referenced
 			// through part.curve.
-			using (FileStream fs1 = new FileStream(fnameOutputCurveMol, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+			using (FileStream fs1 = new FileStream(fnameOutputCurveMol, FileMode.Create, FileAccess.Write, FileShare.None))
 			{
 				using (StreamWriter sw = new StreamWriter(fs1))
 				{
