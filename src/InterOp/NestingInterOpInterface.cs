@@ -219,7 +219,12 @@ namespace DentalNesting.InterOp
                     }
                 }
                 // Runs for rooted paths and searched paths alike.
+                bool isNetworkSharePath = uncheckedInterOpPath.StartsWith("\\\\");
                 uncheckedInterOpPath = uncheckedInterOpPath.Replace("\\\\", "\\");
+                if (isNetworkSharePath)
+                {
+                    uncheckedInterOpPath = "\\" + uncheckedInterOpPath;
+                }
                 return uncheckedInterOpPath;
             }
             set

@@ -79,6 +79,14 @@ namespace DentalNesting.Tests.Cnc
             Assert.False(interop.IsMachineToolSetConfigurable(own, false));    // not available
         }
 
+        // A share path from the settings keeps its leading double backslash; doubled ones inside are collapsed.
+        [Fact]
+        public void InterOpPathKeepsTheLeadingDoubleBackslashOfASharePath()
+        {
+            var settings = ReadSettings(@"<RunCNCSettings><CNCInteropSettings><InterOpPath>\\srv\share\\calc.exe</InterOpPath></CNCInteropSettings></RunCNCSettings>");
+            Assert.Equal(@"\\srv\share\calc.exe", settings.CNCInteropSettings.InterOpPath);
+        }
+
         [Fact]
         public void StatisticsNeverThrow()
         {
