@@ -446,8 +446,8 @@ namespace DentalNesting.InterOp
         args[1] = procInfo.OutputFileName;
         args[2] = procInfo.MaterialBlockBeforeStampOut;
         args[3] = procInfo.StrategyName;
-        // A null machine descriptor gives a null machine argument here, but the statistics call
-        // below still reads MachineNameInterop from it.
+        // A null machine descriptor gives a null machine argument here and an empty machine name
+        // in the statistics call below.
         args[4] = procInfo.MachineDescriptor == null ? null : procInfo.MachineDescriptor.MachineNameInterop;
 
         var interop2Args = CNCInteropSettings.InterOpArguments;
@@ -480,7 +480,7 @@ namespace DentalNesting.InterOp
         ExoAppInfo.StatisticsLogUsage("Nesting.Interop2.RunCNC");
         // From here on the run counts as invoked, so KillProcessAsync will act on it.
         nip.NestingRunCNCRetVal = NestingRunCNCRetVal.CNCModule_InteropInvoked;
-        ExoAppInfo.StatisticsLogUsage("Nesting.Interop2.Machine." + procInfo.MachineDescriptor.MachineNameInterop);
+        ExoAppInfo.StatisticsLogUsage("Nesting.Interop2.Machine." + procInfo.MachineDescriptor?.MachineNameInterop);
 
         procInfo.CNCFileInformation =
           nip.NestingToMDW.Run(
