@@ -446,8 +446,8 @@ namespace DentalNesting.InterOp
         args[1] = procInfo.OutputFileName;
         args[2] = procInfo.MaterialBlockBeforeStampOut;
         args[3] = procInfo.StrategyName;
-        // A null machine descriptor gives a null machine argument here, but the statistics call
-        // below still reads MachineNameInterop from it.
+        // A null machine descriptor gives a null machine argument here, and the machine statistics
+        // call below is skipped for it.
         args[4] = procInfo.MachineDescriptor == null ? null : procInfo.MachineDescriptor.MachineNameInterop;
 
         var interop3Args = CNCInteropSettings.InterOpArguments;
@@ -480,7 +480,10 @@ namespace DentalNesting.InterOp
         ExoAppInfo.StatisticsLogUsage("Nesting.Interop3.RunCNC");
         // From here on the run counts as invoked, so KillProcessAsync will act on it.
         nip.NestingRunCNCRetVal = NestingRunCNCRetVal.CNCModule_InteropInvoked;
-        ExoAppInfo.StatisticsLogUsage("Nesting.Interop3.Machine." + procInfo.MachineDescriptor.MachineNameInterop);
+        if (procInfo.MachineDescriptor != null)
+        {
+          ExoAppInfo.StatisticsLogUsage("Nesting.Interop3.Machine." + procInfo.MachineDescriptor.MachineNameInterop);
+        }
 
         procInfo.CNCFileInformation =
           nip.NestingToInterop3.Run(
