@@ -98,6 +98,8 @@ namespace DentalNesting.InterOp.calvezaInterop3
             {
                 outputDirectory += "\\";
             }
+            try
+            {
 
 			//
 			//	PART
@@ -111,7 +113,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
 			var createHolderSTL = (materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.IsSupportHolderMaterial);
 			var createColCheckSTL = (materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.IsGrindingMaterial);
             
-			var useInvertedMerged = materialBlockTypeDescriptor.PreformPlacementUsed;
+			var useInvertedMerged = (materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.PreformPlacementUsed);
             if (null != this.Nesting.MaterialBlockSupportHolderArea && this.Nesting.MaterialBlockSupportHolderArea.VertexCount > 0 )
             {
                 // A non-empty support holder area in the nesting turns on holder output even when
@@ -130,13 +132,13 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 {
                     // If the holder area cannot be saved, the material type's default connector is
                     // used instead.
-                    part.connector_collcheck = materialBlockTypeDescriptor.SupportConnector;
+                    part.connector_collcheck = (materialBlockTypeDescriptor != null) ? materialBlockTypeDescriptor.SupportConnector : null;
                 }
                 this.Nesting.MaterialBlockSupportHolderArea.FileName = fbackup;
             }
             else
             {
-                part.connector_collcheck = materialBlockTypeDescriptor.SupportConnector;
+                part.connector_collcheck = (materialBlockTypeDescriptor != null) ? materialBlockTypeDescriptor.SupportConnector : null;
             }
 
             // The blank is copied next to the other outputs. If the copy fails, part.blank keeps
@@ -506,9 +508,9 @@ namespace DentalNesting.InterOp.calvezaInterop3
                                                                       materialBlockNonMirroredBoundingBoxForDistanceMarkerCreation, 
                                                                       GreenBody.CreateDMOption.HTMLog);
 
+                        additionalSurplusSpaceForCustomCurveModificationInMill.MaterialToRemove.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final_source.eoff");
                         materialBlockSurplusSpaceMerged.Dispose();
 
-                        additionalSurplusSpaceForCustomCurveModificationInMill.MaterialToRemove.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final_source.eoff");
                         markerMerged.__SaveToDebugFile(outputDirectory + "_debug_CreateDistanceMarker_final.eoff");
 
                         containmentCurve1 = CreateCurveFromDistanceMarker(markerMerged);
@@ -857,7 +859,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
 			    SendTextMessage(string.Format("{0}.", recoLogMessagePrefix), 1);
 
                 // The curves file is opened for exclusive write access while it is being written.
-                using (FileStream fs = new FileStream(fcurves, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+                using (FileStream fs = new FileStream(fcurves, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     using (StreamWriter sw = new StreamWriter(fs))
                     {
@@ -901,6 +903,11 @@ namespace DentalNesting.InterOp.calvezaInterop3
 				// Restore
 				System.IO.Directory.SetCurrentDirectory(origDir);
 			}
+            }
+            finally
+            {
+                System.IO.Directory.SetCurrentDirectory(origDir);
+            }
         }
     }
 }
