@@ -5104,7 +5104,7 @@ namespace DentalNesting
                 // configured ones.
                 if (this.MachineConPrintAvailable && !string.IsNullOrEmpty(this.MachineConPrintExecutable))
                 {
-                    return "MachineConPrinterDeviceName %f";
+                    return "\"" + this.MachineConPrinterDeviceName + "\" %f";
                 }
                 if (this._ProductionExecutableArguments != null)
                     return this._ProductionExecutableArguments;
