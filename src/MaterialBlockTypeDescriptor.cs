@@ -2453,7 +2453,7 @@ namespace DentalNesting
                     MaterialBlockSlot mbs = GetSlotByName(MaterialBlockSlotID);
                     // A slot owned by a holder configuration outside this descriptor's ancestry is
                     // not used for its image settings; the call is repeated without a slot ID.
-                    if (mbs != null && mbs .HolderConfigurationTypeDescriptor!=null && !ReferenceEquals(mbs.HolderConfigurationTypeDescriptor,this) && !IsDerivedFrom(mbs.HolderConfigurationTypeDescriptor))
+                    if (!string.IsNullOrEmpty(MaterialBlockSlotID) && mbs != null && mbs .HolderConfigurationTypeDescriptor!=null && !ReferenceEquals(mbs.HolderConfigurationTypeDescriptor,this) && !IsDerivedFrom(mbs.HolderConfigurationTypeDescriptor))
                     {
                         Image2DOfBlankGeneratorOverrideParameters(isPrototype, null, ref MaterialBlockImageWorldSizeMaxX, ref MaterialBlockImageWorldSizeMaxY, ref MaterialBlockImageWorldCenterX, ref MaterialBlockImageWorldCenterY);
                         return;
