@@ -639,7 +639,7 @@ namespace DentalNesting
 							if (infocurrB != null)
 							{
 								// do not use backside of the distance object like material block object
-								if (info == null || infocurrB.NormalGlobal.Dot(ray.Direction) > 0)
+								if (info == null || infocurrB.NormalGlobal.Dot(ray.Direction) < 0)
 								{
 									info = infocurrB;
 									// Tag records which reconstruction owns the distance marker
