@@ -183,7 +183,7 @@ namespace DentalNesting
 		}
 
 		public void Dispose() {
-
+			System.GC.SuppressFinalize(this);
 			CNCFileSimulationObjectsDeleteAndCleanup();
             SnapReconstructionInterativeReset();
             ResetCreateSupportMarker();
@@ -223,7 +223,8 @@ namespace DentalNesting
 		}
 
 		~Nesting() {
-			Dispose();
+			// Scene and viewer objects are managed and may be bound to the UI thread, so they are
+			// not touched from the finalizer thread.
 		}
 
 		#region Loading / Adding objects
@@ -384,8 +385,9 @@ namespace DentalNesting
 					}
                     holderMesh = tst;
                     using(ViewerObject tmp = new ViewerObject(this.Scene, holderMesh)) {
-						// Writes the resolved full path back into the descriptor.
-						ti.SupportConnector = holderMesh;
+						// Writes the resolved connector path back into the descriptor; a collider orbit path is not stored there.
+						if(!useCollider)
+							ti.SupportConnector = holderMesh;
 						MaterialBlockSlot ivs = this.m_MaterialBlock.MaterialBlockSlot;
 						if(ivs != null && !useCollider) {
 							var m = ti.CalculateSlotTransformationMatrix(ivs, true, !ti.SupportConnectorInMachineCoordinates.GetValueOrDefault() && !useCollider);
