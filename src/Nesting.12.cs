@@ -158,6 +158,7 @@ namespace DentalNesting
 
         public void Dispose()
         {
+            System.GC.SuppressFinalize(this);
             this.CNCFileSimulationObjectsDeleteAndCleanup();
             SnapReconstructionInterativeReset();
             ResetCreateSupportMarker();
@@ -202,7 +203,8 @@ namespace DentalNesting
 
         ~Nesting()
         {
-            this.Dispose();
+            // Scene and viewer objects are managed and may be bound to the UI thread, so they are
+            // not touched from the finalizer thread.
         }
 
         public MaterialBlock LoadMaterialBlock(string fileName, MaterialBlockLibraryEntry additionalDescription, bool? changeMachineToTheOneOfblank)
@@ -380,8 +382,10 @@ namespace DentalNesting
                     }
                     using (ViewerObject vo = new ViewerObject(this.Scene, supportConnectorPathUsed))
                     {
-                        // The descriptor keeps the resolved path from here on.
-                        des.SupportConnector = supportConnectorPathUsed;
+                        // The descriptor keeps the resolved connector path from here on; a collider
+                        // orbit path is not stored there.
+                        if (!allFromOrbitDeclaration)
+                            des.SupportConnector = supportConnectorPathUsed;
                         MaterialBlockSlot slot = this.m_MaterialBlock.MaterialBlockSlot;
                         if (slot != null && !allFromOrbitDeclaration)
                         {
