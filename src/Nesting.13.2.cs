@@ -366,7 +366,7 @@ namespace DentalNesting
   
                         else
                         {
-                            if (m_Reconstructions != null)
+                            if (m_Supports != null)
                             {
                                 List<Support> supports = new List<Support>(m_Supports);
 
