@@ -637,7 +637,7 @@ namespace DentalNesting
                     items.Add(new MultiMessageBoxItemData(ConfigBase.Translation["Cancel"], "", ConfigBase.Icon["Cancel.Icon"]));
 
                     // Now ask the user:
-                    if (1 == MultiMessageBox.Show(ConfigBase.Translation["Nesting.StampOutReconstructionQuestion"], items))
+                    if (0 != MultiMessageBox.Show(ConfigBase.Translation["Nesting.StampOutReconstructionQuestion"], items))
                         return false;
                 }
                 else
