@@ -568,7 +568,7 @@ namespace DentalNesting
                     options.Add(new MultiMessageBoxItemData(ConfigBase.Translation["OK"], ConfigBase.Translation["Nesting.RemoveMaterialFromBlock"] + " ( " + recs.Count.ToString() + " ) ", ConfigBase.Icon["StampOutReconstructions"]));
                     options.Add(new MultiMessageBoxItemData(ConfigBase.Translation["Cancel"], "", ConfigBase.Icon["Cancel.Icon"]));
                     int quest = MultiMessageBox.Show(ConfigBase.Translation["Nesting.StampOutReconstructionQuestion"], options);
-                    if (quest == 1) return false;
+                    if (quest < 0 || quest == 1) return false;
                 }
                 else
                 {
