@@ -197,7 +197,7 @@ namespace DentalNesting
                         {
                             // A faulty file is reported and the search continues, so one call can
                             // show both this message and the missing message below.
-                            DentalConfig.ExoMessageBox.Show("Invalid Render effect file EffectBaseName=" + MaterialRenderEffect_base + " defined in nestingmaterialblocktypes.xml for block " + desc.MaterialDescriptor + ". " + DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
+                            DentalConfig.ExoMessageBox.Show("Invalid Render effect file EffectBaseName=" + MaterialRenderEffect_base + " defined in nestingmaterialblocktypes.xml for block " + (desc != null ? desc.MaterialDescriptor : MaterialDescriptor) + ". " + DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
                             continue;
                         }
                     }
@@ -206,7 +206,7 @@ namespace DentalNesting
                 }
                 // Shown at most once per part when no candidate was accepted.
                 if (!found)
-                    DentalConfig.ExoMessageBox.Show("Missing Nesting Render effect EffectBaseName=" + MaterialRenderEffect_base + " defined in nestingmaterialblocktypes.xml for block " + desc.MaterialDescriptor);
+                    DentalConfig.ExoMessageBox.Show("Missing Nesting Render effect EffectBaseName=" + MaterialRenderEffect_base + " defined in nestingmaterialblocktypes.xml for block " + (desc != null ? desc.MaterialDescriptor : MaterialDescriptor));
             }
 
             List<ViewerObject> refreshObjects = new List<ViewerObject>();
@@ -221,12 +221,12 @@ namespace DentalNesting
                     reMaterialBlockRE.RenderEffectName = "CAM_Block";
                 }
                 // and push this customized RE on the material block already in the material block render effect creation
-                if (desc.MaterialRenderEffectSettings != null)
+                if (desc != null && desc.MaterialRenderEffectSettings != null)
                     reMaterialBlockRE.OverrideSettingsFrom(desc.MaterialRenderEffectSettings, null, true);
                 // mbct settings are applied after desc so that their values win. They are skipped
                 // when both refer to the same settings instance, so the same settings are not
                 // applied twice.
-                if (mbct != null && mbct.MaterialRenderEffectSettings != null && desc.MaterialRenderEffectSettings != mbct.MaterialRenderEffectSettings)
+                if (mbct != null && mbct.MaterialRenderEffectSettings != null && (desc == null || desc.MaterialRenderEffectSettings != mbct.MaterialRenderEffectSettings))
                     reMaterialBlockRE.OverrideSettingsFrom(mbct.MaterialRenderEffectSettings, null, true);
 
             }
@@ -297,7 +297,8 @@ namespace DentalNesting
                         // is kept as it is.
                         int htm2l = dl2.htmlColors.Count / 2;
                         dl2.htmlColors.RemoveRange(0, htm2l);
-                        dl2.htmlColors.RemoveRange(1, dl2.htmlColors.Count - 1);
+                        if (dl2.htmlColors.Count > 0)
+                            dl2.htmlColors.RemoveRange(1, dl2.htmlColors.Count - 1);
                     }
 
                     // Without both layer lists the layer hack cannot work, so the mode falls back
@@ -529,6 +530,8 @@ namespace DentalNesting
             {
                 // Supports are appended to the caller's list after the constructions pass, so they
                 // get no constructions effect. They are refreshed only when a block effect exists.
+                if (objs == null)
+                    objs = new List<ViewerObject>();
                 objs.AddRange(supports.Cast<ViewerObject>());
             }
             // NaN means no opacity is configured, and the block keeps its current opacity.
@@ -542,7 +545,7 @@ namespace DentalNesting
 
                 // Begin CAM_Block Hack to visualize the various cam_block geometry types
                 var rec = reMaterialBlockRE;
-                Trace.WriteLine("Nesting.MaterialRenderEffect=" + MaterialRenderEffect + " with RE=" + rec.RenderEffectName + " for objs:" + (objs != null && objs.Count == 1 ? objs[0].ToString() : objs.Count.ToString()) + " ...");
+                Trace.WriteLine("Nesting.MaterialRenderEffect=" + MaterialRenderEffect + " with RE=" + rec.RenderEffectName + " for objs:" + (objs != null && objs.Count == 1 ? objs[0].ToString() : (objs != null ? objs.Count : 0).ToString()) + " ...");
                 fixupCAMVisualizationForAllConstructions(rec);
 
                 try
@@ -592,7 +595,7 @@ namespace DentalNesting
                         refreshObjectsCamBlockreconstructions = refreshObjectsCamBlockreconstructions.Union(CAMBlockAdditionalNeighboringReconstructions).ToList();
                 }
                 RetVal rverr = DentalBaseDotNet.GreenBody.UpdateCAMBlockRenderEffect(MaterialBlock, refreshObjectsCamBlockreconstructions, null, ContourFileEmbossingFlag);
-                Trace.WriteLine("Nesting.UpdateCAMBlockRenderEffect for objs:" + (refreshObjectsCamBlockreconstructions != null && refreshObjectsCamBlockreconstructions.Count == 1 ? refreshObjectsCamBlockreconstructions[0].ToString() : refreshObjectsCamBlockreconstructions.Count.ToString()) + " , rv=" + rverr.ToString());
+                Trace.WriteLine("Nesting.UpdateCAMBlockRenderEffect for objs:" + (refreshObjectsCamBlockreconstructions != null && refreshObjectsCamBlockreconstructions.Count == 1 ? refreshObjectsCamBlockreconstructions[0].ToString() : (refreshObjectsCamBlockreconstructions != null ? refreshObjectsCamBlockreconstructions.Count : 0).ToString()) + " , rv=" + rverr.ToString());
 
                 // end CAM_Block mode visualization Hack
             }
