@@ -155,10 +155,10 @@ namespace DentalNesting
                 }
             }
 
-            Trace.WriteLine("Nesting.RemoveConstructionRenderEffect for objs:" + (objs != null && objs.Count == 1 ? "" + objs[0] : "" + objs.Count));
+            Trace.WriteLine("Nesting.RemoveConstructionRenderEffect for objs:" + (objs == null ? "null" : objs.Count == 1 ? "" + objs[0] : "" + objs.Count));
             // Construction effects are removed whether or not the block has an effect enabled.
             GreenBody.RemoveConstructionRenderEffect(block, objs);
-            foreach (var part in objs.OfType<ToothPart>())
+            foreach (var part in (objs ?? new List<ViewerObject>()).OfType<ToothPart>())
             {
                 RenderEffectProvider.RefreshTruSmile(part, true);
             }
