@@ -193,7 +193,7 @@ namespace DentalNesting
                         {
                             if (i.HasMeaningFullCenter)
                             {
-                                importantLocalCenterPoints.Add(i.centerOfGravity);
+                                importantLocalCenterPoints.Add(rec.MatrixToWorld * i.centerOfGravity);
                             }
                         }
 
