@@ -225,7 +225,7 @@ public partial class Nesting : IDisposable
             foreach (Reconstruction.Part part in rec.PartsInLocalCS)
             {
               if (part.HasMeaningFullCenter)
-                collisionTestPoints.Add(part.centerOfGravity);
+                collisionTestPoints.Add(rec.MatrixToWorld * part.centerOfGravity);
             }
 
             // Without usable part centers, only the upper corners of the extended box (z at or
