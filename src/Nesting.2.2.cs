@@ -788,9 +788,9 @@ namespace DentalNesting
                         {
                             if (mdec.PremillAbutmentType is not null)
                             {
-                                if (mdec.PremillAbutment_AxisOcclusal is not null)
+                                if (mdec.PremillAbutment_AxisAsymmetric is not null)
                                 {
-                                    asymAxis = mdec.PremillAbutment_AxisOcclusal.Value;
+                                    asymAxis = mdec.PremillAbutment_AxisAsymmetric.Value;
                                 }
                             }
                         }
