@@ -167,7 +167,11 @@ namespace DentalNesting {
                 // reference axis, 0 to 90° after the flip above. For example, with a limit of 45,
                 // a measured 60° clamps the inclination back to the default.
                 if (!double.IsNaN(resetInclinationWhenRotationIsLargerThanThisAngleInDegrees) && Math.Acos(intoPlane.Dot(rotateAroundAxisSecond)) * 180.0 / Math.PI > resetInclinationWhenRotationIsLargerThanThisAngleInDegrees) {
-                    EnforceNestingAxisRestrictions(rec, visualize, ClampMachineAxisLimits.DefaultInclination);
+                    var resetCurDir = rec.CalculateMillingAxis(useAlreadyExistingInsertionAxisInParts: true, ClampMachineAxisLimits.None);
+                    var resetNewDir = rec.CalculateMillingAxis(useAlreadyExistingInsertionAxisInParts: true, ClampMachineAxisLimits.DefaultInclination);
+                    if (EnforceNestingAxisRestrictions(rec, visualize, ClampMachineAxisLimits.DefaultInclination) && !PreformPlacementUsed && rec.Stabilizer != null) {
+                        rec.Stabilizer.MatrixToWorld = rec.Stabilizer.MatrixToWorld * Matrix4.Rotation(resetCurDir, resetNewDir, originOfRotationAxis: rec.Location);
+                    }
                 }
                 rec.UpdateDistanceMarkerState(true);
                 if (visualize) {
