@@ -99,7 +99,7 @@ namespace DentalNesting
 
                 m_MaterialBlockBeforeFirstStampOut = null;
 
-                if (m_MaterialBlockBeforeFirstStampOut == this.MaterialBlock)
+                if (value == this.MaterialBlock)
                     return;
 
                 m_MaterialBlockBeforeFirstStampOut = value;
