@@ -651,7 +651,11 @@ namespace DentalNesting
             // A null backing value reads as the default filter, which matches the color name
             // itself.
             get => _ConstructionColorFilter ?? "%%ColorName";
-            set => _ConstructionColorFilter = value;
+            set
+            {
+                _ConstructionColorFilter = value;
+                _ConstructionColorFilterRegex = null;
+            }
         }
 
         /// <summary>
@@ -662,7 +666,7 @@ namespace DentalNesting
             get
             {
                 // The compiled regex is cached after its first successful build. Assigning
-                // ConstructionColorFilter does not clear this cache here.
+                // ConstructionColorFilter clears this cache.
                 if (_ConstructionColorFilterRegex != null) return _ConstructionColorFilterRegex;
 
                 var filter = ConstructionColorFilter;
