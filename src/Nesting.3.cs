@@ -608,6 +608,8 @@ namespace DentalNesting
                                     _CollisionObjectsMerged = null;
                                 }
                             }
+                            if (obstructionTarget != null)
+                                obstructionTarget.Dispose();
                         }
                     }
 
