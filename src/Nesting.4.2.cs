@@ -612,7 +612,7 @@ namespace DentalNesting
 
                         var bb = MeshFactoryDotNet.CreateBox(Scene, bbc);
 
-                        MeshFactoryDotNet.BooleanOperationOnMesh(BooleanOperationType.UNITE, bb, this.MaterialBlock);
+                        MeshFactoryDotNet.BooleanOperationOnMesh(BooleanOperationType.Intersection, bb, this.MaterialBlock);
 
                         if (bb != null && bb.TriangleCount > 0)
                         {
@@ -672,6 +672,10 @@ namespace DentalNesting
                               _CollisionObjectsMerged.Dispose();
                               _CollisionObjectsMerged = null;
                            }
+                        }
+                        if (bb != null)
+                        {
+                           bb.Dispose();
                         }
 
                      }
