@@ -236,7 +236,8 @@ namespace DentalNesting
                     foreach (var relOrStab in translationDict.Keys)
                     {
                         Reconstruction rel = relOrStab as Reconstruction;
-                        if (rel != null)
+                        Reconstruction newRel = translationDict[relOrStab] as Reconstruction;
+                        if (rel != null && newRel != null)
                         {
                             Stabilizer stab = rel as Stabilizer;
                             if (stab == null)
@@ -245,9 +246,9 @@ namespace DentalNesting
                                 if (recofStab != null)
                                 {
                                     if (translationDict.ContainsKey(recofStab))
-                                        rel.Stabilizer = translationDict[recofStab] as Stabilizer;
+                                        newRel.Stabilizer = translationDict[recofStab] as Stabilizer;
                                     else
-                                        rel.Stabilizer = null;
+                                        newRel.Stabilizer = null;
                                 }
                             }
                             else
@@ -257,9 +258,9 @@ namespace DentalNesting
                                 if (recOfStab != null)
                                 {
                                     if (translationDict.ContainsKey(recOfStab))
-                                        stab.Reconstruction = translationDict[recOfStab] as Reconstruction;
+                                        ((Stabilizer)newRel).Reconstruction = translationDict[recOfStab] as Reconstruction;
                                     else
-                                        stab.Reconstruction = null;
+                                        ((Stabilizer)newRel).Reconstruction = null;
                                 }
                             }
                             if (this.Scene != null)
