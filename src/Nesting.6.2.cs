@@ -240,29 +240,31 @@ namespace DentalNesting
                     foreach (ViewerObject vo in loadedObjects.Keys)
                     {
                         Reconstruction reconstruction = vo as Reconstruction;
-                        if (reconstruction != null)
+                        Reconstruction newReconstruction = loadedObjects[vo] as Reconstruction;
+                        if (reconstruction != null && newReconstruction != null)
                         {
                             Stabilizer reconstructionStabilizer = reconstruction as Stabilizer;
+                            Stabilizer newReconstructionStabilizer = newReconstruction as Stabilizer;
                             if (reconstructionStabilizer == null)
                             {
                                 Reconstruction stabilizer = reconstruction.Stabilizer;
                                 if (stabilizer != null)
                                 {
                                     if (loadedObjects.ContainsKey(stabilizer))
-                                        reconstruction.Stabilizer = loadedObjects[stabilizer] as Stabilizer;
+                                        newReconstruction.Stabilizer = loadedObjects[stabilizer] as Stabilizer;
                                     else
-                                        reconstruction.Stabilizer = null;
+                                        newReconstruction.Stabilizer = null;
                                 }
                             }
-                            else
+                            else if (newReconstructionStabilizer != null)
                             {
                                 Reconstruction stabilizerReconstruction = reconstructionStabilizer.Reconstruction;
                                 if (stabilizerReconstruction != null)
                                 {
                                     if (loadedObjects.ContainsKey(stabilizerReconstruction))
-                                        reconstructionStabilizer.Reconstruction = loadedObjects[stabilizerReconstruction] as Reconstruction;
+                                        newReconstructionStabilizer.Reconstruction = loadedObjects[stabilizerReconstruction] as Reconstruction;
                                     else
-                                        reconstructionStabilizer.Reconstruction = null;
+                                        newReconstructionStabilizer.Reconstruction = null;
                                 }
                             }
 

@@ -143,6 +143,29 @@ namespace DentalNesting.Tests.Arranging
             }
         }
 
+        // Rule: the copies made by MergeNestingFrom are linked to each other's stabilizer; the other nesting's links stay.
+        [Fact]
+        public void MergeLinksTheCopiedPartAndItsCopiedStabilizer()
+        {
+            using (var files = new TestFiles())
+            using (var nesting = NestingWithMachine(new StringWriter()))
+            using (var other = NestingWithMachine(new StringWriter()))
+            {
+                var rec = Crown(other, files, "crown_26", Vec3.Zero);
+                other.AddReconstruction(rec, false);
+                var stab = new Stabilizer(other);
+                stab.CopyMeshFrom(rec);
+                other.AddStabilizer(stab, rec);
+                var merged = nesting.MergeNestingFrom(other, false, false);
+                var copyStab = Assert.Single(merged.OfType<Stabilizer>());
+                var copy = Assert.Single(merged, r => !(r is Stabilizer));
+                Assert.Same(copyStab, copy.Stabilizer);
+                Assert.Same(copy, copyStab.Reconstruction);
+                Assert.Same(stab, rec.Stabilizer);
+                Assert.Same(rec, stab.Reconstruction);
+            }
+        }
+
         // Job: PlaceReconstructions; without a blank nothing moves, and the list passed in loses the fixed parts.
         [Fact]
         public void PlaceReconstructionsDropsFixedPartsAndFindsNoBlank()
