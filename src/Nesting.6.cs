@@ -231,6 +231,8 @@ namespace DentalNesting
 							{
 								List<Reconstruction> reconstructionsAllreadyMerged = new List<Reconstruction>();
 								int fileNameAdd = 0;
+								List<Reconstruction> nestingInfoReconstructions = new List<Reconstruction>();
+								List<Support> nestingInfoSupports = new List<Support>();
 
 								// Each pass writes one connected group. The first unmerged
 								// reconstruction is the seed, and the loop stops once no seed is
@@ -429,9 +431,11 @@ namespace DentalNesting
 
 											if (nestingInfoXMLMode)
 											{
-												// write nesting info xml
+												// write nesting info xml of all groups written so far
+												nestingInfoReconstructions.AddRange(reconstructionsAllreadyMergedTemp);
+												nestingInfoSupports.AddRange(supportsAllreadyMerged);
 												var nestingInfo = NestingInfoXML.NestingInfo.Generate(this,
-													this.MaterialBlock, reconstructionsAllreadyMergedTemp, supportsAllreadyMerged);
+													this.MaterialBlock, nestingInfoReconstructions, nestingInfoSupports);
 												if (nestingInfo != null)
 												{
 													try
@@ -578,6 +582,7 @@ namespace DentalNesting
 							{
 							}
 							DentalConfig.ErrorReporting.HandleException(new Exception("MergeNestingParts failed", ex), true);
+							return false;
 						}
 
 						ClearCNCCollisionMarkers();

@@ -91,6 +91,33 @@ namespace DentalNesting.Tests.Writing
             }
         }
 
+        // Rule: with ".dentalNestingXML" the nesting info lists the parts of all groups, not only the last one.
+        [Fact]
+        public void DentalNestingXmlListsThePartsOfEveryGroup()
+        {
+            using (var files = new TestFiles())
+            using (var nesting = NestingWithCrowns(files, "crown_16", "crown_26"))
+            {
+                string output = Path.Combine(files.Dir, "job.dentalNestingXML");
+                Assert.True(nesting.WriteNesting(output));
+                var parts = XDocument.Load(output).Root.Element("Reconstructions").Elements("NestingReconstruction");
+                Assert.Equal(2, parts.Count());
+            }
+        }
+
+        // Rule: when a group file cannot be saved the write fails and the nesting is not marked as written.
+        [Fact]
+        public void StlSeparateFailsWhenAGroupFileCannotBeSaved()
+        {
+            using (var files = new TestFiles())
+            using (var nesting = NestingWithCrowns(files, "crown_16"))
+            {
+                files.Folder("job_crown_16.stl");
+                Assert.False(nesting.WriteNesting(Path.Combine(files.Dir, "job.stlSeparate")));
+                Assert.False(nesting.NestingWasWritten);
+            }
+        }
+
         [Fact]
         public void WriteNestingRefusesShortNamesAndMissingFolders()
         {
