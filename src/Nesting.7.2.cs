@@ -192,6 +192,8 @@ namespace DentalNesting
                                     // tooth0, support0_stab0, support1_stab1, tooth1 ...
 
                                     List<Reconstruction> assignedReconstructions = new List<Reconstruction>();
+                                    List<Reconstruction> nestingXmlReconstructions = new List<Reconstruction>();
+                                    List<Support> nestingXmlSupports = new List<Support>();
                                     
                                     int loop = 0;
                                     for (; ; )
@@ -333,7 +335,9 @@ namespace DentalNesting
 
                                                 if (exportAsNestingXML)
                                                 {
-                                                    NestingInfoXML.NestingInfo ni = NestingInfoXML.NestingInfo.Generate(this, MaterialBlock, reconstructionsPart, supportsPart);
+                                                    nestingXmlReconstructions.AddRange(reconstructionsPart);
+                                                    nestingXmlSupports.AddRange(supportsPart);
+                                                    NestingInfoXML.NestingInfo ni = NestingInfoXML.NestingInfo.Generate(this, MaterialBlock, nestingXmlReconstructions, nestingXmlSupports);
                                                     if (ni != null)
                                                     {
                                                         try
@@ -441,6 +445,7 @@ namespace DentalNesting
                             catch(Exception)
                             {                            }
                             ErrorReporting.HandleException(new Exception("MergeNestingParts failed", e), true);
+                            return false;
                         }
                         
                         ClearCNCCollisionMarkers();
