@@ -512,6 +512,7 @@ namespace DentalNesting
                                     if (support != null)
                                     {
                                         NestingInvalidateWrittenStatus();
+                                        supports.Add(support);
                                     }
                                     ((Viewer)Scene).EnforceDrawSoon();
                                 }
