@@ -676,9 +676,9 @@ namespace DentalNesting
                         {
                             if (mdec.PremillAbutmentType != null)
                             {
-                                if (mdec.PremillAbutment_AxisOcclusal != null)
+                                if (mdec.PremillAbutment_AxisAsymmetric != null)
                                 {
-                                    axis = mdec.PremillAbutment_AxisOcclusal.Value;
+                                    axis = mdec.PremillAbutment_AxisAsymmetric.Value;
                                 }
                             }
                         }
