@@ -235,7 +235,7 @@ namespace DentalNesting
                                         fDoubleToDouble HandleAnglePair = (double A, double B, bool calculateHeightOnly, double takeThisKnownHeightForGranted = 0) => {
                                             // Pairs above the current limit are skipped. In
                                             // retries this limit is RetryIterationAngLimit.
-                                            if (A > angLimit2 || B > angLimit2)
+                                            if (Math.Abs(A) > angLimit2 || Math.Abs(B) > angLimit2)
                                                 return double.NaN;
 
                                             // Converts degrees to radians.
@@ -329,6 +329,7 @@ namespace DentalNesting
 
                                         if (maxThreads <= 1) {
                                             foreach ((double A, double B) in anglePairsToTestNow) {
+                                                rec.MatrixToWorld = matBeginning;
                                                 HandleAnglePair(A,B,false);
                                             }
                                         } else {
