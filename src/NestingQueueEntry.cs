@@ -668,23 +668,24 @@ namespace DentalNesting
                     {
                         if (colorSelection.Trim('-').Trim('_').Trim().Length == 0 || colorSelection == "No Color") colorSelection = null;
                     }
+                    string entryColor;
                     if (string.IsNullOrEmpty(color))
                     {
                         if (string.IsNullOrEmpty(colorSelection)) continue;
-                        else result = colorSelection;
+                        else entryColor = colorSelection;
                     }
                     else
                     {
                         if (string.IsNullOrEmpty(colorSelection))
                         {
-                            result = color;
+                            entryColor = color;
                         }
                         else
                         {
-                            result += color + "/" + colorSelection;
+                            entryColor = color + "/" + colorSelection;
                         }
                     }
-                    if (hs.Add(result)) result += " ";
+                    if (hs.Add(entryColor)) result += entryColor + " ";
                 }
                 result = result.Trim();
                 this._MaterialColorForDisplayCache = result;
