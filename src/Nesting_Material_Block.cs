@@ -360,7 +360,7 @@ namespace DentalNesting
                     }
                     else
                     {
-                        if (this.m_Reconstructions != null)
+                        if (m_Supports != null)
                         {
                             foreach (var item in new List<DentalNesting.Support>(m_Supports))
                             {
