@@ -124,7 +124,7 @@ namespace DentalNesting
 					// or reactivation not to be disallowed.
 					if ((closestPoint.ViewerObject is MaterialBlock) || (closestPoint.ViewerObject == holderClampArea))
 					{
-						TimeSpan ts = m_scene_LastMouseDownLeft - DateTime.Now;
+						TimeSpan ts = DateTime.Now - m_scene_LastMouseDownLeft;
 						if (ts.TotalMilliseconds < 500)
 						{
 							if (_TransponderCollider.TriangleCount > 0)
