@@ -391,6 +391,10 @@ namespace DentalNesting
                     {
                         throw new Exception("CreateNestingForPremillAbutment was called on part where MaterialBlockFile from implant library is missing, path = " + mbFileOrConn);
                     }
+                    else
+                    {
+                        fullBlockFile = fullInterfaceFileName;
+                    }
                 }
 
                 // A hash check is only possible when the library names a support file and the
