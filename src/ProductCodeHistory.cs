@@ -143,9 +143,10 @@ namespace DentalNesting
                     + _historyFileName);
             }
 
-            // When the name has no directory part, dir is empty and Directory.Exists returns
-            // false, so creation is attempted and is retried by Execute.
-            if (!Directory.Exists(dir)
+            // When the name has no directory part, dir is empty and no creation is attempted;
+            // otherwise a missing directory is created and retried by Execute.
+            if (!String.IsNullOrEmpty(dir)
+                && !Directory.Exists(dir)
                 && !Execute(() => Directory.CreateDirectory(dir),
                                 "ProductCodeHistory.InitHistoryFileDir"))
             {
