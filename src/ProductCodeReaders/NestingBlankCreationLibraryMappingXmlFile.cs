@@ -69,7 +69,7 @@ public class NestingBlankCreationLibraryMappingXmlFile
 	// Groups: a letter plus three digits as LIC, the product code, one unit-of-measure digit, then
 	// after the slash the date/lot part, with an optional trailing slash section. The last
 	// character is also the checksum, so it lands inside dateAndLotNo.
-	private const string hibcExpr = @"\+(?<LIC>[a-zA-Z][0-9]{3})(?<productCode>[a-zA-Z0-9]+)(?<unitofmeasurement>[0-9])\/(?<dateAndLotNo>[$+a-zA-Z0-9]+)(\/.+)?";
+	private const string hibcExpr = @"\+(?<LIC>[a-zA-Z][0-9]{3})(?<productCode>[a-zA-Z0-9]+)(?<unitofmeasurement>[0-9])\/(?<dateAndLotNo>[$+a-zA-Z0-9]+[-. %/]?)(\/.+)?";
 
 	public bool? IsHIBC;
 

@@ -47,6 +47,17 @@ namespace DentalNesting.Tests.ProductCodes
             Assert.Null(NestingBlankCreationLibraryMappingXmlFile.IsValidHIBCString("  "));
         }
 
+        // A check character that is one of the symbols - . space / % is accepted and not read into the lot number.
+        [Fact]
+        public void HibcWhoseCheckCharacterIsASymbolIsAccepted()
+        {
+            foreach (var (hibc, lot) in new[] { ("+E494ZR1401/$LOT10-", "LOT10"), ("+E494ZR1401/$LOT14/", "LOT14") })
+            {
+                Assert.True(NestingBlankCreationLibraryMappingXmlFile.IsValidHIBCString(hibc));
+                Assert.Equal(lot, NestingBlankCreationLibraryMappingXmlFile.ParseHibcString(hibc, 0).LotNo);
+            }
+        }
+
         [Fact]
         public void FileOfAnotherTypeOrBrokenFileLoadsAsNull()
         {
