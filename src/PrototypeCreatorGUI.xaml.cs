@@ -122,7 +122,7 @@ namespace DentalNesting
             List<string> results = new List<string>();
             if ((desc.MaterialBlockFile != null)
                 && File.Exists(desc.MaterialBlockFile)
-                && (fname.ToLowerInvariant() != desc.MaterialBlockFile))
+                && !String.Equals(fname, desc.MaterialBlockFile, StringComparison.OrdinalIgnoreCase))
             {
                 mb = new MaterialBlock(
                     MaterialBlockLibraryEntry.tempNesting,
