@@ -222,7 +222,7 @@ namespace DentalNesting
                                         {
                                             v3.RenderMaterial = Config.ColorParams.GetRenderMaterial("AbutmentScrewChannel");
                                             v3.Opacity = opacityVal;
-                                            m_FeatureLineVisualizer[pointKeyName] = v;
+                                            m_FeatureLineVisualizer[screwDirKeyName + "_" + subObjectID.ToString()] = v3;
                                             v3.NameShort = this.Name + "_" + screwDirKeyName;
                                             v3.Tag = this;
                                         }
