@@ -307,6 +307,7 @@ namespace DentalNesting
                 if (!box.IsEmpty)
                     p.box = box.GetTransformed(mat);
                 p.centerOfGravity = mat * centerOfGravity;
+                p.centerOfBottom = mat * centerOfBottom;
                 p.axisM = mat.MultDirMatrix(axisM).GetNormalized();
                 p.axisB = mat.MultDirMatrix(axisB).GetNormalized();
                 p.axisO = mat.MultDirMatrix(axisO).GetNormalized();
@@ -475,10 +476,13 @@ namespace DentalNesting
                         .ToString();
 
                     reco1.IlluminationColorBusyAdd = Color.Red;
-                    // Each in-range update stores a new acquisition here; the out-of-range branch
-                    // or Dispose releases the one held, which removes the marking illumination
-                    // again.
+                    // Each in-range update stores a new acquisition here and releases the previous
+                    // one; the out-of-range branch or Dispose releases the one held, which removes
+                    // the marking illumination again.
+                    ViewerObject.IlluminationAcquiration previousAcq = acq;
                     acq = reco1.AcquireIllumination(IlluminationAcquirationType.Marking);
+                    if (previousAcq != null)
+                        previousAcq.Dispose();
                 }
                 else
                 {
