@@ -147,6 +147,7 @@ namespace DentalNesting
                 aux.axisInsertion = mat.MultDirMatrix(axisInsertion).GetNormalized();
                 aux.axisInsertionForBridge = mat.MultDirMatrix(axisInsertionForBridge).GetNormalized();
                 aux.axisSecondary = mat.MultDirMatrix(axisSecondary).GetNormalized();
+                aux.centerOfBottom = mat * centerOfBottom;
 
                 return aux;
             }
