@@ -202,10 +202,9 @@ namespace DentalNesting
             }
             set
             {
-                // GetValueOrDefault(value) makes an unset flag compare equal to the new value, so
-                // the first assignment to an unset flag is not stored and triggers no update; only
-                // a change away from an already stored value does.
-                if ((_IsPositionFixed.GetValueOrDefault(value) != value))
+                // An unset flag counts as not fixed, so only a change away from the stored flag
+                // is stored and triggers an update.
+                if ((_IsPositionFixed.GetValueOrDefault(false) != value))
                 {
                     _IsPositionFixed = value;
 

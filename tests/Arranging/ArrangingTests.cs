@@ -166,6 +166,23 @@ namespace DentalNesting.Tests.Arranging
             }
         }
 
+        // Rule: setting IsPositionFixed pins a part (best fit leaves it as done) until it is unset again.
+        [Fact]
+        public void IsPositionFixedPinsAndUnpinsAPart()
+        {
+            using (var files = new TestFiles())
+            using (var nesting = NestingWithMachine(new StringWriter()))
+            {
+                var rec = Crown(nesting, files, "crown_16", Vec3.Zero);
+                nesting.AddReconstruction(rec, false);
+                rec.IsPositionFixed = true;
+                Assert.True(rec.IsPositionFixed);
+                Assert.True(nesting.BestFitRotationFor4AxisMachines(rec, false));
+                rec.IsPositionFixed = false;
+                Assert.False(rec.IsPositionFixed);
+            }
+        }
+
         // Job: PlaceReconstructions; without a blank nothing moves, and the list passed in loses the fixed parts.
         [Fact]
         public void PlaceReconstructionsDropsFixedPartsAndFindsNoBlank()
