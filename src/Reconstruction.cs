@@ -140,7 +140,7 @@ namespace DentalNesting
             }
             set
             {
-                if (_IsPositionFixed != null && _IsPositionFixed != value)
+                if (_IsPositionFixed != value)
                 {
                     _IsPositionFixed = value;
                     if (m_DistanceMarker != null && !m_DistanceMarker.IsDisposedViewerObject)
