@@ -119,16 +119,14 @@ namespace DentalNesting
                   parsedImplant.ImplantLibraryEntryWithPremillAbutment = entry.SelectedContainsPremill;
                }
 
-               // This runs after the unknown branch too, where withInterface is still false. So an
-               // unknown implant ends up recorded as true here, overwriting the null written
-               // above.
-               if (out_implantDescriptorsFullGeometryStateForInformation != null)
+               // An unknown implant keeps the null written above.
+               if (out_implantDescriptorsFullGeometryStateForInformation != null && parsedImplant.ImplantLibraryEntryWithInterface.HasValue)
                {
                   out_implantDescriptorsFullGeometryStateForInformation[implantDescriptor] = !withInterface;
                }
-               // Only the first implant sets the answer, unless the missing information rule set
+               // Only the first implant with a known state sets the answer, unless the missing information rule set
                // it already. Later implants with a different state do not change it.
-               if (retval == null)
+               if (retval == null && parsedImplant.ImplantLibraryEntryWithInterface.HasValue)
                {
                   retval = !withInterface;
                }
