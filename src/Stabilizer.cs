@@ -81,10 +81,10 @@ namespace DentalNesting
       }
 
       /// <summary>
-      /// Stays 0 until a create has run, so HasPedestalToStandUp reads the stored flags and not the
-      /// current settings.
+      /// Stays null until a create has run, so HasPedestalToStandUp falls back to the current
+      /// settings.
       /// </summary>
-      ulong? _stabilizerFlagsOnLastCreate = 0;
+      ulong? _stabilizerFlagsOnLastCreate = null;
 
       public Stabilizer(Nesting nesting) : base(nesting)
       {
@@ -665,8 +665,8 @@ namespace DentalNesting
       {
          get
          {
-            // Read as a direction even though it is stored as a point. A missing value gives zero.
-            return GetMeshData_Direction("SubObject_CenterOfBottom", true) ?? Vec3.Zero;
+            // Read as the stored point. A missing value gives zero.
+            return GetMeshData_Point("SubObject_CenterOfBottom", true) ?? Vec3.Zero;
          }
       }
 
