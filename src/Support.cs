@@ -2584,6 +2584,8 @@ namespace DentalNesting
 				{
 					collider.CopyIntoMesh(distanceMarker, true, 0, 0);
 				}
+				if(holderAreaExists)
+					distanceMarker.Dispose();
 
 				bool holderAreaCreatedHere = false;
 				if(materialBlockSupportHolderAreaTemporaryIfAlreadyExists == null)
