@@ -223,7 +223,7 @@ namespace DentalNesting
                                     // A load failure is reported, and the next candidate is still
                                     // tried, so a message can appear even when a fallback is
                                     // found.
-                                    ExoMessageBox.Show("Invalid Render effect file EffectBaseName=" + RenderEffectBaseName + " defined in nestingmaterialblocktypes.xml for block " + MaterialDescInstance.MaterialDescriptor
+                                    ExoMessageBox.Show("Invalid Render effect file EffectBaseName=" + RenderEffectBaseName + " defined in nestingmaterialblocktypes.xml for block " + (MaterialDescInstance?.MaterialDescriptor ?? MaterialDescriptor)
                                         + ". " + ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
                                     continue;
                                 }
@@ -238,7 +238,7 @@ namespace DentalNesting
                         // Reported only after every folder and colour candidate has been tried.
                         if (!PFC_bDiskPresent)
                         {
-                            ExoMessageBox.Show("Missing Nesting Render effect EffectBaseName=" + RenderEffectBaseName + " defined in nestingmaterialblocktypes.xml for block " + MaterialDescInstance.MaterialDescriptor);
+                            ExoMessageBox.Show("Missing Nesting Render effect EffectBaseName=" + RenderEffectBaseName + " defined in nestingmaterialblocktypes.xml for block " + (MaterialDescInstance?.MaterialDescriptor ?? MaterialDescriptor));
                         }
                     }
                 }
@@ -262,12 +262,12 @@ namespace DentalNesting
                 // Descriptor overrides are applied first and colour-type overrides second, so the
                 // colour type wins where both are set. The second step is skipped when both refer
                 // to the same settings object, so it is not applied twice.
-                if (MaterialDescInstance.MaterialRenderEffectSettings != null)
+                if (MaterialDescInstance != null && MaterialDescInstance.MaterialRenderEffectSettings != null)
                 {
                     PFC_SettingsMaterial.OverrideSettingsFrom(MaterialDescInstance.MaterialRenderEffectSettings, null, true);
                 }
                 if (mbct != null && mbct.MaterialRenderEffectSettings != null 
-                    && MaterialDescInstance.MaterialRenderEffectSettings != mbct.MaterialRenderEffectSettings)
+                    && MaterialDescInstance?.MaterialRenderEffectSettings != mbct.MaterialRenderEffectSettings)
                 {
                     PFC_SettingsMaterial.OverrideSettingsFrom(mbct.MaterialRenderEffectSettings, null, true);
                 }
@@ -345,7 +345,8 @@ namespace DentalNesting
                     {
                         int cutOffColors = cs.htmlColors.Count / 2;
                         cs.htmlColors.RemoveRange(0, cutOffColors); // upper most half has been for top layers, this is above bottom exposure so rm them
-                        cs.htmlColors.RemoveRange(1, cs.htmlColors.Count - 1); // additional entries have been for other layers that we can skip
+                        if (cs.htmlColors.Count > 0)
+                            cs.htmlColors.RemoveRange(1, cs.htmlColors.Count - 1); // additional entries have been for other layers that we can skip
                     }
                     // If either list is absent, mode is forced to 0 even though the other list was
                     // already collapsed.
@@ -486,11 +487,11 @@ namespace DentalNesting
 
                 Trace.WriteLine("Nesting.MaterialRenderEffectDesign=" + MaterialRenderEffectDesign + " with RE=" + camBlockSettings.RenderEffectName + " for objs:" + (objs != null && objs.Count == 1 ? objs[0].ToString() : objs.Count.ToString()) + " ...");
 
-                if (MaterialDescInstance.MaterialRenderEffectSettings != null)
+                if (MaterialDescInstance != null && MaterialDescInstance.MaterialRenderEffectSettings != null)
                 {
                     camBlockSettings.OverrideSettingsFrom(MaterialDescInstance.MaterialRenderEffectSettings, null, true);
                 }
-                if (mbct != null && mbct.MaterialRenderEffectSettings != null && MaterialDescInstance.MaterialRenderEffectSettings != mbct.MaterialRenderEffectSettings)
+                if (mbct != null && mbct.MaterialRenderEffectSettings != null && MaterialDescInstance?.MaterialRenderEffectSettings != mbct.MaterialRenderEffectSettings)
                 {
                     camBlockSettings.OverrideSettingsFrom(mbct.MaterialRenderEffectSettings, null, true);
                 }
