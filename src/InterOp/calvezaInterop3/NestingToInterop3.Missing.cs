@@ -1520,8 +1520,8 @@ namespace DentalNesting.InterOp.calvezaInterop3
                 // 1.5 give "Slot_3" + P + "CollisionBorder=1.5". Any input that changes the
                 // written mesh has to be part of it, or parts would share one file.
                 string matchingString = "";
-                // From here on this section needs a non-null mb.
-                if (mb.MaterialBlockSlotID != null)
+                // The slot is part of the key only when mb is given.
+                if (mb != null && mb.MaterialBlockSlotID != null)
                 {
                     matchingString += "Slot_" + mb.MaterialBlockSlotID;
                 }
@@ -2440,13 +2440,13 @@ namespace DentalNesting.InterOp.calvezaInterop3
                         && !ma.AxisZ.isNaN_Or_Infinity && !ma.AxisZ.isZeroVector
                         )
                     {
-                        string dir = ("START_IE" + attachmentCounter.ToString());
+                        string dir = ("START_IE" + (attachmentCounter + attachmentTextCounter).ToString());
                         mwdBuilder.AppendLine(dir);
                         string mwdPoint = "";
                         mwdBuilder.AppendLine(mwdPoint = MDWPointString(ma.Center));
                         // The second point is one unit along AxisZ from the centre.
                         mwdBuilder.AppendLine(MDWPointString(ma.Center + ma.AxisZ));
-                        mwdBuilder.AppendLine("END_IE" + attachmentCounter.ToString());
+                        mwdBuilder.AppendLine("END_IE" + (attachmentCounter + attachmentTextCounter).ToString());
                         if (ma.IsTextAttachment == true)
                             attachmentTextCounter++;
                         else
