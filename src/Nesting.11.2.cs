@@ -566,10 +566,10 @@ namespace DentalNesting
                         ObjectPartInfo o2 = dm.findRayIntersection(ray, 0, nearest != null ? nearest.DistanceToRayOriginIfApplicable : double.MaxValue);
                         if (o2 != null)
                         {
-                            // A distance marker hit is taken when it faces away from the ray (dot
-                            // above 0) or when nothing else was hit. Tag records the owning
+                            // A distance marker hit is taken when it faces the ray (dot below 0)
+                            // or when nothing else was hit. Tag records the owning
                             // reconstruction.
-                            if (nearest == null || o2.NormalGlobal.Dot(ray.Direction) > 0)
+                            if (nearest == null || o2.NormalGlobal.Dot(ray.Direction) < 0)
                             {
                                 nearest = o2;
                                 nearest.Tag = rec;
