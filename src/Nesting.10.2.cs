@@ -460,6 +460,7 @@ namespace DentalNesting
                                     if (createdSupport != null)
                                     {
                                         NestingInvalidateWrittenStatus();
+                                        ret.Add(createdSupport);
                                     }
                                     Scene.EnforceDrawSoon();
                                 }
