@@ -141,16 +141,16 @@ namespace DentalNesting
           }
           else
           {
-            Trace.WriteLine("Nesting.RemoveCAMBlockRenderEffect for objs:" + (objs == null || objs.Count != 1 ? objs.Count.ToString() : objs[0].ToString()));
+            Trace.WriteLine("Nesting.RemoveCAMBlockRenderEffect for objs:" + (objs == null ? "null" : objs.Count != 1 ? objs.Count.ToString() : objs[0].ToString()));
             GreenBody.RemoveCAMBlockRenderEffect( MaterialBlockObj, true, objs);
           }
         }
 
-      Trace.WriteLine("Nesting.RemoveConstructionRenderEffect for objs:" + (objs == null || objs.Count != 1 ? objs.Count.ToString() : objs[0].ToString()));
+      Trace.WriteLine("Nesting.RemoveConstructionRenderEffect for objs:" + (objs == null ? "null" : objs.Count != 1 ? objs.Count.ToString() : objs[0].ToString()));
       // Construction effects are removed even when there is no block or its effect is off.
       GreenBody.RemoveConstructionRenderEffect(MaterialBlockObj, objs);
 
-      foreach (var po in objs.OfType<ToothPart>())
+      foreach (var po in (objs ?? new List<ViewerObject>()).OfType<ToothPart>())
       {
         RenderEffectProvider.RefreshTruSmile(po, true);
       }      
