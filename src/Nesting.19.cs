@@ -397,7 +397,11 @@ namespace DentalNesting
                 // A NaN threshold turns this reset off. Example: with a threshold of 45 and a dot
                 // of 0.5, the turn is 60°, so the inclination is reset to its default.
                 if (!double.IsNaN(resetInclinationWhenRotationIsLargerThanThisAngleInDegrees) && Math.Acos(startV_proj.Dot(axis)) * 180 / Math.PI > resetInclinationWhenRotationIsLargerThanThisAngleInDegrees) {
-                    EnforceNestingAxisRestrictions(rec, visualize, ClampMachineAxisLimits.DefaultInclination);
+                    var resetCurDir = rec.CalculateMillingAxis(true, ClampMachineAxisLimits.None);
+                    var resetNewDir = rec.CalculateMillingAxis(true, ClampMachineAxisLimits.DefaultInclination);
+                    if (EnforceNestingAxisRestrictions(rec, visualize, ClampMachineAxisLimits.DefaultInclination) && !PreformPlacementUsed && rec.Stabilizer != null) {
+                        rec.Stabilizer.MatrixToWorld *= Matrix4.Rotation(resetCurDir, resetNewDir, rec.Location);
+                    }
                 }
                 rec.UpdateDistanceMarkerState(true);
                 if (visualize)
