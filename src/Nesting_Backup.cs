@@ -672,7 +672,6 @@ namespace DentalNesting
             // A local copy: modifier keys and the fallbacks below rewrite it without changing the
             // NestingGUIMode property.
             NestingGUIMode nestingGuiMode = NestingGUIMode;
-            if (nestingGuiMode == NestingGUIMode.ArrangeObjects) return;
             if (nestingGuiMode == NestingGUIMode.DefineHolderClampOpenAreaDefinitionOnReconstructions) return;
             if (nestingGuiMode == NestingGUIMode.ArrangeObjects)
             {
