@@ -299,7 +299,8 @@ namespace DentalNesting
                     if (hasValidFile)
                     { fileNameIncludingPath = dummyConfigurationPath; IsPremillBlankPremill = true; }
                     else { if (!(DentalData.Config.ApplicationSettings.NestingSupportPremillAbutmentsFallBackToImplantLibraryInterfaceFileName && DentalData.Config.ApplicationSettings.NestingSupportPremillAbutmentsAllowUseImplantLibraryInterfaceFileName) || isPremillAbutmentToCreate)
-                        { throw new Exception(nameof(CreateNestingForPremillAbutment) + " was called on part where MaterialBlockFile from implant library is missing, path = " + dummyConfigurationPath); } }
+                        { throw new Exception(nameof(CreateNestingForPremillAbutment) + " was called on part where MaterialBlockFile from implant library is missing, path = " + dummyConfigurationPath); }
+                      fileNameIncludingPath = fullInterfaceFileName; }
                 }
                 // The hash is compared only when both a support file and a stored hash exist,
                 // ignoring case. Any failure to load the support part counts as a mismatch, and
