@@ -1,7 +1,7 @@
 // Replacement for the CAD's DentalData.SwitchingValues (ConstructionType, GeometryType, PremillAbutmentType): the values the module uses.
 namespace DentalData.SwitchingValues
 {
-    // Only InterOp/MDW/NestingToMDW.3.cs names these, and it imports this namespace.
+    // Only InterOp/MDW/NestingToMDW.FixtureAndHolder.cs names these, and it imports this namespace.
 
     // Compared without a cast with the int Reconstruction.Part.recoType, so int constants; the duplicate copy
     // of the same code tests RecoType.PreManufacturedDenture in its place.
