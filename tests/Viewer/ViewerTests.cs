@@ -12,7 +12,7 @@ namespace DentalNesting.Tests.Viewer
     /// <summary>
     /// The viewer's modes, menus and view helpers (issue 13). Without a licence the module allows no display and
     /// UpdateScene hooks no handlers, so each test hooks the module's own handlers to the scene stand-in as
-    /// UpdateScene does (src/Nesting.7.cs), then raises the Windows Forms events the host's viewer would raise.
+    /// UpdateScene does (src/Nesting.InteractiveSnapping.cs), then raises the Windows Forms events the host's viewer would raise.
     /// </summary>
     [Collection("Nesting statics")]
     public class ViewerTests
