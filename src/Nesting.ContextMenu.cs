@@ -31,9 +31,9 @@ namespace DentalNesting
 		/// </summary>
 		private void OnContextMenu(System.Windows.Forms.ToolStripItemCollection m, ObjectPartInfo p)
 		{
-			// b is true when no GUI mode is active. Every editing entry below (delete, duplicate,
-			// stamp out, stabilizer creation) requires !b.
-			bool b = this.NestingGUIMode == NestingGUIMode.None;
+			// onlyViewMode is true when no GUI mode is active. Every editing entry below (delete, duplicate,
+			// stamp out, stabilizer creation) requires !onlyViewMode.
+			bool onlyViewMode = this.NestingGUIMode == NestingGUIMode.None;
 
 			// No entries are added for a missing menu, part or viewer object.
 			if (m == null || p == null || p.ViewerObject == null)
@@ -92,10 +92,10 @@ namespace DentalNesting
 			{
 				isAbrasiveProtection = true;
 				bStampOutReconstructionIrreversible = true;
-				// Abrasive protection gets only the non-editing entries: forcing b and the lock
+				// Abrasive protection gets only the non-editing entries: forcing onlyViewMode and the lock
 				// and clearing bIsReconstruction removes delete, duplicate, stabilizer and
 				// inclination actions.
-				b = true; // prevent editing operations
+				onlyViewMode = true; // prevent editing operations
 				bIsReconstruction = false;
 			}
 
@@ -106,10 +106,10 @@ namespace DentalNesting
 				forRec = p.ViewerObject as Reconstruction;
 
 				// do not allow if grid or other things are fixes
-				if (b)
+				if (onlyViewMode)
 				{
 					// bEnableIsInCNCFile marks the object as locked and suppresses all later
-					// editing sections. Outside of b, only a support that is not a fixed
+					// editing sections. Outside of onlyViewMode, only a support that is not a fixed
 					// connector, or a reconstruction whose position is not fixed, stays unlocked.
 					bEnableIsInCNCFile = true;
 				}
@@ -135,7 +135,7 @@ namespace DentalNesting
 				}
 
 				// #### Remove
-				if (!b && p.ViewerObject != null && bStampOutReconstructionIrreversible && !bIsMaterialBlock)
+				if (!onlyViewMode && p.ViewerObject != null && bStampOutReconstructionIrreversible && !bIsMaterialBlock)
 				{
 					System.Windows.Forms.ToolStripMenuItem mi = new System.Windows.Forms.ToolStripMenuItem((p.ViewerObject is Support) ? "Nesting.DeleteSupport" : "Nesting.DeleteReconstruction", null, new EventHandler(this.ContextMenu_DestroyObject)); // hack: Support and Reconstruction must be named differently, since Nesting.DeleteReconstruction is used
 					mi.Image = ConfigBase.Icon.GetBitmap("Nesting.DeleteSupport");
@@ -146,7 +146,7 @@ namespace DentalNesting
 
 				// IsInCNCFile is nullable, so null counts as not in the CNC file when the setting
 				// restricts stamping out to CNC-file objects.
-				if (!ApplicationSettings.NestingStampOutReconstructionIrreversibleDisabled && !b && forRec != null)
+				if (!ApplicationSettings.NestingStampOutReconstructionIrreversibleDisabled && !onlyViewMode && forRec != null)
 				{
 					if ((forRec is Stabilizer ||
 						forRec != null) &&
@@ -195,7 +195,7 @@ namespace DentalNesting
 			if (bIsReconstruction)
 			{
 				// #### Duplicate
-				if (!b)
+				if (!onlyViewMode)
 				{
 					System.Windows.Forms.ToolStripMenuItem mi = new System.Windows.Forms.ToolStripMenuItem("Nesting.Duplicate", null, this.ContextMenu_Duplicate);
 					mi.Tag = p.ViewerObject;
@@ -217,7 +217,7 @@ namespace DentalNesting
 
 				// #### import external nesting information
 				if (!bEnableIsInCNCFile &&
-					!b)
+					!onlyViewMode)
 				{
 					if (ApplicationSettings.NestingAllowImportOfExternalPlacement &&
 						forRec != null)
@@ -538,7 +538,7 @@ namespace DentalNesting
 			// #### Reactivate fixed constructions
 			if (forRec != null && !(forRec is Stabilizer) && !isAbrasiveProtection && !(forRec is MaterialBlock))
 			{
-				// Reactivation is offered even when editing is otherwise disabled by b or the
+				// Reactivation is offered even when editing is otherwise disabled by onlyViewMode or the
 				// lock.
 				if (forRec.IsInCNCFile == true || forRec is FixedReconstructions)
 				{
