@@ -48,10 +48,10 @@ namespace DentalNesting
 			bool bIsReconstruction = false,
 				 bHasStabilizers = false,
 				 bIsMaterialBlock = false,
-				 bStampOutReconstructionIrreversible = false;
+				 isForcedModification = false;
 
 			// cache for later
-			bool bEnableIsInCNCFile = false;
+			bool isReadonly = false;
 
 			Reconstruction forRec = null;
 			Stabilizer forStab;
@@ -65,20 +65,20 @@ namespace DentalNesting
 			// set for them.
 			if (p.ViewerObject is Stabilizer)
 			{
-				bStampOutReconstructionIrreversible = true;
+				isForcedModification = true;
 			}
 			else if (p.ViewerObject is Support)
 			{
-				bStampOutReconstructionIrreversible = true;
+				isForcedModification = true;
 			}
 			else if (p.ViewerObject is MaterialBlock)
 			{
-				bStampOutReconstructionIrreversible = true;
+				isForcedModification = true;
 				bIsMaterialBlock = true;
 			}
 			else if (p.ViewerObject is Reconstruction)
 			{
-				bStampOutReconstructionIrreversible = true;
+				isForcedModification = true;
 				bIsReconstruction = true;
 			}
 
@@ -91,7 +91,7 @@ namespace DentalNesting
 			if (p.ViewerObject is AbrasiveProtectionCollider)
 			{
 				isAbrasiveProtection = true;
-				bStampOutReconstructionIrreversible = true;
+				isForcedModification = true;
 				// Abrasive protection gets only the non-editing entries: forcing onlyViewMode and the lock
 				// and clearing bIsReconstruction removes delete, duplicate, stabilizer and
 				// inclination actions.
@@ -100,7 +100,7 @@ namespace DentalNesting
 			}
 
 			// *********** rec and stab objects only ***********
-			if (bStampOutReconstructionIrreversible)
+			if (isForcedModification)
 			{
 				// Null for supports and for any object that is not a Reconstruction.
 				forRec = p.ViewerObject as Reconstruction;
@@ -108,19 +108,19 @@ namespace DentalNesting
 				// do not allow if grid or other things are fixes
 				if (onlyViewMode)
 				{
-					// bEnableIsInCNCFile marks the object as locked and suppresses all later
+					// isReadonly marks the object as locked and suppresses all later
 					// editing sections. Outside of onlyViewMode, only a support that is not a fixed
 					// connector, or a reconstruction whose position is not fixed, stays unlocked.
-					bEnableIsInCNCFile = true;
+					isReadonly = true;
 				}
 				else if (!(p.ViewerObject is Support) || (p.ViewerObject as Support).IsFixedConnector)
 				{
 					if (!(p.ViewerObject is Reconstruction) || (p.ViewerObject as Reconstruction).IsPositionFixed)
 					{
-						bEnableIsInCNCFile = true;
+						isReadonly = true;
 					}
 				}
-				if (isAbrasiveProtection) bEnableIsInCNCFile = true;
+				if (isAbrasiveProtection) isReadonly = true;
 
 				// create info label
 				if (forRec != null)
@@ -135,7 +135,7 @@ namespace DentalNesting
 				}
 
 				// #### Remove
-				if (!onlyViewMode && p.ViewerObject != null && bStampOutReconstructionIrreversible && !bIsMaterialBlock)
+				if (!onlyViewMode && p.ViewerObject != null && isForcedModification && !bIsMaterialBlock)
 				{
 					System.Windows.Forms.ToolStripMenuItem mi = new System.Windows.Forms.ToolStripMenuItem((p.ViewerObject is Support) ? "Nesting.DeleteSupport" : "Nesting.DeleteReconstruction", null, new EventHandler(this.ContextMenu_DestroyObject)); // hack: Support and Reconstruction must be named differently, since Nesting.DeleteReconstruction is used
 					mi.Image = ConfigBase.Icon.GetBitmap("Nesting.DeleteSupport");
@@ -152,10 +152,9 @@ namespace DentalNesting
 						forRec != null) &&
 						(forRec.IsInCNCFile == true || !ApplicationSettings.NestingStampOutReconstructionIrreversibleOnlyWhenInCNCFile))
 					{
-						var st = forRec;
 						System.Windows.Forms.ToolStripMenuItem mi = new System.Windows.Forms.ToolStripMenuItem(ConfigBase.Translation["Nesting.RemoveMaterialFromBlock"], null, (sender, args) =>
 						{
-							RemoveReconstructionFromBlockUnrevertable(st, true);
+							RemoveReconstructionFromBlockUnrevertable(forRec, true);
 						});
 						mi.Image = ConfigBase.Icon.GetBitmap("StampOutReconstructions");
 						mi.ImageScaling = System.Windows.Forms.ToolStripItemImageScaling.None;
@@ -165,20 +164,20 @@ namespace DentalNesting
 			}
 
 			// stabilizer creation
-			bool forceCreateStabilizersNotDynamic = forRec != null && bIsReconstruction && !bEnableIsInCNCFile && this.StabilizerAllowed;
-			if (forceCreateStabilizersNotDynamic)
+			bool callCreateStabilizer = forRec != null && bIsReconstruction && !isReadonly && this.StabilizerAllowed;
+			if (callCreateStabilizer)
 			{
-				forceCreateStabilizersNotDynamic = false;
+				callCreateStabilizer = false;
 
 				// single tooth waxups
 				if (forRec.PartsInLocalCS.Select(rpt => rpt.ToothNumber).Distinct().Where(tn => tn != 0).Count() > 1)
 				{
-					forceCreateStabilizersNotDynamic = true;
+					callCreateStabilizer = true;
 				}
 				// or element index based bridges
 				else if (forRec.PartsInLocalCS.Select(rpt => rpt.ElementIndexInBridge).Distinct().Where(tn => tn != 0).Count() > 1)
 				{
-					forceCreateStabilizersNotDynamic = true;
+					callCreateStabilizer = true;
 				}
 				// or if it is a small STL
 				else
@@ -188,7 +187,7 @@ namespace DentalNesting
 					// doubled before the comparison, so axis lengths 8 and 11 give 2 * 11 = 22 >
 					// 20 and enable stabilizers, while 8 and 9 give 18 and do not.
 					if (2 * Math.Max(bb.GetAxis(0).GetLength(), bb.GetAxis(1).GetLength()) > 20)
-						forceCreateStabilizersNotDynamic = true;
+						callCreateStabilizer = true;
 				}
 			}
 
@@ -216,7 +215,7 @@ namespace DentalNesting
 				}
 
 				// #### import external nesting information
-				if (!bEnableIsInCNCFile &&
+				if (!isReadonly &&
 					!onlyViewMode)
 				{
 					if (ApplicationSettings.NestingAllowImportOfExternalPlacement &&
@@ -238,7 +237,7 @@ namespace DentalNesting
 					}
 
 					// #### stabilizers
-					if (forceCreateStabilizersNotDynamic &&
+					if (callCreateStabilizer &&
 						forRec != null &&
 						!bHasStabilizers)
 					{
@@ -343,10 +342,10 @@ namespace DentalNesting
 				forStab.TriangleCount > 0 &&
 				forStab.Reconstruction != null &&
 				forStab.Reconstruction.TriangleCount > 0 &&
-				!bEnableIsInCNCFile)
+				!isReadonly)
 			{
 				// stabilizer creation
-				if (!bEnableIsInCNCFile && !bHasStabilizers)
+				if (!isReadonly && !bHasStabilizers)
 				{
 					System.Windows.Forms.ToolStripMenuItem mi = new System.Windows.Forms.ToolStripMenuItem(ConfigBase.Translation["Nesting.CreateStabilizers"], null, (sender, args) =>
 					{
@@ -391,7 +390,7 @@ namespace DentalNesting
 				}
 
 				// delete
-				if (!bEnableIsInCNCFile)
+				if (!isReadonly)
 				{
 					System.Windows.Forms.ToolStripMenuItem mi2 = new System.Windows.Forms.ToolStripMenuItem(ConfigBase.Translation["Nesting.DeleteStabilizer"], null, (sender, args) =>
 					{
@@ -556,7 +555,7 @@ namespace DentalNesting
 			}
 
 			// #### non connection settigns
-			if (!bEnableIsInCNCFile)
+			if (!isReadonly)
 			{
 				// #### reset inclination
 				if (forRec != null)
@@ -910,7 +909,7 @@ namespace DentalNesting
 							List<int> allowedPercentages = new List<int> { 0, 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 };
 
 							// apply fallback
-							double diff = double.IsNaN(thisSupport.DisconnectAfterMillingPercentage) || 
+							double percentage = double.IsNaN(thisSupport.DisconnectAfterMillingPercentage) || 
 								double.IsInfinity(thisSupport.DisconnectAfterMillingPercentage) ? 0 : thisSupport.DisconnectAfterMillingPercentage;
 
 							// find nearest value in allowed percentages
@@ -920,7 +919,7 @@ namespace DentalNesting
 								// The strict comparison keeps the lower value on ties, so 25 maps
 								// to 20. Values above 100 map to 100, negatives to 0, and NaN or
 								// infinity, set to 0 above, map to 0.
-								if (Math.Abs(diff - closestPercentage) > Math.Abs(diff - p2)) closestPercentage = p2;
+								if (Math.Abs(percentage - closestPercentage) > Math.Abs(percentage - p2)) closestPercentage = p2;
 							}
 
 							// create submenu for percentages
