@@ -476,7 +476,7 @@ namespace DentalNesting
         public void AddSupport(Support s)
         {
             // This is true only when this is the first support added.
-            bool NestingShowProcessingTimeWarning = (m_Supports.Count == 0);
+            bool firstSupport = (m_Supports.Count == 0);
 
             // Null and duplicate additions are ignored, so events and invalidation run once per
             // support.
@@ -489,7 +489,7 @@ namespace DentalNesting
 
                 UpdateRenderEffectForSupport(s);
                 RaiseAddedOrRemovedSupportEvent(s, false);
-                NestingInvalidateWrittenStatus(NestingShowProcessingTimeWarning, false);
+                NestingInvalidateWrittenStatus(firstSupport, false);
             }
         }
 
@@ -699,11 +699,10 @@ namespace DentalNesting
 
                     if (!c1.isNaN_Or_Infinity && !c2.isNaN_Or_Infinity)
                     {
-                        // The variable is true when the click is nearer c1, and then c2 becomes
-                        // the center point, so the freeform pivots about the end of the support
-                        // farther from the click.
-                        bool c2_closer_to_first_contact_point = nearest.LocationLocal.distanceTo(c1) < nearest.LocationLocal.distanceTo(c2);
-                        newSettings.CenterPoint = c2_closer_to_first_contact_point ? c2 : c1;
+                        // When the click is nearer c1, c2 becomes the center point, so the
+                        // freeform pivots about the end of the support farther from the click.
+                        bool clickIsCloserToC1 = nearest.LocationLocal.distanceTo(c1) < nearest.LocationLocal.distanceTo(c2);
+                        newSettings.CenterPoint = clickIsCloserToC1 ? c2 : c1;
                         newSettings.CenterPointType = FreeformCenterPointType.UseGivenCenterPoint;
                     }
                     else
