@@ -90,7 +90,7 @@ namespace DentalNesting
             RemoveRenderEffects(s);
             // The return value is remembered because the written status is invalidated only when
             // the support was actually in the list.
-            bool c = m_Supports.Remove(s);
+            bool modified = m_Supports.Remove(s);
             s.Dispose();
             // Support IDs restart from 0 once no support is left.
             if (m_Supports.Count == 0)
@@ -98,7 +98,7 @@ namespace DentalNesting
             // Raised even when the support was not in the list. Handlers receive the support after
             // it has been disposed.
             RaiseAddedOrRemovedSupportEvent(s, true);
-            if (c)
+            if (modified)
                 NestingInvalidateWrittenStatus((m_Supports.Count == 0), false);
             ClearCNCCollisionMarkers();
         }
