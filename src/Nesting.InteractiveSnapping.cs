@@ -314,7 +314,7 @@ namespace DentalNesting
                     // against its partner below can set it.
                     presentStartIsInCollisionObjects = false;
                 }
-                ViewerObject presentStabObj = presentStart.Stabilizer as ViewerObject;
+                ViewerObject presentStabObj = presentStart.Stabilizer;
                 if (presentStabObj != null)
                 {
                     if (presentStart.Stabilizer.DistanceMarker != null && !_SnapReconstructionInterativeCurrent.directConnect)
@@ -425,26 +425,26 @@ namespace DentalNesting
         {
             if (rec != null)
             {
-                Reconstruction stab = null;
+                Reconstruction indirectChange = null;
                 Stabilizer stabInside = rec as Stabilizer;
                 // A dragged stabilizer carries its reconstruction along unless that reconstruction
                 // is the snap target. In that case only the stabilizer moves. This reads the
                 // current snap information, so it is only called while a snap is in progress.
                 if (stabInside != null && _SnapReconstructionInterativeCurrent.snapTarget != stabInside.Reconstruction)
                 {
-                    stab = (rec as Stabilizer).Reconstruction;
+                    indirectChange = stabInside.Reconstruction;
                 }
                 else if (rec.Stabilizer != null)
                 {
-                    stab = rec.Stabilizer;
+                    indirectChange = rec.Stabilizer;
                 }
 
-                if (stab != null)
+                if (indirectChange != null)
                 {
-                    stab.MatrixToWorld *= matMove;
-                    if (stab.DistanceMarker != null)
+                    indirectChange.MatrixToWorld *= matMove;
+                    if (indirectChange.DistanceMarker != null)
                     {
-                        stab.DistanceMarker.MatrixToWorld *= matMove;
+                        indirectChange.DistanceMarker.MatrixToWorld *= matMove;
                     }
                 }
                 // The distance marker gets the same move so later intersection tests use its
@@ -656,10 +656,9 @@ namespace DentalNesting
                                 }
                                 // Obstacles are searched within dist + 10, but a hit is only
                                 // accepted when its horizontal deviation is below dist.
-                                var foz = ob.findNearestPoint(colNext, dist + 10);
-                                if (foz != null)
+                                var fo = ob.findNearestPoint(colNext, dist + 10);
+                                if (fo != null)
                                 {
-                                    var fo = foz;
                                     var fs = recstart.DistanceMarker.findNearestPoint(fo.LocationGlobal);
                                     Vec3 dirgravdev = new CPlane(Vec3.AxisZ, 0).projectVector(fo.LocationGlobal - fs.LocationGlobal);
                                     double deviationGravdir = dirgravdev.Length;
