@@ -248,9 +248,9 @@ namespace DentalNesting
                   _PlaceReconstructionIgnoreObjects.Add(recIgnore);
                 }
               }
-              bool mPlacementFirled = this.PlaceReconstruction(rec);
+              bool placed = this.PlaceReconstruction(rec);
               // A part that could not be placed is ignored by every later part.
-              if (!mPlacementFirled)
+              if (!placed)
                 outsideWalls.Add(rec);
             }
           }
@@ -266,10 +266,10 @@ namespace DentalNesting
 
     public bool PlaceReconstruction(Reconstruction rec)
     {
-      bool useAdvancedCheckDynamicReconstructionPlacements = !(DentalData.Config.ApplicationSettings.NestingPlaceReconstructionsAllowAdvanced);
+      bool lazyOnly = !(DentalData.Config.ApplicationSettings.NestingPlaceReconstructionsAllowAdvanced);
 
       // The second argument is true exactly when NestingPlaceReconstructionsAllowAdvanced is off.
-      return this.PlaceReconstruction(rec, useAdvancedCheckDynamicReconstructionPlacements);
+      return this.PlaceReconstruction(rec, lazyOnly);
     }
 
 
