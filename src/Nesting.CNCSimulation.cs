@@ -866,12 +866,12 @@ namespace DentalNesting
 
                         if (Directory.Exists(DentalData.Config.ApplicationSettings.ConfigDir))
                         {
-                            System.Collections.Generic.List<MachineDescriptor> deletelater = null;
+                            System.Collections.Generic.List<MachineDescriptor> machineDescriptors = null;
                             try
                             {
                                 // A failure here is only shown; the block library then loads with
                                 // a null machine list.
-                                deletelater = RunCNCProcess.MachineDescriptors;
+                                machineDescriptors = RunCNCProcess.MachineDescriptors;
                             }
                             catch (Exception err)
                             {
@@ -880,7 +880,7 @@ namespace DentalNesting
 
                             try
                             {
-                                MaterialBlockTypeProvider.Load(deletelater);
+                                MaterialBlockTypeProvider.Load(machineDescriptors);
                             }
                             catch (Exception err)
                             {
