@@ -975,7 +975,7 @@ namespace DentalNesting
             }
             else
             {
-                support.DisconnectAfterMillingPercentage = (double)menuItemToItemValue.Value;
+                support.DisconnectAfterMillingPercentage = menuItemToItemValue.Value;
             }
             DisconnectParamsWhereDefinedByUserReset = false;
 

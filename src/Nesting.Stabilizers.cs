@@ -21,7 +21,7 @@ namespace DentalNesting
                 // afterwards, so the stored factor is always positive and finite.
                 if (m_ScalingFactor == value)
                     return;
-                double newScaling = (double)value;
+                double newScaling = value;
 
                 // Zero, negative, NaN or infinite factors fall back to 1.
                 if (newScaling <= 0 || double.IsNaN(newScaling) || double.IsInfinity(newScaling))
