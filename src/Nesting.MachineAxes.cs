@@ -680,12 +680,12 @@ namespace DentalNesting
                         // Shrinking one component of a unit vector leaves the length at most 1. z
                         // is then recomputed from x and y so the vector is unit length again, and
                         // the clamped component stays at its cap.
-                        var otherLenSquare = avgAxis.Length;
-                        if (otherLenSquare > 1.0)
+                        var avgAxisLength = avgAxis.Length;
+                        if (avgAxisLength > 1.0)
                         {
                             avgAxis.Normalize();
                         }
-                        else if (1.0 - otherLenSquare > 0)
+                        else if (1.0 - avgAxisLength > 0)
                         {
                             avgAxis.z = Math.Sqrt(Math.Max(1 - avgAxis.x * avgAxis.x - avgAxis.y * avgAxis.y, 0)) * Math.Sign(avgAxis.z);
                             avgAxis.Normalize();
