@@ -810,16 +810,16 @@ namespace DentalNesting
                     var tmpUpdateSupports = m_UpdateSupports;
                     m_UpdateSupports = null;
 
-                    // Despite its name, this list collects the reconstructions that are moved
-                    // here, that is, those whose position is not fixed.
-                    var fixedReconstructions = new List<Reconstruction>();
+                    // This list collects the reconstructions that are moved here, that is,
+                    // those whose position is not fixed.
+                    var movedReconstructions = new List<Reconstruction>();
 
                     // change reconstruction orientation
                     foreach (Reconstruction recon in Reconstructions)
                     {
                         if (!recon.IsPositionFixed)
                         {
-                            fixedReconstructions.Add(recon);
+                            movedReconstructions.Add(recon);
 
                             recon.MatrixToWorld *= machineDiff;
                             recon.ApplyTransformationToMesh();
@@ -833,7 +833,7 @@ namespace DentalNesting
                             // A support is skipped when either end belongs to a reconstruction
                             // moved in the loop above. Only supports whose ends both stayed put
                             // are moved by themselves.
-                            if (!fixedReconstructions.Contains(support.FromReconstruction) && !fixedReconstructions.Contains(support.ToReconstruction))
+                            if (!movedReconstructions.Contains(support.FromReconstruction) && !movedReconstructions.Contains(support.ToReconstruction))
                             {
                                 support.MatrixToWorld *= machineDiff;
                                 support.ApplyTransformationToMesh();
