@@ -296,12 +296,12 @@ namespace DentalNesting
                 }
                 bool shouldReloadCollisionObjects = true;
                 var originalNestingGUIMode = this.NestingGUIMode;
-                bool isCompletelyDifferentMargin = false;
+                bool isDifferentMachine = false;
                 // Reference comparison: an equal but separate descriptor instance still counts as
                 // a change. GUI mode is set to None for the switch and restored at the end.
                 if (!object.ReferenceEquals(_CurrentMachineDescriptor, value))
                 {
-                    isCompletelyDifferentMargin = true;
+                    isDifferentMachine = true;
                     this.NestingGUIMode = NestingGUIMode.None;
                 }
                 else
@@ -352,7 +352,7 @@ namespace DentalNesting
                             reconstruction.UpdateReconstructionAfterVisibilityChanged();
                             reconstruction.ClearSurfaceVisualizationModeIfNeeded(true);
                             if (!reconstruction.IsPositionFixed 
-                                && isCompletelyDifferentMargin
+                                && isDifferentMachine
                                 && this.NestingClampHolderOpenAreaDefinitionAllowed
                                 && reconstruction.HolderClampOpenAreaDefinitionUsedInReconstruction
                                 )
@@ -385,7 +385,7 @@ namespace DentalNesting
                 }
                 // GUI mode is restored only after listeners and view have seen the new machine.
                 // The written status is then invalidated because the scene changed.
-                if (isCompletelyDifferentMargin)
+                if (isDifferentMachine)
                 {
                     this.NestingGUIMode = originalNestingGUIMode;
                     NestingInvalidateWrittenStatus(true, false);
@@ -601,8 +601,8 @@ namespace DentalNesting
 
                 // NaN means the material gives no value and the check continues. Zero or a
                 // negative value disables it: 0 gives false, NaN goes on to the holder check.
-                double dimmingGood = GetNestingParameterOrDefault(NestingParam.HolderClampOpenAreaDefinitionAllowed, this.m_MaterialBlock);
-                if (!Double.IsNaN(dimmingGood) && dimmingGood <= 0)
+                double openAreaDefinitionAllowed = GetNestingParameterOrDefault(NestingParam.HolderClampOpenAreaDefinitionAllowed, this.m_MaterialBlock);
+                if (!Double.IsNaN(openAreaDefinitionAllowed) && openAreaDefinitionAllowed <= 0)
                     return false;
 
                 // does the holder have clamp definitions for MBTD:
