@@ -520,9 +520,9 @@ namespace DentalNesting
                 enforceZeroLayersLambda(camBlockSettings);
 
 
-                List<ViewerObject> construrjen, consnrfrjen;
-                construrjen = new List<ViewerObject>();
-                consnrfrjen = new List<ViewerObject>();
+                List<ViewerObject> movableConstructions, fixedConstructions;
+                movableConstructions = new List<ViewerObject>();
+                fixedConstructions = new List<ViewerObject>();
                 // Iterates over a copy because objects can be removed from objs inside the loop.
                 // Removed objects lose their render effect and are left out of the later block
                 // update and refresh.
@@ -558,16 +558,16 @@ namespace DentalNesting
                             // texture width; the fixed group is updated with width 0.
                             if (!(re is FixedReconstructions) && !(re.IsInCNCFile == true || re.IsPositionFixed))
                             {
-                                construrjen.Add(re);
+                                movableConstructions.Add(re);
                             }
                             else
                             {
-                                consnrfrjen.Add(obj);
+                                fixedConstructions.Add(obj);
                             }
                         }
                         else
                         {
-                            construrjen.Add(obj);
+                            movableConstructions.Add(obj);
                         }
                         // The same settings object is applied to every object.
                         RetVal rv = RenderEffectSettingsHelper.SetRenderEffectSettings(obj, camBlockSettings);
@@ -585,8 +585,8 @@ namespace DentalNesting
                     forceRefreshOfRenderImmediately.AddRange(objs);
 
                 // Movable constructions get the configured texture width. Fixed ones get 0.
-                RetVal rvProdBlankUpdate = DentalBaseDotNet.GreenBody.UpdateConstructionRenderEffectMaterialBlock(MainObj, MaterialBlockMinusCollisionAreasOrNull, construrjen, null, ApplicationSettings.NestingRenderEffectSHDVisualizeOutsideForArbitraryBlankShapesTexWidth);
-                RetVal rvProdBlankUpdateFixed = DentalBaseDotNet.GreenBody.UpdateConstructionRenderEffectMaterialBlock(MainObj, MaterialBlockMinusCollisionAreasOrNull, consnrfrjen, null, 0);
+                RetVal rvProdBlankUpdate = DentalBaseDotNet.GreenBody.UpdateConstructionRenderEffectMaterialBlock(MainObj, MaterialBlockMinusCollisionAreasOrNull, movableConstructions, null, ApplicationSettings.NestingRenderEffectSHDVisualizeOutsideForArbitraryBlankShapesTexWidth);
+                RetVal rvProdBlankUpdateFixed = DentalBaseDotNet.GreenBody.UpdateConstructionRenderEffectMaterialBlock(MainObj, MaterialBlockMinusCollisionAreasOrNull, fixedConstructions, null, 0);
                 Trace.WriteLine("Nesting.UpdateConstructionRenderEffectMaterialBlock for objs:" + (objs != null && objs.Count == 1 ? objs[0].ToString() : objs.Count.ToString()) + " , rv=" + rvProdBlankUpdate.ToString() + ","+rvProdBlankUpdateFixed.ToString());
             }
 
