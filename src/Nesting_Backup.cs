@@ -77,10 +77,10 @@ namespace DentalNesting
         return null;
       }
 
-      int delaymillisec = 500;
+      int delaySeconds = 500;
       // Null means no check was run, either because the last check was too recent or because the
       // nesting is hidden. Only an explicit false stops AddReconstruction.
-      if ((DateTime.Now - this.m_DAccessCheckTimerTriggerLast).TotalSeconds > delaymillisec)
+      if ((DateTime.Now - this.m_DAccessCheckTimerTriggerLast).TotalSeconds > delaySeconds)
       {
         this.m_DAccessCheckTimerTriggerLast = DateTime.Now;
         Nullable<bool> ret = DentalData.Config.DAccessCheckTimerTrigger();
