@@ -405,13 +405,13 @@ namespace DentalNesting
 
             // cncInfos is handed over to be filled per file name. The indexer below relies on it
             // holding an entry for every returned name.
-            var striiiiiiiipp = CNCFileInformation.Information.FindCNCFileNames(MaterialBlockFileName, MaterialBlockID, MaterialDescriptor, cncInfos, null, restrictToTheseMachines);
+            var cncFileNames = CNCFileInformation.Information.FindCNCFileNames(MaterialBlockFileName, MaterialBlockID, MaterialDescriptor, cncInfos, null, restrictToTheseMachines);
 
             var result = new Dictionary<RunCNCConstruction, List<RunCNCConstructionInCNCFileInformation>>();
 
-            if (striiiiiiiipp != null)
+            if (cncFileNames != null)
             {
-                foreach (var possFile in striiiiiiiipp)
+                foreach (var possFile in cncFileNames)
                 {
                     var cncInfo = Path.ChangeExtension(possFile, ".cncInfo");
                     if (cncInfo != null && File.Exists(cncInfo))
