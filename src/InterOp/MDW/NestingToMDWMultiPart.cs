@@ -560,10 +560,10 @@ namespace DentalNesting.InterOp.MDW
 					SendTextMessage(recoLogMessagePrefix, 1);
 
 					string fnameReco = fnameRecoNameAmbiguous;
-					int actualRecoAsPinDrillingSubObjectIndex = -1;
+					int actualRecoNID = -1;
 					if (actualReco.PartsInGlobalCS.Count > 0)
 					{
-						actualRecoAsPinDrillingSubObjectIndex = actualReco.GetMeshData_Int("SubObject_NID_" + actualReco.PartsInGlobalCS[0].SubObjectID).GetValueOrDefault(0);
+						actualRecoNID = actualReco.GetMeshData_Int("SubObject_NID_" + actualReco.PartsInGlobalCS[0].SubObjectID).GetValueOrDefault(0);
 					}
 
 					if (!(actualReco is Stabilizer || actualReco is ColliderReconstruction))
@@ -777,7 +777,7 @@ namespace DentalNesting.InterOp.MDW
 						}
 						currentPart.script_xml = scriptPath2;
 
-						Construction construction = resInformation.AddConstruction(actualReco, runCNCCon, machineDescriptor, scriptPath2, actualRecoAsPinDrillingSubObjectIndex, i, true);
+						Construction construction = resInformation.AddConstruction(actualReco, runCNCCon, machineDescriptor, scriptPath2, actualRecoNID, i, true);
 						if (construction != null && currentPart.ImplantInfos != null && currentPart.ImplantInfos.Count > 0)
 						{
 							if (construction.ImplantInfos == null)
@@ -786,7 +786,7 @@ namespace DentalNesting.InterOp.MDW
 							}
 							foreach (DentalNesting.CNCFileInformation.ImplantInfo implantInfo in currentPart.ImplantInfos)
 							{
-								implantInfo.NID = actualRecoAsPinDrillingSubObjectIndex;
+								implantInfo.NID = actualRecoNID;
 								implantInfo.RecoName = fnameReco;
 								construction.ImplantInfos.Add(implantInfo);
 							}
@@ -1717,12 +1717,12 @@ namespace DentalNesting.InterOp.MDW
 						{
 							using (FileStream fsc = new FileStream(cncInfoFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 							{
-								bool embedInternalCompanyNotWelnodorLogo = machineDescriptor.NestingInterop2XNCStoreRecoSTLFile;
+								bool storeRecoStl = machineDescriptor.NestingInterop2XNCStoreRecoSTLFile;
 								// The reco mesh is embedded only when the machine descriptor asks
 								// for it and exactly one reco mesh was generated.
-								string fnameToUseForRecoStlAsXNCOnlyOne = embedInternalCompanyNotWelnodorLogo && (calculatedReconstructionStls != null) && (calculatedReconstructionStls.Count == 1) ?
+								string fnameToUseForRecoStlAsXNCOnlyOne = storeRecoStl && (calculatedReconstructionStls != null) && (calculatedReconstructionStls.Count == 1) ?
 									calculatedReconstructionStls.First().Value : null;
-								using (Stream recoStreamsAsXNC = embedInternalCompanyNotWelnodorLogo && !String.IsNullOrEmpty(fnameToUseForRecoStlAsXNCOnlyOne) ? NestingInterop2XNCStoreRecoSTLFileStream(
+								using (Stream recoStreamsAsXNC = storeRecoStl && !String.IsNullOrEmpty(fnameToUseForRecoStlAsXNCOnlyOne) ? NestingInterop2XNCStoreRecoSTLFileStream(
 									recos.Count > 0 ? recos[0] : null
 									, fnameToUseForRecoStlAsXNCOnlyOne) : null)
 								{
@@ -2038,7 +2038,7 @@ namespace DentalNesting.InterOp.MDW
 			List<Support> alreadyWrittenSupports = new List<Support>();
 
 
-			int pins = 1;
+			int gingivaCurveNumber = 1;
 			var message = new StringBuilder();
 
 			SendTextMessage(recoLogMessagePrefix + " pins", 1);
@@ -2142,15 +2142,15 @@ namespace DentalNesting.InterOp.MDW
 			// The suggested point must be finite. The milling axis uses the wider clamp limit only
 			// when preform placement is used. START_I holds the point and the point moved along
 			// the rounded axis.
-			Vec3 millingAxisSuggested;
+			Vec3 centerBridge;
 			if (!rec.CalculateCAMKernelOutputBasicInformation(
-				out millingAxisSuggested,
+				out centerBridge,
 				out actualReconstructionSubSurfaceTypeToScrewChannelAxisIndexDictionary,
 				preformPlacementUsed, true))
 			{
 				throw new Exception("CAMInvalid no insertion axis found for part");
 			}
-			if (millingAxisSuggested.isNaN_Or_Infinity)
+			if (centerBridge.isNaN_Or_Infinity)
 			{
 				throw new Exception("CAMInvalid centerbridge");
 			}
@@ -2162,8 +2162,8 @@ namespace DentalNesting.InterOp.MDW
 				throw new Exception("CalculateMillingAxis failed for Reconstruction");
 			}
 			message.AppendLine("START_I");
-			message.AppendLine(MDWPointString(millingAxisSuggested));
-			message.AppendLine(MDWPointString(millingAxisSuggested + MDWRoundAxis(millingAxis)));
+			message.AppendLine(MDWPointString(centerBridge));
+			message.AppendLine(MDWPointString(centerBridge + MDWRoundAxis(millingAxis)));
 			message.AppendLine("END_I");
 
 			// Append the open clamp area to the output for the test window :
@@ -2231,11 +2231,11 @@ namespace DentalNesting.InterOp.MDW
 				SendLogMessageForRemoveMaterialProperties(rc, cfg);
 				SendLogMessage("Containment curve creation parameters for " + rc.Name + " MaterialEmptySpace=" +
 					cfg.MaterialEmptySpace + " : StampOutAxisWorld = " + cfg.StampOutAxisWorld.ToString() + " additonalPartsCount(" + (cfg.additionalSubParts != null ? cfg.additionalSubParts.Count : 0).ToString() + ")");
-				bool curveCorrect = mb == null || !mb.IsPremillAbutment;
+				bool loadedCurveFromExistingMarker = mb == null || !mb.IsPremillAbutment;
 				ViewerObject markerVOrc = null;
 				try
 				{
-					markerVOrc = rc.CreateSeparatedDistanceMarker(ref cfg, materialBlockMaxExtent, 0 /*bs.NestingClusterIndex*/, false /*bs.NestingRemoveMaterialPropertiesContainmentCurveChordTolerance*/, ref curveCorrect);
+					markerVOrc = rc.CreateSeparatedDistanceMarker(ref cfg, materialBlockMaxExtent, 0 /*bs.NestingClusterIndex*/, false /*bs.NestingRemoveMaterialPropertiesContainmentCurveChordTolerance*/, ref loadedCurveFromExistingMarker);
 				}
 				catch (Exception ex)
 				{
@@ -2255,7 +2255,7 @@ namespace DentalNesting.InterOp.MDW
 					string sSmoothInfosTemp = ", NestingSmoothDistanceMarkerCurves(MaxSkipLength={0},MaxInteriorError={1},MaxExteriorError={2},SubdivisionLimit={3},MinEdgeLengthInit={4})";
 					sSmoothInfos += string.Format(ci, sSmoothInfosTemp, cfg.NestingSmoothDistanceMarkerCurvesMaxSkipLength, cfg.NestingSmoothDistanceMarkerCurvesMaxInteriorError, cfg.NestingSmoothDistanceMarkerCurvesMaxExteriorError, cfg.NestingSmoothDistanceMarkerCurvesSubdivisionLimit, cfg.NestingSmoothDistanceMarkerCurvesMinEdgeLengthInit);
 				}
-				SendLogMessage("Containment curve created  for " + rc.Name + " MaterialEmptySpace=" + cfg.MaterialEmptySpace + " Loaded from existing curve=" + curveCorrect + sSmoothInfos);
+				SendLogMessage("Containment curve created  for " + rc.Name + " MaterialEmptySpace=" + cfg.MaterialEmptySpace + " Loaded from existing curve=" + loadedCurveFromExistingMarker + sSmoothInfos);
 				if (markerVOrc != null && markerVOrc.TriangleCount > 0)
 				{
 					markerVOrc.__SaveToDebugFile(writeThisPartRootDir + "_debug_CreateDistanceMarker" + distanceMarkerViewerObjects.Count.ToString() + ".eoff");
@@ -2699,7 +2699,7 @@ namespace DentalNesting.InterOp.MDW
 				}
 			}
 
-			WriteVirtualGingivaCurves(message, rec, ref pins);
+			WriteVirtualGingivaCurves(message, rec, ref gingivaCurveNumber);
 			WriteMergedAttachmentInfos(message, rec, part, part.variables);
 
 			#region Writing to File
