@@ -47,7 +47,7 @@ namespace DentalNesting
             {
                 // Taken once per call with the invariant culture, so every sub-object of this
                 // import carries the same timestamp text.
-                var fileFormat = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd_HH-mm-ss}", DateTime.Now);
+                var importDateTime = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd_HH-mm-ss}", DateTime.Now);
                 string infoMessages = "";
 
                 // Lookup order: the info passed in by the caller, then a construction info file if
@@ -408,7 +408,7 @@ namespace DentalNesting
                                 splineCurveViewerObj.RecomputeRenderPoints();
                             }
 
-                            int? screwChannelHeightToAllowTableClampingByMillingMachine = null;
+                            int? millingMachineAxes = null;
                             // Index of the next "SubObject_*_N" key set. Every block that writes a
                             // full entry increments it right after. The final value becomes
                             // SubObject_Count.
@@ -473,19 +473,19 @@ namespace DentalNesting
                                         // Example: the values 5, -1, 4 give 5, then 0, then 4.
                                         if (param.Type == ConstructionParam.MillingMachineAxes)
                                         {
-                                            if (!screwChannelHeightToAllowTableClampingByMillingMachine.HasValue)
+                                            if (!millingMachineAxes.HasValue)
                                             {
-                                                screwChannelHeightToAllowTableClampingByMillingMachine = (int)param.Value;
+                                                millingMachineAxes = (int)param.Value;
                                             }
                                             else
                                             {
                                                 if (param.Value <= 0)
                                                 {
-                                                    screwChannelHeightToAllowTableClampingByMillingMachine = 0;
+                                                    millingMachineAxes = 0;
                                                 }
                                                 else
                                                 {
-                                                    screwChannelHeightToAllowTableClampingByMillingMachine = Math.Max(screwChannelHeightToAllowTableClampingByMillingMachine.Value, (int)param.Value);
+                                                    millingMachineAxes = Math.Max(millingMachineAxes.Value, (int)param.Value);
                                                 }
                                             }
                                         }
@@ -1046,7 +1046,7 @@ namespace DentalNesting
 
                                                 realToothPartType = ToothPartType.IMPLANT_BASE_PART_TERMINAL_CONNECTOR;
 
-                                                var surfaceTypeForImplantPosition = origPartType == ToothPartType.IMPLANT_BASE_PART_TERMINAL ? ReconstructionType.ABUTMENT : reconstructionType;
+                                                var reconstructionTypeForImplant = origPartType == ToothPartType.IMPLANT_BASE_PART_TERMINAL ? ReconstructionType.ABUTMENT : reconstructionType;
 
                                                 var segmentedImplantBoundingBox = OBox3.EmptyBox;
                                                 var segmentedOcclusalBBoxForScrew = OBox3.EmptyBox;
@@ -1308,9 +1308,9 @@ namespace DentalNesting
                                                     }
 
                                                     retVal.SetMeshData_String("SubObject_ReconstructionTypeString_" + subObjectCounter,
-                                                        surfaceTypeForImplantPosition.ToString());
+                                                        reconstructionTypeForImplant.ToString());
                                                     retVal.SetMeshData_Int("SubObject_ReconstructionType_" + subObjectCounter,
-                                                        (int)surfaceTypeForImplantPosition);
+                                                        (int)reconstructionTypeForImplant);
 
                                                     // The bottom point of the last implant entry becomes
                                                     // the tooth's center of bottom. The main sub-object
@@ -2255,9 +2255,9 @@ namespace DentalNesting
                                 retVal.SetMeshData_String("SubObject_MaterialNameCADForDisplay_" + mData, cf.MaterialName);
 
                                 retVal.SetMeshData_String("SubObject_SaveFileName_" + mData, Path.GetFileName(cf.Filename));
-                                if (screwChannelHeightToAllowTableClampingByMillingMachine.HasValue)
+                                if (millingMachineAxes.HasValue)
                                 {
-                                    retVal.SetMeshData_String("SubObject_MillingMachineAxes_" + mData, screwChannelHeightToAllowTableClampingByMillingMachine.ToString());
+                                    retVal.SetMeshData_String("SubObject_MillingMachineAxes_" + mData, millingMachineAxes.ToString());
                                 }
                                 retVal.SetMeshData_String("SubObject_ProjectDir_" + mData, Path.GetDirectoryName(constructionInfoFile));
                                 retVal.SetMeshData_String("SubObject_ProjectName_" + mData, Path.GetFileNameWithoutExtension(constructionInfoFile));
@@ -2274,7 +2274,7 @@ namespace DentalNesting
                                 // One timestamp, taken before the import started, formatted
                                 // yyyy-MM-dd_HH-mm-ss in local time with the invariant culture, is
                                 // shared by all sub-objects.
-                                retVal.SetMeshData_String("SubObject_NestingProcessorDateTime_" + mData, fileFormat);
+                                retVal.SetMeshData_String("SubObject_NestingProcessorDateTime_" + mData, importDateTime);
 
                                 // For prosthetic base parts, sub-object 0 gets its axes from the
                                 // per-tooth sums, normalized here. Setting
