@@ -930,14 +930,14 @@ namespace DentalNesting
                                                             if (double.IsNaN(beta))
                                                                 beta = 90;
 
-                                                            // Here rotAlpha turns by B about Z and rotBeta by A
+                                                            // rotBeta turns by B about Z and rotAlpha by A
                                                             // about Y, with B defaulting to 90 when NaN.
                                                             // Rotating Z about Z changes nothing, so with A = 0
                                                             // the insertion axis is Z whatever B is. B matters
                                                             // only when A is nonzero.
-                                                            var rotAlpha = Matrix4.Rotation(Vec3.AxisZ, beta / 180 * Math.PI);
-                                                            var rotBeta = Matrix4.Rotation(Vec3.AxisY, alpha / 180 * Math.PI);
-                                                            var rotZ = (rotAlpha).MultDirMatrix(rotBeta.MultDirMatrix(Vec3.AxisZ));
+                                                            var rotBeta = Matrix4.Rotation(Vec3.AxisZ, beta / 180 * Math.PI);
+                                                            var rotAlpha = Matrix4.Rotation(Vec3.AxisY, alpha / 180 * Math.PI);
+                                                            var rotZ = (rotBeta).MultDirMatrix(rotAlpha.MultDirMatrix(Vec3.AxisZ));
                                                             insertionAxis = rotZ.GetNormalized();
                                                             insertionAxisDefined = true;
                                                             break;
@@ -1040,7 +1040,7 @@ namespace DentalNesting
                                                         if (prepAxes.isNaN_Or_Infinity || prepAxes.isZeroVector)
                                                             prepAxes = Vec3.AxisZ;
 
-                                                        CAMMargin viewerObject = null;
+                                                        CAMMargin matchedDiscMargin = null;
                                                         // A disc with a real tooth id matches only a margin
                                                         // with the same tooth id. A disc with a fictive
                                                         // negative id matches when a ray through the
@@ -1060,7 +1060,7 @@ namespace DentalNesting
                                                             {
                                                                 if (e.ToothId == cm.ToothId)
                                                                 {
-                                                                    viewerObject = e;
+                                                                    matchedDiscMargin = e;
                                                                     break;
                                                                 }
                                                             }
@@ -1070,7 +1070,7 @@ namespace DentalNesting
                                                                 if ((viewerImplMarginDisc.findRayIntersection(new Ray(center - prepAxes * 0.1, prepAxes), 0, double.MaxValue) != null)
                                                                 || (viewerImplMarginDisc.findRayIntersection(new Ray(center + prepAxes * 0.1, -prepAxes), 0, double.MaxValue) != null))
                                                                 {
-                                                                    viewerObject = e;
+                                                                    matchedDiscMargin = e;
                                                                     break;
                                                                 }
                                                             }
@@ -1079,14 +1079,14 @@ namespace DentalNesting
                                                         // holds the last disc inspected. Clearing it keeps
                                                         // the preparation-margin search below limited to a
                                                         // disc that actually matched.
-                                                        if (viewerObject != null)
+                                                        if (matchedDiscMargin != null)
                                                         {
                                                             // Binds the matched disc to this margin's tooth id.
                                                             // A later margin with the same tooth id then finds
                                                             // it by id instead of by ray test, and the
                                                             // cement-gap lookup below can search by that id.
-                                                            viewerObject.ToothId = cm.ToothId;
-                                                            marginProstheticDiscOverImplantGeometry = viewerObject;
+                                                            matchedDiscMargin.ToothId = cm.ToothId;
+                                                            marginProstheticDiscOverImplantGeometry = matchedDiscMargin;
                                                         }
                                                         else
                                                             viewerImplMarginDisc = null;
@@ -1550,16 +1550,16 @@ namespace DentalNesting
                                 // The converted OBJ goes to a temp file named after the source.
                                 // The finally block below deletes it whether or not loading
                                 // succeeded.
-                                var stlFileName = Path.GetTempPath() + "\\" + Path.GetFileName(fname) + "_dentalcad_import.obj";
+                                var convertedObjFileName = Path.GetTempPath() + "\\" + Path.GetFileName(fname) + "_dentalcad_import.obj";
 
-                                if (nestingInterOp == null || !nestingInterOp.ImportExternalFile(fname, stlFileName, InterOp.NestingInteropInterface.ImportExternalToothFileParams.DefaultToothParams) || !File.Exists(stlFileName))
+                                if (nestingInterOp == null || !nestingInterOp.ImportExternalFile(fname, convertedObjFileName, InterOp.NestingInteropInterface.ImportExternalToothFileParams.DefaultToothParams) || !File.Exists(convertedObjFileName))
                                 {
                                     throw new Exception("ImportExternalFile failed!");
                                 }
 
                                 try
                                 {
-                                    rec = new Reconstruction(Nesting, stlFileName, false);
+                                    rec = new Reconstruction(Nesting, convertedObjFileName, false);
                                     if (rec.TriangleCount == 0)
                                     {
                                         throw new Exception("Invalid Rec file");
@@ -1574,8 +1574,8 @@ namespace DentalNesting
                                 }
                                 finally
                                 {
-                                    if (File.Exists(stlFileName))
-                                        File.Delete(stlFileName);
+                                    if (File.Exists(convertedObjFileName))
+                                        File.Delete(convertedObjFileName);
                                 }
                             }
                             catch (Exception exc)
