@@ -620,7 +620,7 @@ namespace DentalNesting
             String res = MaterialBlockIDToUse.Substring(0, maxLength);
             // Cut points before index 30 (or before half of maxLength, if that is larger) are
             // ignored, so the kept head never gets too short.
-            int maxIndex = Math.Max((int)(maxLength / 2), 30);
+            int maxIndex = Math.Max(maxLength / 2, 30);
             int trimStartIndex = res.LastIndexOf(" - ", StringComparison.Ordinal);
             if (trimStartIndex < maxIndex)
             {
@@ -668,11 +668,11 @@ namespace DentalNesting
             List<ImplantConfig> allMatchesFromLibraryByName = new List<ImplantConfig>();
             for (int i = 0; i < cnt; i++)
             {
-                var implantDescriptorFileHashSHA = sceneObject.GetMeshData_String("SubObject_ImplantDescriptor_" + i);
+                var implantDescriptor = sceneObject.GetMeshData_String("SubObject_ImplantDescriptor_" + i);
                 string camDescriptor1 = sceneObject.GetMeshData_String("SubObject_CAMImportImplant_ImplantDescriptor_" + i);
                 if (string.IsNullOrWhiteSpace(camDescriptor1))
                     camDescriptor1 = sceneObject.GetMeshData_String("SubObject_CAMImportImplant_ImplantDescriptorName_" + i);
-                string camDescriptor = implantDescriptorFileHashSHA;
+                string camDescriptor = implantDescriptor;
                 if (string.IsNullOrWhiteSpace(camDescriptor)) camDescriptor = camDescriptor1;
                 if (!string.IsNullOrWhiteSpace(camDescriptor))
                 {
