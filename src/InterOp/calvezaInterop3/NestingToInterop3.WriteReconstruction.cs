@@ -175,7 +175,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
 				string filename = outputDirectory + "reco" + this.MeshFileExtension;
 
 				// see definition on this function for explanation
-				GreenBody.WriteSTLTriangleOutputFlagsForImplantGeometryAndEmergenceProfile(rec as ViewerObject);
+				GreenBody.WriteSTLTriangleOutputFlagsForImplantGeometryAndEmergenceProfile(rec);
 
 				if(RetVal.OK != rec.SaveToFile(MeshFileExtensionFormat, filename))
                 {
@@ -283,10 +283,10 @@ namespace DentalNesting.InterOp.calvezaInterop3
 				var centerBridge = Vec3.Zero;
 
                 SendTextMessage(string.Format("{0} meta", recoLogMessagePrefix), 1);
-                Dictionary<int, ScrewChannelDescriptor> screwChannelDescriptorsByStabilizerIndex = null;
+                Dictionary<int, ScrewChannelDescriptor> screwChannelDescriptorsByElementIndex = null;
                 if (!rec.CalculateCAMKernelOutputBasicInformation(
 						out centerBridge, 
-						out screwChannelDescriptorsByStabilizerIndex, 
+						out screwChannelDescriptorsByElementIndex, 
 						IsPreform: useInvertedMerged, 
 		                alsoFetchMarginsInScrewChannelDescriptors: true))
 				{
@@ -830,7 +830,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
                     }
                     else if (pp.surfaceType == SurfaceType.ScrewChannel)
                     {
-						WriteImplantScrewChannel(rec, outputDirectory, out_dir, recoLogMessagePrefix, part, filename, curves, screwChannelDescriptorsByStabilizerIndex, ref screwChannelHandled, ref pp, curve_number_last, ref margin);
+						WriteImplantScrewChannel(rec, outputDirectory, out_dir, recoLogMessagePrefix, part, filename, curves, screwChannelDescriptorsByElementIndex, ref screwChannelHandled, ref pp, curve_number_last, ref margin);
                     }
 
 
