@@ -163,7 +163,7 @@ namespace DentalNesting.InterOp.MDW
 				parentrecos.Add(rec);
 				int parentrecoIndex = 0;
 
-				List<Support> localSupportsOfTypeMaterialBlockBottomDummy = new List<Support>(); //supports to the top border dummy of the material block
+				List<Support> supportsToTopBorderDummy = new List<Support>(); //supports to the top border dummy of the material block
 				// Each support is listed once, even when reached from several reconstructions.
 				List<Support> all_supports = new List<Support>(); //all supports
 				//find all supports in stabilizers as well
@@ -194,9 +194,9 @@ namespace DentalNesting.InterOp.MDW
 
 						if(support.FromReconstruction is Stabilizer)
 						{
-							if(!stabilizers.Contains((ViewerObject)support.FromReconstruction))
+							if(!stabilizers.Contains(support.FromReconstruction))
 							{
-								stabilizers.Add((ViewerObject)support.FromReconstruction);
+								stabilizers.Add(support.FromReconstruction);
 							}
 							if(!parentrecos.Contains(support.FromReconstruction) && !(support.FromReconstruction is MaterialBlock))
 							{
@@ -206,9 +206,9 @@ namespace DentalNesting.InterOp.MDW
 						}
 						if(support.ToReconstruction is Stabilizer)
 						{
-							if(!stabilizers.Contains((ViewerObject)support.ToReconstruction))
+							if(!stabilizers.Contains(support.ToReconstruction))
 							{
-								stabilizers.Add((ViewerObject)support.ToReconstruction);
+								stabilizers.Add(support.ToReconstruction);
 							}
 							if(!parentrecos.Contains(support.ToReconstruction) && !(support.ToReconstruction is MaterialBlock))
 							{
@@ -221,15 +221,15 @@ namespace DentalNesting.InterOp.MDW
 						// each once.
 						if(support.FromReconstruction is MaterialBlockBorderDummyTop || support.ToReconstruction is MaterialBlockBorderDummyTop)
 						{
-							if(!localSupportsOfTypeMaterialBlockBottomDummy.Contains(support))
+							if(!supportsToTopBorderDummy.Contains(support))
 							{
-								localSupportsOfTypeMaterialBlockBottomDummy.Add(support);
+								supportsToTopBorderDummy.Add(support);
 							}
 						}
 					}
 				}
 
-				WriteSupports(part, preCalculatedSupports: null, outputDirectory, parentrecos, all_supports, localSupportsOfTypeMaterialBlockBottomDummy, recoLogMessagePrefix);
+				WriteSupports(part, preCalculatedSupports: null, outputDirectory, parentrecos, all_supports, supportsToTopBorderDummy, recoLogMessagePrefix);
 
 				if(stabilizers.Count > 0)
 				{
@@ -554,8 +554,8 @@ namespace DentalNesting.InterOp.MDW
 						{
 							// Shrinks the marker box by 0.02 on every side when no valid offset is
 							// configured, e.g. Z 0..20 becomes 0.02..19.98.
-							double offemergencyretract = 0.02;
-							mcbb = new ABox3(mcbb.Min + new Vec3(offemergencyretract, offemergencyretract, offemergencyretract), mcbb.Max - new Vec3(offemergencyretract, offemergencyretract, offemergencyretract));
+							double shrink = 0.02;
+							mcbb = new ABox3(mcbb.Min + new Vec3(shrink, shrink, shrink), mcbb.Max - new Vec3(shrink, shrink, shrink));
 						}
 						else
 						{
