@@ -317,7 +317,7 @@ namespace DentalNesting.InterOp.calvezaInterop3
 
             // The display suffix is added before logging and storing, so TextMessages and event
             // listeners receive the suffixed text.
-            if (CurrentRecoDisplayString != null && messageType != 2)
+            if (CurrentRecoDisplayString != null && messageType != (int)MessageType.ProgressMessage)
             {
                 line = line + this.CurrentRecoDisplayString;
             }
