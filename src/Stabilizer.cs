@@ -326,13 +326,13 @@ namespace DentalNesting
                continue;
             }
 
-            Vec3 techparams_ab = rp.centerOfBottom;
-            if (techparams_ab.isNaN_Or_Infinity)
+            Vec3 toothTop = rp.centerOfBottom;
+            if (toothTop.isNaN_Or_Infinity)
             {
-               techparams_ab = rp.centerOfGravity;
+               toothTop = rp.centerOfGravity;
             }
 
-            if (techparams_ab.isNaN_Or_Infinity)
+            if (toothTop.isNaN_Or_Infinity)
             {
                continue;
             }
@@ -340,7 +340,7 @@ namespace DentalNesting
             // The SortedList is ordered by tooth index. This puts the lowest and highest teeth
             // first and last, giving the bridge ends.
             tooth_top_sorted_indices.Add(rp.ToothIndexOnJaw, tooth_tops.Count);
-            tooth_tops.Add(techparams_ab);
+            tooth_tops.Add(toothTop);
 
             Vec3 caxisb = rp.axisB;
             if (caxisb.isNaN_Or_Infinity)
@@ -497,9 +497,9 @@ namespace DentalNesting
             {
                estimatedDirFromReconstructions = Vec3.Zero;
 
-               if (EstimateInitialStabilizerCenter(recForStabilizer, out Vec3 pedmid, out Vec3 avgaxisb, out Vec3 fromrectostab))
+               if (EstimateInitialStabilizerCenter(recForStabilizer, out Vec3 pedmid, out Vec3 stabDir, out Vec3 fromrectostab))
                {
-                  estimatedDirFromReconstructions = avgaxisb;
+                  estimatedDirFromReconstructions = stabDir;
                }
                else
                {
