@@ -192,15 +192,15 @@ namespace DentalNesting
                         ObjectPartInfo rayPart = reco.findRayIntersection(reco.Viewer.MouseRay); //Ignores mouse collider state
                         if (rayPart != null)
                         {
-                            CPlane ray2 = new CPlane(rayPart.RayGlobal.Direction, rayPart.LocationGlobal);
-                            var pp2 = ray2.projectPoint(currPos);
+                            CPlane plane = new CPlane(rayPart.RayGlobal.Direction, rayPart.LocationGlobal);
+                            var projected = plane.projectPoint(currPos);
 
                             // Moves under 0.05 are ignored, which avoids a location change on
                             // every tiny correction.
-                            if (currPos.distanceTo(pp2) > 0.05)
+                            if (currPos.distanceTo(projected) > 0.05)
                             {
-                                currPos = pp2;
-                                this.Location = pp2;
+                                currPos = projected;
+                                this.Location = projected;
                             }
                         }
                         return;
