@@ -601,7 +601,7 @@ namespace DentalNesting
             List<string> displayNames= new List<string>();
             if (m_Parts != null && m_Parts.Count > 0)
             {
-                List<ToothPartType> toothNum = new List<ToothPartType>();
+                List<ToothPartType> toothPartTypes = new List<ToothPartType>();
                 foreach (Part prt in m_Parts)
                 {
                     // Bottom mill parts and invisible merge parts do not take part in naming.
@@ -612,9 +612,9 @@ namespace DentalNesting
                         continue;
 
                     ToothPartType t = prt.ToothPartType.Value;
-                    if (t != ToothPartType.None && !toothNum.Contains(t))
+                    if (t != ToothPartType.None && !toothPartTypes.Contains(t))
                     {
-                        toothNum.Add(t);
+                        toothPartTypes.Add(t);
                     }
                     string displayName = GetMeshData_String("SubObject_MergedPartDisplayName_" + prt.SubObjectID.ToString());
                     if (!string.IsNullOrWhiteSpace(displayName) && !displayNames.Contains(displayName))
@@ -624,10 +624,10 @@ namespace DentalNesting
                 }
                 // A tooth name is appended only when exactly one distinct tooth type remains and
                 // it has a translation.
-                if (toothNum.Count == 1)
+                if (toothPartTypes.Count == 1)
                 {
                     string tooth_name = null;
-                    if (DentalConfig.ConfigBase.Translation.TryTranslate(toothNum[0].ToString(), ref tooth_name))
+                    if (DentalConfig.ConfigBase.Translation.TryTranslate(toothPartTypes[0].ToString(), ref tooth_name))
                     {
                         nameShort += " (" + tooth_name + ")";
                     }
