@@ -3905,7 +3905,7 @@ namespace DentalNesting
                                 // Starts the production software so that the next pass can query
                                 // it. askUserOnFail is always true at this point, so the loop
                                 // repeats.
-                                RunCNCProcess.RunProductionSoftwareWithoutArgumentsWhenItsNotRunning((MachineDescriptor)this);
+                                RunCNCProcess.RunProductionSoftwareWithoutArgumentsWhenItsNotRunning(this);
                             }
 
                             if (askUserOnFail)
