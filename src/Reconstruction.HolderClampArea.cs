@@ -184,22 +184,22 @@ namespace DentalNesting
                                 // ImplantGeometryWithInterface unchanged. The manual CAM
                                 // descriptor is the one case where a missing entry still means
                                 // "with interface".
-                                int b = GetMeshData_Int("SubObject_ImplantLibraryEntryWithInterface_" + rp.SubObjectID.ToString()) ?? -1;
-                                if(b<0)
+                                int withInterface = GetMeshData_Int("SubObject_ImplantLibraryEntryWithInterface_" + rp.SubObjectID.ToString()) ?? -1;
+                                if(withInterface<0)
                                 {
                                     if(s.ImplantLibraryDescriptor == DentalData.ImplantLibrary.CAMDescriptorForImplantManual)
-                                    {b=1;}
+                                    {withInterface=1;}
                                 }
 
 
-                                if (b >= 0)
+                                if (withInterface >= 0)
                                 {
-                                    s.ImplantGeometryWithInterface = b > 0;
+                                    s.ImplantGeometryWithInterface = withInterface > 0;
                                 }
-                                int premillMargin = GetMeshData_Int("SubObject_ImplantLibraryEntryWithPremillAbutment_" + rp.SubObjectID.ToString()) ?? -1;
-                                if (premillMargin >= 0)
+                                int withPremillAbutment = GetMeshData_Int("SubObject_ImplantLibraryEntryWithPremillAbutment_" + rp.SubObjectID.ToString()) ?? -1;
+                                if (withPremillAbutment >= 0)
                                 {
-                                    s.IsPremillAbutment = premillMargin > 0;
+                                    s.IsPremillAbutment = withPremillAbutment > 0;
                                 }
 
                             }
