@@ -191,7 +191,7 @@ namespace DentalNesting
                     {
                         // Comparing by reference keeps the holder from ranking itself as one of
                         // the block's bases.
-                        if (subBase != (MaterialBlockTypeDescriptor)this)
+                        if (subBase != this)
                         {
                             // Base descriptors of the block are ranked recursively against this
                             // holder, and the result is returned as it comes. A base that matches
