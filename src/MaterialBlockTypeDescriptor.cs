@@ -2128,7 +2128,7 @@ namespace DentalNesting
             BinaryFormatter bf = new BinaryFormatter();
             bf.Serialize(ms, this);
             ms.Position = 0;
-            object ret = (object)bf.Deserialize(ms);
+            object ret = bf.Deserialize(ms);
             ms.Close();
             if (ret is MaterialBlockTypeDescriptor nmbt)
             {
