@@ -271,10 +271,10 @@ namespace DentalNesting {
                         // Stored curves are requested for fixed parts, CNC files, written nestings
                         // or the debug setting. The value is passed by ref and afterwards holds
                         // whether stored curves were actually used.
-                        bool forceCallbackWhenMouseAttachmentIsDone = this.IsPositionFixed || IsInCNCFile == true || this.Nesting.NestingWasWrittenFlagOnly == true || DentalData.Config.ApplicationSettings.NestindDebugShowLoadedDistanceMarkersForceEvenWhenRotatedConstruction;
-                        bool forceCallbackBeforeCreation = forceCallbackWhenMouseAttachmentIsDone;
+                        bool tryLoadFromStoredCurves = this.IsPositionFixed || IsInCNCFile == true || this.Nesting.NestingWasWrittenFlagOnly == true || DentalData.Config.ApplicationSettings.NestindDebugShowLoadedDistanceMarkersForceEvenWhenRotatedConstruction;
+                        bool storedCurvesRequested = tryLoadFromStoredCurves;
 
-                        var new_m_DistanceMarker = CreateSeparatedDistanceMarker(ref rmp_, s, 1, true, ref forceCallbackWhenMouseAttachmentIsDone);
+                        var new_m_DistanceMarker = CreateSeparatedDistanceMarker(ref rmp_, s, 1, true, ref tryLoadFromStoredCurves);
                         if (m_DistanceMarker != null) {
                             m_DistanceMarker.Dispose();
                             m_DistanceMarker = null;
@@ -283,11 +283,11 @@ namespace DentalNesting {
                         if (m_DistanceMarker == null) {
                             this.m_DistanceMarkerIsGeneratedFromStoredCurves = null;
                         } else {
-                            this.m_DistanceMarkerIsGeneratedFromStoredCurves = forceCallbackWhenMouseAttachmentIsDone;
+                            this.m_DistanceMarkerIsGeneratedFromStoredCurves = tryLoadFromStoredCurves;
                         }
                         // The caller asked for stored curves but the marker was computed anew, so
                         // the stored curves no longer describe it and are deleted.
-                        if (this.m_DistanceMarkerIsGeneratedFromStoredCurves != null && this.m_DistanceMarkerIsGeneratedFromStoredCurves == false && forceCallbackBeforeCreation) {
+                        if (this.m_DistanceMarkerIsGeneratedFromStoredCurves != null && this.m_DistanceMarkerIsGeneratedFromStoredCurves == false && storedCurvesRequested) {
                             this._DeleteDistanceMarkerIsGeneratedFromStoredCurves(false);
                         }
 
