@@ -3187,7 +3187,7 @@ namespace DentalNesting
 					if(recoReferenceHeightLimit >= 0)
 						recoCenter.ClampToMaximumDistanceFromInDirection(MachineAxisZ, recoReference, recoReferenceHeightLimit);
 
-					bool apgreApplyIncludingPointToObject = rec.AllowSupportToPreparationArea;
+					bool allowSupportToPreparationArea = rec.AllowSupportToPreparationArea;
 
 
 					rec.InitMeshAccelerators();
@@ -3244,7 +3244,7 @@ namespace DentalNesting
 								}
 								// After the first retry, each moved point is lifted so it does not
 								// drop below the border at its new position.
-								if(!apgreApplyIncludingPointToObject && limitToBorderPoint != null && largesDistanceStepsAccount > 0)
+								if(!allowSupportToPreparationArea && limitToBorderPoint != null && largesDistanceStepsAccount > 0)
 								{
 									ObjectPartInfo limitToBorderPoint2 = FindBorderCheckPoint(rec, insertPosAbstract, target_wants - insertPosAbstract, SupportDiameter, axisZ);
 									if(limitToBorderPoint2 != null)
@@ -3426,10 +3426,10 @@ namespace DentalNesting
 								// spans the holder-side and Z axes. It fails past the coil or
 								// distance limit.
 								double radiusDist = tryOSReCalcStepping * largesDistanceStepsAccount;
-								double z = (Math.Cos(largesDistanceStepsAccount) * radiusDist);
-								double xOrY = (Math.Sin(largesDistanceStepsAccount) * radiusDist);
+								double offsetAlongHolderAxis = (Math.Cos(largesDistanceStepsAccount) * radiusDist);
+								double offsetAlongZ = (Math.Sin(largesDistanceStepsAccount) * radiusDist);
 								largesDistanceStepsAccount += (tryOSReCalcStepKeeping / radiusDist);
-								extraInsertPointOffset = (recoModificationDir * z) + (MachineAxisZ * xOrY);
+								extraInsertPointOffset = (recoModificationDir * offsetAlongHolderAxis) + (MachineAxisZ * offsetAlongZ);
 								if(largesDistanceStepsAccount > tryOSReCalcMaxRot || extraInsertPointOffset.Length > tryOSReCalcMaxDist)
 								{
 									throw new SupportCreationException("FinalSearchFailed");
