@@ -424,8 +424,8 @@ public class NestingBlankCreationLibraryMappingXmlFile
 					// match a 14.0 entry. A NaN or non-positive height skips the check.
 					if (!double.IsNaN(Height) && Height > 0)
 					{
-						double tolerance = Math.Round(blankElement.Geometry?.Height ?? 0, 1);
-						if (Math.Round(Height, 1) != tolerance)
+						double blankHeightRounded = Math.Round(blankElement.Geometry?.Height ?? 0, 1);
+						if (Math.Round(Height, 1) != blankHeightRounded)
 							continue;
 					}
 					if (!string.Equals(blankElement.Material?.TypeId, MaterialTypeID, StringComparison.InvariantCultureIgnoreCase))
