@@ -188,7 +188,7 @@ namespace DentalNesting
                 tmp.ToothNumbers = new List<int>(); 
                 Vec3 centerPoint = Vec3.Zero;
                 int centerPointCounter = 0;
-                int occJay = 0;
+                int occlusalPartCount = 0;
                 List<int> bridgeNrList = new List<int>();
                 List<int> toothNrList = new List<int>();
                 bool hasModelFormerParts = false;
@@ -216,7 +216,7 @@ namespace DentalNesting
                     if (currentPart.ElementIndexInBridge > 0 && bridgeNrList.Contains(currentPart.ElementIndexInBridge) == false)
                         bridgeNrList.Add(currentPart.ElementIndexInBridge);
                     if (currentPart.surfaceType == SurfaceType.Occlusial)
-                        occJay++;
+                        occlusalPartCount++;
                     ReconstructionType currentType = (ReconstructionType)currentPart.recoType;
                     if (currentPart.ToothPartType.HasValue)
                     {
@@ -570,7 +570,7 @@ namespace DentalNesting
                 // tooth count, bridge indices and occlusal surfaces.
                 if (!hasModelFormerParts)
                 {
-                    if ((toothNrList.Count > 1) || (bridgeNrList.Count > 1) || (occJay > 1))
+                    if ((toothNrList.Count > 1) || (bridgeNrList.Count > 1) || (occlusalPartCount > 1))
                     {
                         tmp.IsBridge = true;
                     }
