@@ -57,7 +57,7 @@ namespace DentalNesting
             // replaced by the reconstruction ID of this write. Only the low 16 bits of the ID
             // survive the shift. ID 3 gives 0x00030000, and ID 65539 also gives 0x00030000.
             SetTriangleFeatures(unchecked((uint)((int)0xffffffff - 65535)), (uint)(((uint)CurrentReconstructionIDInWrittenFile) & 65535) << 16);
-            SetMeshData_Int(MetaDataBeforeWriting_strNestingID, (int)CurrentReconstructionIDInWrittenFile);
+            SetMeshData_Int(MetaDataBeforeWriting_strNestingID, CurrentReconstructionIDInWrittenFile);
             if (this.Nesting != null && this.Nesting.CurrentMachineDescriptor != null)
             {
                 // The long descriptor name is kept in a field as it is written.
@@ -1420,31 +1420,30 @@ namespace DentalNesting
             // The height and diameter are estimated from the vertices only when at least six exist
             // and either value is NaN or not positive. Heights are measured along z. Radii are
             // measured in XY from Location, not from the centroid.
-            MaterialBlock mb = this as MaterialBlock;
-            if (mb != null && mb.VertexCount > 5)
+            if (this.VertexCount > 5)
             {
                 if (double.IsNaN(m_height) || double.IsNaN(m_diameter) || m_diameter <= 0 || m_height <= 0)
                 {
                     // The transformation is baked into the vertices first, so vertex positions and
                     // Location are in the same world frame.
-                    mb.ApplyTransformationToMesh();
-                    double min_1 = mb.Location.z;
-                    double max_0 = min_1;
-                    double maxrad_0 = 0;
-                    Vec3 mpos = mb.Location;
-                    for (int n = 0; n < mb.VertexCount; n++)
+                    this.ApplyTransformationToMesh();
+                    double minZ = this.Location.z;
+                    double maxZ = minZ;
+                    double maxRadiusXY = 0;
+                    Vec3 mpos = this.Location;
+                    for (int n = 0; n < this.VertexCount; n++)
                     {
-                        Vertex v = mb.GetVertexAt(n);
+                        Vertex v = this.GetVertexAt(n);
                         Vec3 rad = v.Position - mpos;
-                        min_1 = Math.Min(min_1, v.Position.z);
-                        max_0 = Math.Max(max_0, v.Position.z);
+                        minZ = Math.Min(minZ, v.Position.z);
+                        maxZ = Math.Max(maxZ, v.Position.z);
                         rad.z = 0;
-                        maxrad_0 = Math.Max(maxrad_0, rad.GetLength());
+                        maxRadiusXY = Math.Max(maxRadiusXY, rad.GetLength());
                     }
                     // Both results are rounded to 0.1. A z range of 14.96 gives height 15.0, and a
                     // largest XY radius of 49.03 gives diameter 98.1.
-                    m_height = Math.Round(max_0 - min_1, 1);
-                    m_diameter = Math.Round(maxrad_0 * 2, 1);
+                    m_height = Math.Round(maxZ - minZ, 1);
+                    m_diameter = Math.Round(maxRadiusXY * 2, 1);
                 }
             }
         }
@@ -1861,18 +1860,18 @@ namespace DentalNesting
             // An empty box counts as contained.
             if (box.IsEmpty) return true;
 
-            foreach (Vec3 edg_0 in box.Corners)
+            foreach (Vec3 corner in box.Corners)
             {
-                if (this.containsPoint(edg_0) == false)
+                if (this.containsPoint(corner) == false)
                     return false;
             }
             // Corners alone are not enough, because the surface could dent in between. Each edge
             // is ray-cast with 0.01 trimmed at both ends, so the contact at a corner is not
             // reported as a crossing.
-            foreach (LineSegment edg_1 in box.Edges)
+            foreach (LineSegment edge in box.Edges)
             {
-                Ray ray = new Ray(edg_1.Start, edg_1.End - edg_1.Start);
-                if (findRayIntersection(ray, 0.01, edg_1.Length - 0.01) != null)
+                Ray ray = new Ray(edge.Start, edge.End - edge.Start);
+                if (findRayIntersection(ray, 0.01, edge.Length - 0.01) != null)
                     return false;
             }
             if (containsPoint(box.Center) == false) return false;
