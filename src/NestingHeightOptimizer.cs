@@ -302,14 +302,13 @@ namespace DentalNesting
                                             // 4-axis fit may have changed the rotation. The best
                                             // matrix is then taken from rec, not from matCombined.
                                             height = rec.GetSizeInDirection(axisZ, locationCenter, false);
-                                            double heightBeginning = height;
-                                            if (heightBeginning < heightBest) {
+                                            if (height < heightBest) {
                                                 matCombined = rec.MatrixToWorld;
-                                                heightBest  = heightBeginning;
+                                                heightBest  = height;
                                                 matBest     = matCombined;
                                             }
 
-                                            return heightBeginning;
+                                            return height;
                                         };
 
                                         const int IT_Default = 0;
