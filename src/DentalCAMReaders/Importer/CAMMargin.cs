@@ -34,8 +34,7 @@ namespace DentalNesting.DentalCAMReaders.Importer
             {
                 foreach (Vec3 point in this.Points)
                 {
-                    Vec3 p = (Vec3)point;
-                    sb.AppendLine(p.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + p.y.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + p.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    sb.AppendLine(point.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + point.y.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + point.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
             System.IO.File.WriteAllText(directory + "\\" + Name + ".xyz", sb.ToString());
