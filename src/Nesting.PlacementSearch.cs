@@ -187,13 +187,13 @@ namespace DentalNesting
                         double maxY = holderABox.Center.y + extendY * 0.5;
                         // Probe points are the part centres plus the upper corners of the marker
                         // box (z at or above its centre).
-                        List<Vec3> importantLocalCenterPoints = new List<Vec3>();
+                        List<Vec3> probePoints = new List<Vec3>();
 
                         foreach (Reconstruction.Part i in rec.PartsInLocalCS)
                         {
                             if (i.HasMeaningFullCenter)
                             {
-                                importantLocalCenterPoints.Add(rec.MatrixToWorld * i.centerOfGravity);
+                                probePoints.Add(rec.MatrixToWorld * i.centerOfGravity);
                             }
                         }
 
@@ -203,7 +203,7 @@ namespace DentalNesting
                             Vec3 localCorner = markerABox.Corners[allc];
                             if (localCorner.z >= markerABox.Center.z)
                             {
-                                importantLocalCenterPoints.Add(localCorner);
+                                probePoints.Add(localCorner);
                             }
                         }
 
@@ -218,7 +218,7 @@ namespace DentalNesting
                         }
 
                         bool allTrue = true;
-                        foreach (Vec3 i in importantLocalCenterPoints)
+                        foreach (Vec3 i in probePoints)
                         {
                             // Rays are cast downward from 100 above. A point fits only if it hits
                             // the block and does not hit the merged collision objects.
@@ -295,7 +295,7 @@ namespace DentalNesting
                                     bool overlapped = false;
 
                                     allTrue = true;
-                                    foreach (Vec3 i in importantLocalCenterPoints)
+                                    foreach (Vec3 i in probePoints)
                                     {
                                         Vec3 l = relocateMatrix * i;
                                         if (mb.findRayIntersection(new Ray(l + Vec3.AxisZ * 100, -Vec3.AxisZ)) == null || (CollisionObjectsMerged != null && CollisionObjectsMerged.findRayIntersection(new Ray(l + Vec3.AxisZ * 100, -Vec3.AxisZ)) != null))
