@@ -192,7 +192,6 @@ namespace DentalNesting
                                     // tooth0, support0_stab0, support1_stab1, tooth1 ...
 
                                     List<Reconstruction> assignedReconstructions = new List<Reconstruction>();
-                                    List<Reconstruction> nestingXmlReconstructions = new List<Reconstruction>();
                                     List<Support> nestingXmlSupports = new List<Support>();
                                     
                                     int loop = 0;
@@ -335,9 +334,8 @@ namespace DentalNesting
 
                                                 if (exportAsNestingXML)
                                                 {
-                                                    nestingXmlReconstructions.AddRange(reconstructionsPart);
                                                     nestingXmlSupports.AddRange(supportsPart);
-                                                    NestingInfoXML.NestingInfo ni = NestingInfoXML.NestingInfo.Generate(this, MaterialBlock, nestingXmlReconstructions, nestingXmlSupports);
+                                                    NestingInfoXML.NestingInfo ni = NestingInfoXML.NestingInfo.Generate(this, MaterialBlock, assignedReconstructions, nestingXmlSupports);
                                                     if (ni != null)
                                                     {
                                                         try

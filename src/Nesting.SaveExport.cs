@@ -231,7 +231,6 @@ namespace DentalNesting
 							{
 								List<Reconstruction> reconstructionsAllreadyMerged = new List<Reconstruction>();
 								int fileNameAdd = 0;
-								List<Reconstruction> nestingInfoReconstructions = new List<Reconstruction>();
 								List<Support> nestingInfoSupports = new List<Support>();
 
 								// Each pass writes one connected group. The first unmerged
@@ -432,10 +431,9 @@ namespace DentalNesting
 											if (nestingInfoXMLMode)
 											{
 												// write nesting info xml of all groups written so far
-												nestingInfoReconstructions.AddRange(reconstructionsAllreadyMergedTemp);
 												nestingInfoSupports.AddRange(supportsAllreadyMerged);
 												var nestingInfo = NestingInfoXML.NestingInfo.Generate(this,
-													this.MaterialBlock, nestingInfoReconstructions, nestingInfoSupports);
+													this.MaterialBlock, reconstructionsAllreadyMerged, nestingInfoSupports);
 												if (nestingInfo != null)
 												{
 													try
