@@ -75,7 +75,7 @@ namespace DentalNesting.Tests.Readers
                 string shared = files.Write("ImplantDirectionPosition.xml", "<root>" + Implant("11", 1) + "</root>");
                 string stl = Path.Combine(files.Dir, "case_12.stl");
                 Assert.Equal(shared, CAMConstructionProvider.LoadImplantDirectionPositionFile(stl).Value.Key);
-                string own = files.Write("ImplantDirectionPosition_12.xml", "<root>" + Implant("12", 1) + "</root>");
+                string own = files.Write("ImplantDirectionPosition_12.xml", "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<root>" + Implant("12", 1) + "</root>");
                 var res = CAMConstructionProvider.LoadImplantDirectionPositionFile(stl).Value;
                 Assert.Equal((own, "12"), (res.Key, res.Value.Single().ToothDescriptor));
                 Assert.Null(CAMConstructionProvider.LoadImplantDirectionPositionFile(Path.Combine(files.Dir, "case.stl")));

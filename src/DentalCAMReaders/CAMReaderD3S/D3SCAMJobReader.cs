@@ -161,8 +161,9 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
                 //<?xml version="1.0" encoding="utf-8" ?><ImplantDirection>
                 String content = File.ReadAllText(fnameImpl);
                 // The wrapping gives the serializer one root element named after the container
-                // type, with the file's top-level elements as its children.
-                content = "<D3SImplantDirectionPositionContainer>" + content + "</D3SImplantDirectionPositionContainer>";
+                // type, with the file's top-level elements as its children. An XML declaration
+                // may only stand first, so it is dropped before the wrapping.
+                content = "<D3SImplantDirectionPositionContainer>" + Regex.Replace(content, @"^\s*<\?xml[^>]*\?>", "") + "</D3SImplantDirectionPositionContainer>";
 
                 using (StringReader sr = new StringReader(content))
                 {

@@ -120,8 +120,9 @@ namespace DentalNesting.DentalCAMReaders.CAMReaderD3S
 
 				string content = File.ReadAllText(fileName);
 				// The file content is wrapped in a container element so several top-level entries
-				// deserialise as one document.
-				content = "<D3SImplantDirectionPositionContainer>" + content + "</D3SImplantDirectionPositionContainer>";
+				// deserialise as one document. An XML declaration may only stand first, so it is
+				// dropped before the wrapping.
+				content = "<D3SImplantDirectionPositionContainer>" + System.Text.RegularExpressions.Regex.Replace(content, @"^\s*<\?xml[^>]*\?>", "") + "</D3SImplantDirectionPositionContainer>";
 				using (StringReader textReader = new StringReader(content))
 				{
 					var serializer = ConfigBase.GetXmlSerializer(typeof(D3SImplantDirectionPositionContainer));
