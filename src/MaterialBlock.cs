@@ -1753,7 +1753,7 @@ namespace DentalNesting
                     InitBlock();
                 }
             }
-            else if (geomType == MaterialBlockGeometryType.Cuboidal || geomType == MaterialBlockGeometryType.Cuboidal)
+            else if (geomType == MaterialBlockGeometryType.Cuboidal || geomType == MaterialBlockGeometryType.CuboidalSlot)
             {
                 // A missing width falls back to diameter, then to length. With all three NaN the
                 // configuration is rejected. A missing length copies the width, giving a square

@@ -24,10 +24,9 @@ namespace DentalNesting
 
         Cuboidal = 100,
             /// <summary>
-            /// Same value 100 as Cuboidal: the two names compare equal, ToString may return either,
-            /// and a switch cannot list both.
+            /// A cuboid centred on the origin, not moved onto x = 0 as Cuboidal is.
             /// </summary>
-            CuboidalSlot = 100,
+            CuboidalSlot = 101,
 
         //Shapes taken from the descriptor's blank file (MaterialBlockFile) as they are
         Pad = 200,

@@ -139,6 +139,7 @@ namespace DentalNesting
                         break;
 
                     case MaterialBlockGeometryType.Cuboidal:
+                    case MaterialBlockGeometryType.CuboidalSlot:
                         if (enforceZeroLayers)
                             modeFromGeometryTypeFor_CAM_BLOCK = 0;
                         else

@@ -74,7 +74,7 @@ namespace DentalNesting.Tests.Blanks
             Assert.Contains("PresentationFramework", errors.ToString());
         }
 
-        // Rule: a generic round blank is a cylinder of the given diameter and height; a cuboid starts at x = 0.
+        // Rule: a generic round blank is a cylinder of the given diameter and height; a cuboid starts at x = 0, a slot cuboid is centred.
         [Fact]
         public void GenericBlocksFollowTheirGeometryType()
         {
@@ -91,6 +91,11 @@ namespace DentalNesting.Tests.Blanks
                 Assert.Equal(0, cube.BoundingBox.Min.x, 6);
                 Assert.Equal(40, cube.Diameter, 6);
                 Assert.Equal(15, cube.BoundingBox.Max.z - cube.BoundingBox.Min.z, 6);
+            }
+            using (var slotCube = new MaterialBlock(nesting, 40, 20, 15, false, MaterialBlockGeometryType.CuboidalSlot))
+            {
+                Assert.Equal(0, slotCube.BoundingBox.Center.x, 6);
+                Assert.Equal(20, slotCube.BoundingBox.Max.y - slotCube.BoundingBox.Min.y, 6);
             }
         }
 
