@@ -2259,9 +2259,8 @@ namespace DentalNesting
         {
             // A single slot is returned even if it does not meet the restriction. With several
             // slots, OrderByDescending is stable, so the first slot flagged IsDefault wins and,
-            // without any flag, the first slot in list order. With a restriction, at least one
-            // slot must belong to a holder configuration of that name, since ElementAt(0) throws
-            // on an empty sequence.
+            // without any flag, the first slot in list order. With a restriction that no slot's
+            // holder configuration meets, the result is null.
             if (Slots == null || Slots.Count == 0)
             {
                 return null;
@@ -2274,7 +2273,7 @@ namespace DentalNesting
             MaterialBlockSlot ReturnWithSlot = null;
             if (HolderConfigurationNameRestriction != null)
             {
-                ReturnWithSlot = Slots.Where(s => s.HolderConfigurationTypeDescriptor != null && s.HolderConfigurationTypeDescriptor.HolderConfigurationName == HolderConfigurationNameRestriction).OrderByDescending(p => p.IsDefault).ElementAt(0);
+                ReturnWithSlot = Slots.Where(s => s.HolderConfigurationTypeDescriptor != null && s.HolderConfigurationTypeDescriptor.HolderConfigurationName == HolderConfigurationNameRestriction).OrderByDescending(p => p.IsDefault).FirstOrDefault();
             }
             else
             {

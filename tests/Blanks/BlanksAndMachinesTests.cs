@@ -208,6 +208,9 @@ namespace DentalNesting.Tests.Blanks
             Assert.Equal(new Vec3(5, 0, 0), block.CalculateSlotTransformationMatrix(block.Slots[0], false, true) * Vec3.Zero);
             Assert.Equal(new Vec3(0, -7, 0), block.CalculateSlotTransformationMatrix(block.Slots[1], false, true) * Vec3.Zero);
             Assert.True(block.CalculateSlotTransformationMatrix(null, false, true).isIdentity);
+            // The default slot is the first; a holder restriction that no slot meets gives none.
+            Assert.Equal("1", block.GetDefaultSlot().ID);
+            Assert.Null(block.GetDefaultSlot("OtherHolder"));
 
             // Colours: the same name matches best; otherwise the list position ranks (first or last preferred).
             MaterialBlockColorType a1 = block.MaterialColorList[0], c3 = block.MaterialColorList[2];
