@@ -604,9 +604,9 @@ namespace DentalNesting
             // slots but the blank has no slot ID.
             if (materialBlockTypeDescriptor == null || (materialBlockTypeDescriptor != null && materialBlockTypeDescriptor.Slots != null && materialBlockTypeDescriptor.Slots.Count > 0 && string.IsNullOrEmpty(oldSlotId)))
             {
-                // Without an old slot ID, no instance is created, and a missing instance ends in
-                // the error below.
-                if (!string.IsNullOrEmpty(oldSlotId))
+                // Without a blank type name, no instance is created, and a missing instance ends
+                // in the error below.
+                if (!string.IsNullOrEmpty(MaterialBlock.MaterialDescriptor))
                 {
                     materialBlockTypeDescriptor = MaterialBlockTypeProvider.CreateMaterialDescriptorInstance(machineDescriptor, MaterialBlock.MaterialDescriptor, MaterialBlock.MaterialBlockSlotID, false);
 

@@ -575,9 +575,9 @@ namespace DentalNesting
                   blockMaterialDescriptorInstance.Slots != null &&
                   blockMaterialDescriptorInstance.Slots.Count > 0 && string.IsNullOrEmpty(oldSlotId)))
             {
-                // A slot can only be chosen for a blank that already carries a slot ID. With an
-                // empty ID and no instance, this ends in the error below.
-                if (!string.IsNullOrEmpty(oldSlotId))
+                // A slot can only be chosen for a blank that names its type. Without a type name
+                // and no instance, this ends in the error below.
+                if (!string.IsNullOrEmpty(MaterialBlock.MaterialDescriptor))
                 {
                     blockMaterialDescriptorInstance =
                         MaterialBlockTypeProvider.CreateMaterialDescriptorInstance(machineInstance,
