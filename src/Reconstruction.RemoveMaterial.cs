@@ -687,7 +687,9 @@ namespace DentalNesting
 				}
 
 				blankResFlagsAnyBadNesting = (res & 1) != 0;
-				// Highlights are cleared only when the result has neither bit 1 nor bit 2 set.
+			}
+				// Highlights are cleared only when the result has neither bit 1 nor bit 2 set,
+				// and not when the highlight is forced with the old values.
 				if ((res & 2) == 0 && blankResFlagsAnyBadNesting == false && forceVisualizationOfBadMaterialUsingOldValues == false)
 				{
                     for (int i = 0; i < recos.Count; i++)
@@ -730,7 +732,6 @@ namespace DentalNesting
 					}
                     return outResults;
 				}
-			}
 			return outResults;
 		}
 

@@ -335,5 +335,20 @@ namespace DentalNesting.Tests.Arranging
                 Assert.Same(f, Assert.Single(nesting.Reconstructions));
             }
         }
+
+        // Rule: a forced missing-material highlight shows the given parts with the values already present, without testing them again.
+        [Fact]
+        public void ForcedMissingMaterialHighlightShowsThePartsWithoutATest()
+        {
+            using (var files = new TestFiles())
+            using (var nesting = NestingWithMachine(new StringWriter()))
+            using (var block = new MaterialBlock(nesting, 98, double.NaN, 20, false, MaterialBlockGeometryType.Cylindrical))
+            {
+                var rec = Crown(nesting, files, "crown_16", new Vec3(0, 0, 3));
+                nesting.AddReconstruction(rec, false);
+                Assert.Empty(Reconstruction.VisualizeMissingMaterial(block, new List<Reconstruction> { rec }, true, null, null, null, null));
+                Assert.True(rec.IsTextureEnabled(1));
+            }
+        }
     }
 }
