@@ -201,7 +201,7 @@ namespace DentalNesting
                                                             // hold one.
                                                             if (ms.Length < 80)
                                                                 throw new Exception("too small stream");
-                                                            var meshRef = DentalBaseDotNet.MeshFactoryDotNet.CreateIMesh(ms.GetBuffer(), DentalBaseDotNet.MeshFileFormat.STL_BINARY);
+                                                            var meshRef = DentalBaseDotNet.MeshFactoryDotNet.CreateIMesh(ms.GetBuffer(), d.Key == CAMMachineEncryptDecryptCNCInterfaceDataFromCAMKernelType.GeometryDataSTLASCII ? DentalBaseDotNet.MeshFileFormat.STL : DentalBaseDotNet.MeshFileFormat.STL_BINARY);
                                                             if (meshRef != null)
                                                             {
                                                                 if (meshRef.HasRef())
