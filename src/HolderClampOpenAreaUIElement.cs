@@ -276,16 +276,15 @@ namespace DentalNesting
                 {
                     var currPos = partInfo.LocationGlobal;
 
-                    // The last hit along forwardDir replaces the nearest point, but a successful
-                    // snap below overrides it, because snapping starts from the nearest point, not
-                    // this one.
+                    // The last hit along forwardDir replaces the nearest point, and a successful
+                    // snap below moves it into the allowed open area.
                     var forwardCheck = rec.findRayIntersections(new Ray(currPos, forwardDir));
                     if (forwardCheck != null && forwardCheck.Count > 0)
                     {
                         currPos = forwardCheck.Last().LocationGlobal;
                     }
 
-                    Vec3? snappedPos = SnapPointToAllowedOpenArea(rec, partInfo.LocationGlobal);
+                    Vec3? snappedPos = SnapPointToAllowedOpenArea(rec, currPos);
 
                     if (snappedPos != null && !snappedPos.Value.isNaN_Or_Infinity)
                         currPos = snappedPos.Value;
