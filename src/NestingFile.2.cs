@@ -90,7 +90,7 @@ namespace DentalNesting
                             selector.ChainSelector(ExoNetSurrogateSelector.CreateWithDefaultSurrogates(replaceTypeOnMissingData: true));
                             return selector;
                         })
-                        .WithSerializationBinder(() => ExoNetSerializationBinder.CreateWithDefaultRebindings(Viewer.GetSerializationBinder()))
+                        .WithSerializationBinder(() => new NestingFileTypeFilter(ExoNetSerializationBinder.CreateWithDefaultRebindings(Viewer.GetSerializationBinder())))
                         .Create();
 
                     NestingFile walkResult = walkFormatter.DeserializeNoWarn<NestingFile>(in_fs_ondeserialize);
@@ -295,6 +295,51 @@ namespace DentalNesting
                 }
                 else
                     return viewerType;
+            }
+        }
+
+        /// <summary>
+        /// Reads only the types a nesting file holds, so that a file from elsewhere cannot make the formatter build
+        /// other objects: all types of the program's own assemblies except delegates, and of the framework only
+        /// plain values (primitives, enums, structs) and the collections and classes that the scene's types keep.
+        /// Any other type stops the load.
+        /// </summary>
+        public class NestingFileTypeFilter : SerializationBinder
+        {
+            static readonly string[] FrameworkClassesInNestingFiles = {
+                "System.Object", "System.WeakReference", "System.Tuple`4", "System.Text.RegularExpressions.Regex", "System.Drawing.Bitmap",
+                "System.Collections.Generic.List`1", "System.Collections.Generic.Dictionary`2", "System.Collections.Generic.HashSet`1",
+                "System.Collections.Generic.SortedDictionary`2", "System.Collections.Generic.SortedDictionary`2+KeyValuePairComparer", "System.Collections.Generic.TreeSet`1" };
+            readonly SerializationBinder typeBinder;
+
+            public NestingFileTypeFilter(SerializationBinder typeBinder)
+            {
+                this.typeBinder = typeBinder;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = typeBinder.BindToType(assemblyName, typeName);
+                if (type == null || !IsTypeOfNestingFiles(type))
+                    throw new SerializationException("Type not allowed in a nesting file: " + typeName + ", " + assemblyName);
+                return type;
+            }
+
+            static bool IsTypeOfNestingFiles(Type type)
+            {
+                if (type.HasElementType)
+                    return IsTypeOfNestingFiles(type.GetElementType());
+                if (type.IsGenericType && !type.GetGenericArguments().All(IsTypeOfNestingFiles))
+                    return false;
+                string assembly = type.Assembly.GetName().Name;
+                if (type.Assembly != typeof(object).Assembly && assembly != "System" && assembly != "WindowsBase"
+                    && !assembly.StartsWith("System.") && !assembly.StartsWith("Microsoft.") && !assembly.StartsWith("Presentation"))
+                    return !typeof(Delegate).IsAssignableFrom(type);
+                if (type.IsValueType)
+                    return true;
+                string name = (type.IsGenericType ? type.GetGenericTypeDefinition() : type).FullName;
+                // The comparers that the dictionaries and sets store with their items.
+                return FrameworkClassesInNestingFiles.Contains(name) || (name.StartsWith("System.Collections.Generic.") && name.EndsWith("Comparer`1"));
             }
         }
     }

@@ -217,6 +217,10 @@ namespace DentalNesting.Tests.Writing
                     Assert.Empty(loaded._nesting.Supports);
                     Assert.Null(loaded._nesting.MaterialBlock);
                 }
+                // A file that holds other objects than a nesting's is refused before they are built.
+                using (var stream = File.Create(file))
+                    new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, new System.Collections.ArrayList { "no nesting" });
+                Assert.Contains("System.Collections.ArrayList", Assert.Throws<System.Runtime.Serialization.SerializationException>(() => NestingFile.Deserialize(file)).Message);
             }
         }
 
